@@ -1,0 +1,13 @@
+using System;
+
+namespace ADScan.Domain.Interfaces
+{
+    /// <summary>
+    /// Internal. PrimaryGroupID and UserPrincipalName are filled by attribute name.
+    /// </summary>
+    internal interface IActiveDirectoryUser : IActiveDirectoryAccount, IActiveDirectoryObject
+    {
+        string UserPrincipalName { get; set; }
+        Guid? PrimaryGroupID { get; set; }
+    }
+}

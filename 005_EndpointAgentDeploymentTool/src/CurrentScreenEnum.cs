@@ -1,0 +1,14 @@
+namespace EndpointAgentDeploymentTool
+{
+    public enum CurrentScreenEnum
+    {
+        Home,
+        ActiveDirectory,
+        Discovery,
+        Endpoints,
+        Tasks,
+        Settings,
+        Upgrade,
+        About
+    }
+}

@@ -1,0 +1,8 @@
+namespace EndpointAgentDeploymentTool.UIHelpers
+{
+    public interface IApplicationHost
+    {
+        void PrepForClose(bool cleanUpdater);
+        void Exit(bool force);
+    }
+}

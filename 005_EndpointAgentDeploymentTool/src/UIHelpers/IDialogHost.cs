@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace EndpointAgentDeploymentTool.UIHelpers
+{
+    public interface IDialogHost
+    {
+        bool? ShowDialog(Window dialogToShow);
+    }
+}

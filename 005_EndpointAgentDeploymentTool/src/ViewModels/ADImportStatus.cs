@@ -1,0 +1,10 @@
+namespace EndpointAgentDeploymentTool.ViewModels
+{
+    public enum ADImportStatus
+    {
+        None,
+        Processing,
+        Success,
+        Error
+    }
+}

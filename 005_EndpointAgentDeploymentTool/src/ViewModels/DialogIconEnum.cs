@@ -1,0 +1,9 @@
+namespace EndpointAgentDeploymentTool.ViewModels
+{
+    public enum DialogIconEnum
+    {
+        Processing,
+        Warning,
+        Success
+    }
+}
