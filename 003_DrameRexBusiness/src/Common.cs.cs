@@ -170,21 +170,21 @@ namespace DrameRex.Business
         /// </summary>
         /// <param name="thisEnum">The this enum.</param>
         /// <returns></returns>
-        public static string InstallerName(this NebulaCommunication.Contract.InstallerStatusTypeEnum thisEnum)
+        public static string InstallerName(this InstallerStatusTypeEnum thisEnum)
         {
-            // Only kinds that have a file name are mapped. X86WebDownloader, X64MSI and any other
+            // Only kinds that have a file name are mapped. win_web, x64_msi and any other
             // value return null, so callers must check before building a path.
             switch (thisEnum)
             {
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86MSI:
+                case InstallerStatusTypeEnum.win_msi:
                     return GlobalStrings.MSIInstaller;
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86BootStrapper:
+                case InstallerStatusTypeEnum.win_full:
                     return GlobalStrings.BootStrapperFull;
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86XPMSI:
+                case InstallerStatusTypeEnum.win_xp_msi:
                     return GlobalStrings.MSIInstallerXP;
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86XPBootStrapper:
+                case InstallerStatusTypeEnum.win_xp_full:
                     return GlobalStrings.BootStrapperFullXP;
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.MacOS:
+                case InstallerStatusTypeEnum.mac_os:
                     return GlobalStrings.BootstrapperMac;
                 default:
                     return null;
@@ -196,24 +196,24 @@ namespace DrameRex.Business
         /// </summary>
         /// <param name="installerTypeEnum">The installer type enum.</param>
         /// <returns></returns>
-        public static string ToFriendlyName(this NebulaCommunication.Contract.InstallerStatusTypeEnum installerTypeEnum)
+        public static string ToFriendlyName(this InstallerStatusTypeEnum installerTypeEnum)
         {
             // Never returns null: an unlisted kind falls back to the enum member's name.
             switch (installerTypeEnum)
             {
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86MSI:
+                case InstallerStatusTypeEnum.win_msi:
                     return "32-bit Endpoint Agent Installer Only";
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86BootStrapper:
+                case InstallerStatusTypeEnum.win_full:
                     return "Endpoint Agent Installer and System Prerequisites";
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86WebDownloader:
+                case InstallerStatusTypeEnum.win_web:
                     return "Endpoint Agent Installer with Web Downloader";
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86XPMSI:
+                case InstallerStatusTypeEnum.win_xp_msi:
                     return "Windows XP/2003 32-bit Endpoint Agent Installer Only";
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X86XPBootStrapper:
+                case InstallerStatusTypeEnum.win_xp_full:
                     return "Windows XP/2003 Endpoint Agent Installer and System Prerequisites";
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.MacOS:
+                case InstallerStatusTypeEnum.mac_os:
                     return "Mac OS Endpoing Agent Installer";
-                case NebulaCommunication.Contract.InstallerStatusTypeEnum.X64MSI:
+                case InstallerStatusTypeEnum.x64_msi:
                     return "64-bit Endpoint Agent Installer Only";
                 default:
                     return installerTypeEnum.ToString();

@@ -1,6 +1,5 @@
 using Common.Logging;
 using DrameRex.Domain;
-using LukeSkywalker.IPNetwork;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -67,7 +66,7 @@ namespace DrameRex.Business
                     throw new ApplicationException("Invalid format of ip addresses.");
                 }
 
-                if (ipStart.Equals(ipEnd) && IPNetwork.ToIPAddress(ipStart.ConvertIPAddressToUint()) != null)
+                if (ipStart.Equals(ipEnd) && IPNetwork.ToIPAddress(ipStart.ConvertIPAddressToUint(), ipStart.AddressFamily) != null)
                 {
                     byte cdirNotation = 0;
                     IPNetwork.TryGuessCidr(stringIpStart, out cdirNotation);

@@ -8,7 +8,7 @@ namespace DrameRex.Business
     using Domain;
     using System.Net;
     using Core.Domain;
-    using Common.Logging;
+    using global::Common.Logging;
     using System.Management;
     using Remotely.Core;
     using System.ServiceProcess;

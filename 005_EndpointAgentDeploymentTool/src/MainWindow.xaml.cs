@@ -32,7 +32,7 @@ namespace EndpointAgentDeploymentTool
             //! Please don't break the chain.
             _applicationCancellationToken = new CancellationTokenSource();
 
-            var nebulaCommunication = new NebulaCommunication(_applicationCancellationToken.Token);
+            var nebulaCommunication = new DrameRex.Business.NebulaCommunication.NebulaCommunication(_applicationCancellationToken.Token);
             var accountsService = new OneViewService(_applicationCancellationToken.Token, nebulaCommunication);
             var loginVM = new LoginViewModel(messageBox, nebulaCommunication, accountsService, _applicationCancellationToken.Token);
             // nebulaCommunication, accountsService and deployTechniqueManager are single instances

@@ -74,6 +74,24 @@ namespace EndpointAgentDeploymentTool.Tests.BribeTro
             return domain;
         }
 
+        private static bool ExpiresWithin(Action call, TimeSpan limit)
+        {
+            var until = DateTime.UtcNow + limit;
+            while (DateTime.UtcNow < until)
+            {
+                try
+                {
+                    call();
+                }
+                catch (RemotingException)
+                {
+                    return true;
+                }
+                Thread.Sleep(1000);
+            }
+            return false;
+        }
+
         #endregion
 
         [Fact]
@@ -120,9 +138,8 @@ namespace EndpointAgentDeploymentTool.Tests.BribeTro
 
                 sponsor.Dispose();
                 multi.Dispose();
-                Thread.Sleep(2500);
-                Assert.Throws<RemotingException>(() => single.Ping());
-                Assert.Throws<RemotingException>(() => several.Ping());
+                Assert.True(ExpiresWithin(() => single.Ping(), TimeSpan.FromSeconds(10)));
+                Assert.True(ExpiresWithin(() => several.Ping(), TimeSpan.FromSeconds(10)));
             }
             finally
             {

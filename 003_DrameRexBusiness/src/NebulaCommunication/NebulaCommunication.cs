@@ -212,7 +212,7 @@ namespace DrameRex.Business.NebulaCommunication
         /// </summary>
         public async Task<bool> DownloadInstaller(InstallerStatus installer, string localFilename)
         {
-            if (installer.Status != InstallerState.Ok)
+            if (installer.Status != (int)InstallerState.Ok)
             {
                 Logger.Warn($"{installer.InstallerType} is missing");
                 return false;

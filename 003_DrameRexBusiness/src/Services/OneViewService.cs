@@ -65,7 +65,7 @@ namespace DrameRex.Business.Services
         public async Task<OneViewLoginStatus> GenerateToken(string userName, SecureString password, string twoFACode)
         {
             // Flow: the first call goes to the normal endpoint. A 428 reply stores the challenge
-            // and returns RequireTwoFA, and the caller then calls again with the code, which goes
+            // and returns Require2FA, and the caller then calls again with the code, which goes
             // to the mfa endpoint.
             this.Username = userName;
             this.Password = password;
@@ -109,37 +109,37 @@ namespace DrameRex.Business.Services
                         responseBody = response.Content.ReadAsStringAsync().Result;
                         OneViewToken2FA = JsonConvert.DeserializeObject<OneViewToken2FA>(responseBody);
                         // Return require TwoFA login status enum.
-                        return OneViewLoginStatus.RequireTwoFA;
+                        return OneViewLoginStatus.Require2FA;
                     }
                     else if (response.IsSuccessStatusCode)
                     {
                         responseBody = response.Content.ReadAsStringAsync().Result;
                         OneViewToken = JsonConvert.DeserializeObject<OneViewToken>(responseBody);
-                        // A successful reply whose access token is empty still counts as Failed.
+                        // A successful reply whose access token is empty still counts as Error.
                         if (!string.IsNullOrWhiteSpace(OneViewToken.Payload.AccessToken))
                         {
                             // Return success login status enum
-                            return OneViewLoginStatus.Success;
+                            return OneViewLoginStatus.Complete;
                         }
                         else
                         {
                             Logger.Error($"Invalid access token.\nRequestUri: {response.RequestMessage.RequestUri}\nResponse: {response.ReasonPhrase}");
-                            return OneViewLoginStatus.Failed;
+                            return OneViewLoginStatus.Error;
                         }
                     }
                     else
                     {
                         Logger.Error($"Failed to generate user token.\nRequestUri: {response.RequestMessage.RequestUri}\nResponse: {response.ReasonPhrase}");
-                        return OneViewLoginStatus.Failed;
+                        return OneViewLoginStatus.Error;
                     }
                 }
             }
             catch (Exception ex)
             {
                 // Any exception, including network and JSON errors, is logged and reported as
-                // Failed instead of being thrown.
+                // Error instead of being thrown.
                 Logger.Error($"Failed to generate user token.\n{ex}");
-                return OneViewLoginStatus.Failed;
+                return OneViewLoginStatus.Error;
             }
         }
 
@@ -200,10 +200,10 @@ namespace DrameRex.Business.Services
                 {
                     Logger.Info("Access token has expired. Retrying to re-generate the user token.");
 
-                    // The empty code sends this to the normal endpoint. Only Failed stops here;
-                    // RequireTwoFA continues with the current token.
+                    // The empty code sends this to the normal endpoint. Only Error stops here;
+                    // Require2FA continues with the current token.
                     var result = await GenerateToken(Username, Password, String.Empty);
-                    if (result == OneViewLoginStatus.Failed)
+                    if (result == OneViewLoginStatus.Error)
                     {
                         Logger.Error("Failed to refresh the expired access token. Logging out...");
                         return false;

@@ -42,7 +42,6 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
 
         private static Common.Logging.ILog Logger = Common.Logging.LogManager.GetLogger("SiriusUpdater");
 
-        private const string siriusUrl = "https://update-service.example";
         private const string product = "epa-win";
         private const string packageName = "epa.win.dnd";
         private const string token = "YOUR_CONSUMER_API_TOKEN";
@@ -114,7 +113,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
                 var client = new SiriusClient(siriusLogger);
                 client.ConsumerApiToken = token;
                 client.SetBaseHttpHandler(communication.BaseHandler);
-                client.Host = new Uri(siriusUrl);
+                client.Host = new Uri(Settings.Default.SiriusUrl);
                 client.Timeout = TimeSpan.FromMinutes(5);
 
                 var request = new UpdateRequest
@@ -251,7 +250,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
                 using (var fs = new FileStream(localFile, FileMode.Create, FileAccess.ReadWrite))
                 using (MD5 md5 = MD5.Create())
                 {
-                    var url = new Uri("https://" + availablePackage.FileHash.Url);
+                    var url = new Uri(client.Host.Scheme + "://" + availablePackage.FileHash.Url);
                     await client.DownloadFile(url, fs, cancelSource.Token);
                     fs.Seek(0, SeekOrigin.Begin);
 

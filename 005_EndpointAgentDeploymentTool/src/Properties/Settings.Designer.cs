@@ -276,5 +276,17 @@ namespace EndpointAgentDeploymentTool.Properties {
                 this["TelemetryClientApi"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://update-service.example")]
+        public string SiriusUrl {
+            get {
+                return ((string)(this["SiriusUrl"]));
+            }
+            set {
+                this["SiriusUrl"] = value;
+            }
+        }
     }
 }

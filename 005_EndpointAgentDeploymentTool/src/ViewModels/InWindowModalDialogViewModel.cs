@@ -108,7 +108,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
             get => this.optionalAction != null;
         }
 
-        public InWindowModalDialogViewModel(IModalHost modalHost, MenuItemViewModel optionalAction)
+        public InWindowModalDialogViewModel(IModalHost modalHost, MenuItemViewModel optionalAction = null)
         {
             this.modalHost = modalHost;
             // Set through the property, so notifications fire during construction. A null action

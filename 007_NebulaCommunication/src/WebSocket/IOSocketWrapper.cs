@@ -177,6 +177,7 @@ namespace NebulaCommunication.WebSocket
                 socket.Off();
                 socket.Disconnect();
                 socket = null;
+                IsConnected = false;
             }
         }
 
