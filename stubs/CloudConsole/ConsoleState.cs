@@ -32,6 +32,8 @@ namespace CloudConsole
         private readonly List<JObject> machines;
         private readonly List<JObject> groups;
         private readonly List<JObject> customers;
+        private readonly List<JObject> updates;
+        private readonly string dataFolder;
         private readonly string installerFolder;
         private readonly string installerVersion;
 
@@ -59,6 +61,8 @@ namespace CloudConsole
             machines = List(data, "machines");
             groups = List(data, "groups");
             customers = List(data, "customers");
+            updates = List(data, "updates");
+            dataFolder = dir;
             foreach (var user in users.Where(u => u["user_id"] == null))
             {
                 user["user_id"] = Guid.NewGuid().ToString();
@@ -81,7 +85,7 @@ namespace CloudConsole
             {
                 if (r.Path.StartsWith("/files/"))
                 {
-                    return ServeFile(r, Path.GetFileName(r.Path));
+                    return ServeFile(r, installerFolder != null ? Path.Combine(installerFolder, Path.GetFileName(r.Path)) : null);
                 }
 
                 if (r.Path.EndsWith("/v2/streams/client/record"))
@@ -96,7 +100,17 @@ namespace CloudConsole
                     return Reply.Json(telemetry);
                 }
 
-                // Update service (Sirius stand-in): its update-check and update-file paths go here.
+                // Update service (Sirius client): the check takes a consumer token; files lie beside the data file.
+                if (r.Method == "POST" && r.Path.EndsWith("/sirius/v1/updates"))
+                {
+                    return string.IsNullOrEmpty(r.Headers["X-Consumer-Api-Token"]) ? Reply.Error(401, "no consumer token") : Updates(r);
+                }
+
+                if (r.Path.StartsWith("/updates/"))
+                {
+                    var update = updates.FirstOrDefault(u => (string)u["file"] == Path.GetFileName(r.Path));
+                    return ServeFile(r, update != null ? Path.Combine(dataFolder, (string)update["file"]) : null);
+                }
 
                 var route = r.Method + " " + r.Route;
                 switch (route)
@@ -360,9 +374,9 @@ namespace CloudConsole
         /// GET or HEAD of an installer file with ETag (MD5 of the bytes), Content-Length and one
         /// "bytes=a-b" range.
         /// </summary>
-        private Reply ServeFile(Request r, string name)
+        private Reply ServeFile(Request r, string path)
         {
-            var path = installerFolder != null ? Path.Combine(installerFolder, name) : null;
+            var name = Path.GetFileName(path);
             if (path == null || !File.Exists(path))
             {
                 return Reply.Error(404, "no such file");
@@ -370,10 +384,7 @@ namespace CloudConsole
 
             var bytes = File.ReadAllBytes(path);
             var reply = new Reply { ContentType = "application/octet-stream" };
-            using (var md5 = MD5.Create())
-            {
-                reply.Headers["ETag"] = "\"" + BitConverter.ToString(md5.ComputeHash(bytes)).Replace("-", "") + "\"";
-            }
+            reply.Headers["ETag"] = "\"" + Md5(bytes) + "\"";
 
             reply.Headers["Accept-Ranges"] = "bytes";
             reply.Headers["Content-Disposition"] = $"attachment; filename=\"{name}\"";
@@ -397,6 +408,48 @@ namespace CloudConsole
 
             reply.Body = bytes.Skip((int)from).Take((int)(to - from + 1)).ToArray();
             return reply;
+        }
+
+        #endregion
+
+        #region Updates
+
+        /// <summary>
+        /// For each installed package, the newer versions of it on its channel, newest first, with
+        /// the MD5 of the file and its URL without scheme.
+        /// </summary>
+        private Reply Updates(Request r)
+        {
+            var packages = new JArray();
+            foreach (var installed in r.Json["installed_packages"] ?? new JArray())
+            {
+                var newer = updates
+                    .Where(u => string.Equals((string)u["name"], (string)installed["name"], StringComparison.OrdinalIgnoreCase)
+                        && (string)u["channel"] == (string)installed["channel"]
+                        && new Version((string)u["semver"]) > new Version((string)installed["semver"]))
+                    .OrderByDescending(u => new Version((string)u["semver"]))
+                    .Select(u => new JObject
+                    {
+                        ["semver"] = u["semver"],
+                        ["md5"] = Md5(File.ReadAllBytes(Path.Combine(dataFolder, (string)u["file"]))).ToLowerInvariant(),
+                        ["file_hash"] = new JObject { ["url"] = $"{r.Headers["Host"]}/updates/{u["file"]}" }
+                    })
+                    .ToList();
+                if (newer.Any())
+                {
+                    packages.Add(new JObject { ["name"] = installed["name"], ["available_packages"] = new JArray(newer) });
+                }
+            }
+
+            return Reply.Json(new JObject { ["manifest"] = new JObject { ["packages"] = packages } });
+        }
+
+        private static string Md5(byte[] bytes)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return BitConverter.ToString(md5.ComputeHash(bytes)).Replace("-", "");
+            }
         }
 
         #endregion

@@ -1,6 +1,7 @@
-// CloudConsole: stand-in for the cloud management console (and the OneView API and telemetry
-// endpoint) that the tool talks to. A plain HttpListener on 127.0.0.1; it keeps its state in memory,
-// loaded from a small JSON data file and changed by what clients send, and answers from that state.
+// CloudConsole: stand-in for the cloud management console (and the OneView API, the update
+// service and the telemetry endpoint) that the tool talks to. A plain HttpListener on 127.0.0.1;
+// it keeps its state in memory, loaded from a small JSON data file and changed by what clients
+// send, and answers from that state.
 //
 //   mono CloudConsole.exe --port N [--data file.json] [--token-lifetime seconds] [--refresh-lifetime seconds]
 //
@@ -10,7 +11,8 @@
 //     "installers": { "folder": "dir", "version": "1.2.3" }   files named <InstallerStatusTypeEnum name>.<ext>
 //     "machines":  [ machine network info objects as the console sends them ],
 //     "groups":    [ { "id", "name", "parent_id", "policy_id", "ou_object_id" } ],
-//     "customers": [ { "id", "company_name", "full_name", "email", "nebula_user": "<email of a user>" } ] }
+//     "customers": [ { "id", "company_name", "full_name", "email", "nebula_user": "<email of a user>" } ],
+//     "updates":   [ { "name", "channel", "semver", "file" } ] }   newer versions of the tool, for the update check
 //
 // It prints "listening on <port>" once it accepts requests.
 using System;

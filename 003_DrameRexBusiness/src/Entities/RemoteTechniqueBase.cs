@@ -109,6 +109,11 @@ namespace DrameRex.Business.Entities
             var tcs = new TaskCompletionSource<int>();
             process.EnableRaisingEvents = true;
             process.Exited += (sender, args) => tcs.TrySetResult(process.ExitCode);
+            // Exited is not raised again for a handler added after the process ended.
+            if (process.HasExited)
+            {
+                tcs.TrySetResult(process.ExitCode);
+            }
             cancellationToken.Register(() => tcs.TrySetCanceled());
             return tcs.Task;
         }

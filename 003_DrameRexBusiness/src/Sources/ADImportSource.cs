@@ -9,7 +9,7 @@ namespace DrameRex.Business.Sources
 {
     /// <summary>
     /// Yields only computers whose parent container GUID is a key in deployMap. Each one is tagged
-    /// with that group's name.
+    /// with that group's name and console id (the id the deploy techniques hand to the installer).
     /// </summary>
     public class ADImportSource : SourceBase
     {
@@ -76,7 +76,8 @@ namespace DrameRex.Business.Sources
                 IsJoinedToDomain = true,
                 ObjectGuid = adComputer.ObjectGuid,
                 Domain = adComputer.Domain,
-                GroupName = nebulaGroup.Name
+                GroupName = nebulaGroup.Name,
+                GroupID = nebulaGroup.Id
             };
         }
     }

@@ -349,8 +349,9 @@ namespace EndpointAgentDeploymentTool.ViewModels
 					Cancelled();
 				}
 			}
-			else if (e.PropertyName == nameof(ADActionPanelViewModel.ShouldRetryInitialization))
+			else if (e.PropertyName == nameof(ADActionPanelViewModel.ShouldRetryInitialization) && (model?.ShouldRetryInitialization ?? false))
 			{
+				// Initialize sets the flag back to false; that change must not load a second time.
 				RetryInitialization();
 			}
 		}

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Windows.Data;
 
 namespace EndpointAgentDeploymentTool.ViewModels
 {
@@ -8,7 +7,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
     /// Turns a target's task flags into its status text: Canceled, Failed, Complete, Installing,
     /// Uninstalling or Queued, in that order of precedence. values[0] is the TargetMachineViewModel.
     /// </summary>
-    public class DeploymentStatusConverter : IMultiValueConverter
+    public class DeploymentStatusConverter
     {
         #region Methods
         /// <summary>
@@ -34,13 +33,6 @@ namespace EndpointAgentDeploymentTool.ViewModels
             return string.Empty;
         }
 
-        /// <summary>
-        /// Not supported: the status is read-only.
-        /// </summary>
-        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
-        }
         #endregion
     }
 }

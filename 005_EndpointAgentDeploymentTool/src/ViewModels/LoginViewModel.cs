@@ -373,7 +373,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
             set
             {
                 this.is2faRequired = value;
-                this.FirePropertyChanged("is2faRequired");
+                this.FirePropertyChanged("Is2FARequired");
             }
         }
         /// <summary>

@@ -178,6 +178,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
             this.deploymentManager = deploymentManager;
             this.messageBox = messageBox;
             this.cancelToken = ct;
+            // Passes the manager's readiness on to the hosts that wait for IsReady.
+            this.deploymentManager.PropertyChanged += (s, e) => { if (e.PropertyName == "IsReady") FirePropertyChanged("IsReady"); };
 
             TargetEndpoints = new ObservableCollection<TargetMachineViewModel>();
             cancelMachines = new ActionCommand

@@ -1,0 +1,78 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Common.Logging.Simple;
+using NebulaCommunication.Compression;
+using NebulaCommunication.Logging;
+using Xunit;
+
+namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
+{
+    /// <summary>
+    /// Host-free J9/J27 handlers: gzip of request bodies and masked request logging.
+    /// </summary>
+    public class HandlerTests
+    {
+        /// <summary>
+        /// Last handler of the chain: keeps what it was sent, body unzipped.
+        /// </summary>
+        private class Capture : HttpMessageHandler
+        {
+            public string Body;
+            public bool Gzipped;
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                Gzipped = request.Content.Headers.ContentEncoding.Contains("gzip");
+                var body = await request.Content.ReadAsStreamAsync();
+                Body = new StreamReader(Gzipped ? new GZipStream(body, CompressionMode.Decompress) : body).ReadToEnd();
+                return new HttpResponseMessage();
+            }
+        }
+
+        [Theory]
+        [InlineData("POST", true)]
+        [InlineData("PUT", true)]
+        [InlineData("DELETE", false)]
+        public async Task GzipHttpHandler_GzipsPostAndPutBodies(string method, bool gzipped)
+        {
+            var capture = new Capture();
+
+            await new HttpClient(new GzipHttpHandler(capture)).SendAsync(new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1/x") { Content = new StringContent("{\"a\":1}") });
+
+            Assert.Equal((gzipped, "{\"a\":1}"), (capture.Gzipped, capture.Body));
+        }
+
+        [Theory]
+        [InlineData("Bearer abc12345", "{\"email\":\"a\",\"password\":\"p\"}", "Authorization=*****1234", "Request content *****")]
+        [InlineData("abc", "{\"name\":\"g\"}", "Authorization=*****", "Request content {\"name\":\"g\"}")]
+        public async Task HttpMessageLoggingHandler_MasksTheAuthorizationAndPasswordBodies(string authorization, string body, string loggedHeader, string loggedBody)
+        {
+            var field = typeof(HttpMessageLoggingHandler).GetField("logger", BindingFlags.NonPublic | BindingFlags.Static);
+            var original = field.GetValue(null);
+            var logger = new CapturingLogger(new CapturingLoggerFactoryAdapter(), "test");
+            field.SetValue(null, logger);
+            var capture = new Capture();
+            var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1/x") { Content = new StringContent(body) };
+            request.Headers.TryAddWithoutValidation("Authorization", authorization);
+            try
+            {
+                await new HttpClient(new HttpMessageLoggingHandler(capture)).SendAsync(request);
+            }
+            finally
+            {
+                field.SetValue(null, original);
+            }
+
+            var log = string.Join("\n", logger.LoggerEvents.Select(e => e.RenderedMessage));
+            Assert.Contains(loggedHeader, log);
+            Assert.Contains(loggedBody, log);
+            Assert.DoesNotContain(authorization, log);
+            Assert.Equal(body, capture.Body);
+        }
+    }
+}

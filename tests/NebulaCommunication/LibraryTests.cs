@@ -1,0 +1,112 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using NebulaCommunication.Auth;
+using NebulaCommunication.Contract;
+using NebulaCommunication.Download;
+using NebulaCommunication.WebSocket;
+using Xunit;
+
+namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
+{
+    /// <summary>
+    /// J27: ranged download, the socket.io push channel and persisted tokens.
+    /// </summary>
+    [Collection(nameof(StandIns))]
+    public class LibraryTests
+    {
+        private readonly StandIns standIns;
+
+        public LibraryTests(StandIns standIns)
+        {
+            this.standIns = standIns;
+        }
+
+        private class RangeCounter : DelegatingHandler
+        {
+            public int Ranges;
+
+            public RangeCounter() : base(new HttpClientHandler())
+            {
+            }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                Ranges += request.Headers.Range != null ? 1 : 0;
+                return base.SendAsync(request, cancellationToken);
+            }
+        }
+
+        private static async Task<T> Within<T>(Task<T> task, string what)
+        {
+            Assert.True(task == await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(20))), what);
+            return task.Result;
+        }
+
+        [Fact]
+        public async Task PartialDownloader_FetchesTheFileInRanges_UnderItsServedName()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(standIns.Folder, "download")).FullName;
+            var counter = new RangeCounter();
+            var downloader = new PartialDownloader(new HttpClient(counter), dir, 256);
+            var url = standIns.Console + "files/win_msi.msi";
+
+            var first = await downloader.DownloadFile(url, CancellationToken.None, null);
+            var second = await downloader.DownloadFile(url, CancellationToken.None, null);
+
+            Assert.Equal(standIns.Installer, File.ReadAllBytes(first));
+            Assert.Equal(new[] { "win_msi.msi", "win_msi(1).msi" }, new[] { Path.GetFileName(first), Path.GetFileName(second) });
+            Assert.True(counter.Ranges >= 10, counter.Ranges + " ranges");
+        }
+
+        [Fact]
+        public async Task IOSocketWrapper_ConnectsWithTheToken_EmitsReceivesAndDisconnects()
+        {
+            var server = standIns.SocketIo;
+            var store = new AuthTokenStore(false);
+            store.SetTokens(await standIns.SignIn());
+            var socket = new IOSocketWrapper(store);
+            var states = new TaskCompletionSource<bool>[] { new TaskCompletionSource<bool>(), new TaskCompletionSource<bool>() };
+            socket.ConnectionStateChanged += (s, e) => states[e.IsConnectionAvailable ? 0 : 1].TrySetResult(true);
+            var echoed = new TaskCompletionSource<object>();
+
+            socket.Connect(server);
+            socket.On("job", data => echoed.TrySetResult(data));
+            await Within(states[0].Task, "connected");
+            socket.Emit("job", "{\"id\":7}");
+
+            Assert.Equal("{\"id\":7}", (await Within(echoed.Task, "echoed")).ToString());
+            socket.Disconnect();
+            Assert.True(await Within(states[1].Task, "disconnected"));
+            Assert.False(socket.IsReady() || socket.IsConnected);
+        }
+
+        [Fact]
+        public void AuthTokenStore_SavesTokensInTheAppConfig_AndLoadsThemBack()
+        {
+            var configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
+            var original = File.ReadAllText(configFile);
+            var expires = new DateTime(2031, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            try
+            {
+                new AuthTokenStore(true, new AppConfigAuthTokenSettingsStore()).SetTokens(new APITokens
+                {
+                    AuthToken = new APIToken { Token = "access-1", Expiration = expires },
+                    RefreshToken = new APIToken { Token = "refresh-1", Expiration = expires.AddDays(30) }
+                });
+
+                var loaded = new AuthTokenStore(true, new AppConfigAuthTokenSettingsStore());
+                loaded.Init();
+
+                Assert.Equal(("access-1", expires, "refresh-1", expires.AddDays(30)), (loaded.AuthToken.Token, loaded.AuthToken.Expiration, loaded.RefreshToken.Token, loaded.RefreshToken.Expiration));
+            }
+            finally
+            {
+                File.WriteAllText(configFile, original);
+            }
+        }
+    }
+}
