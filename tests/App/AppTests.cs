@@ -68,6 +68,55 @@ namespace EndpointAgentDeploymentTool.Tests.App
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task UpdaterDownloadsTheNewerVersionAndRefusesABadMd5(bool corrupt)
+        {
+            var file = Path.Combine(console.Folder, "update.bin");
+            var bytes = Encoding.ASCII.GetBytes("version " + AppConsole.UpdateVersion);
+            File.WriteAllBytes(file, bytes);
+            Settings.Default.SiriusUrl = console.Uri.ToString();
+            var moving = false;
+            var host = new Host();
+            host.Answer = m =>
+            {
+                if (corrupt)
+                {
+                    // The file changes after the update check gave its MD5.
+                    File.WriteAllBytes(file, new byte[] { 9 });
+                }
+                return m.StartsWith("New version available");
+            };
+            host.OnDetails = (m, d) =>
+            {
+                // Reached only after the MD5 matched; the test host stops here, before the exe swap.
+                if (d == "Moving existing application")
+                {
+                    moving = true;
+                    throw new IOException("the test keeps its runner");
+                }
+            };
+
+            using (var cancel = new CancellationTokenSource())
+            {
+                var communication = new Console(cancel.Token);
+                using (new SiriusUpdater(communication, host, host, host, cancel))
+                {
+                    await console.SignIn(communication);
+                    Assert.Same(host.Alerted.Task, await Task.WhenAny(host.Alerted.Task, Task.Delay(60000)));
+                }
+            }
+
+            var download = Path.Combine(Environment.CurrentDirectory, "update.tmp");
+            var downloaded = File.ReadAllBytes(download);
+            File.Delete(download);
+            Assert.Contains(host.Shown, m => m.StartsWith($"New version available ({AppConsole.UpdateVersion})"));
+            Assert.Equal(!corrupt, moving);
+            Assert.Equal(corrupt, host.Shown.Any(m => m.Contains("md5 hash mismatch")));
+            Assert.Equal(corrupt ? new byte[] { 9 } : bytes, downloaded);
+        }
+
         [Fact]
         public async Task TelemetryReachesTheConsole()
         {

@@ -38,12 +38,14 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
             new Random(7).NextBytes(Installer);
             Directory.CreateDirectory(Path.Combine(Folder, "inst"));
             File.WriteAllBytes(Path.Combine(Folder, "inst", "win_msi.msi"), Installer);
+            // Machine m4 is this machine as the console knows it (by the name 127.0.0.1 resolves to).
             File.WriteAllText(Path.Combine(Folder, "data.json"), @"{
   ""account"": { ""id"": ""acc-1"", ""name"": ""Example"", ""account_token"": ""acct-token"" },
   ""users"": [ { ""email"": ""admin@example.com"", ""password"": ""pw"", ""role"": ""Admin"", ""display_name"": ""Admin"" },
              { ""email"": ""two@example.com"", ""password"": ""pw2"", ""role"": ""Admin"", ""display_name"": ""Two"", ""otp"": ""123456"" } ],
   ""installers"": { ""folder"": ""inst"", ""version"": ""4.1.2"" },
-  ""machines"": [ { ""id"": ""m0"" }, { ""id"": ""m1"" }, { ""id"": ""m2"" }, { ""id"": ""m3"" }, { ""id"": ""m4"" } ],
+  ""machines"": [ { ""id"": ""m0"" }, { ""id"": ""m1"" }, { ""id"": ""m2"" }, { ""id"": ""m3"" }, { ""id"": ""m4"", ""host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""", ""fully_qualified_host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""",
+      ""domain_name"": ""example.com"", ""os_release_name"": ""Debian"", ""last_seen_at"": """ + DateTime.UtcNow.ToString("o") + @""", ""nics"": [ { ""ips"": [ ""127.0.0.1"", ""::1"" ] } ] } ],
   ""groups"": [ { ""id"": ""g0"", ""name"": ""Default Group"" } ],
   ""customers"": [ { ""id"": ""c1"", ""company_name"": ""Acme"", ""nebula_user"": ""admin@example.com"" } ]
 }");

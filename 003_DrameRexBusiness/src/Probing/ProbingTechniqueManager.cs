@@ -250,7 +250,7 @@ namespace DrameRex.Business.Probing
                                                                                 this.machineQueue.Enqueue(machine);
                                                                                 machineFound(machine);
                                                                             });
-                                         }, cancelToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                                         }, cancelToken, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
         }
 
         public void SetSoftwareDetection(bool doDetectEndPointSoftware, NetworkCredential detectionCredentials = null)
