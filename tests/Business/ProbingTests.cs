@@ -45,7 +45,7 @@ namespace EndpointAgentDeploymentTool.Tests.Business
             await manager.BeginProbing(new SingleMachineSource(IPAddress.Loopback), found.Add);
             // The probe's task ends once the source has handed on its machines.
             Assert.Single(found);
-            for (var i = 0; i < 300 && (found.Count == 0 || manager.IsProbing || found[0].IsProbing); i++)
+            for (var i = 0; i < 300 && (manager.IsProbing || found[0].IsProbing || found[0].KnownToBeOnline == null); i++)
             {
                 await Task.Delay(100);
             }
