@@ -34,6 +34,7 @@ namespace EndpointAgentDeploymentTool.Tests.App
     /// set-up (J1), self-update (J22), telemetry (J23), About (J24), translation (J25) and the
     /// shipped MBRemoteExec files (J26).
     /// </summary>
+    [Collection("MacHost")]
     public class AppTests : IClassFixture<AppConsole>
     {
         private readonly AppConsole console;
@@ -153,6 +154,8 @@ namespace EndpointAgentDeploymentTool.Tests.App
         {
             using (var cancel = new CancellationTokenSource())
             {
+                // The installer folder is shared by every deployment test of this collection.
+                DrameRex.Business.Common.RemotePushInstallDirectory = Path.Combine(console.Folder, "push");
                 var communication = new Console(cancel.Token);
                 var manager = new DeployTechniqueManager(communication, new DnDSettings(), new Host(), cancel.Token);
                 var about = new AboutViewModel(manager);
