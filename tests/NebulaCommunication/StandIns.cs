@@ -20,7 +20,7 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
     /// </summary>
     public sealed class StandIns : IDisposable
     {
-        public const string Admin = "admin@example.com", TwoFA = "two@example.com", Otp = "123456";
+        public const string Admin = "admin@example.com", TwoFA = "two@example.com", Otp = "123456", ReadOnly = "ro@example.com";
 
         /// <summary>Access tokens of <see cref="ShortLived"/> live this many seconds.</summary>
         public const int TokenLifetime = 2;
@@ -42,7 +42,8 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
             File.WriteAllText(Path.Combine(Folder, "data.json"), @"{
   ""account"": { ""id"": ""acc-1"", ""name"": ""Example"", ""account_token"": ""acct-token"" },
   ""users"": [ { ""email"": ""admin@example.com"", ""password"": ""pw"", ""role"": ""Admin"", ""display_name"": ""Admin"" },
-             { ""email"": ""two@example.com"", ""password"": ""pw2"", ""role"": ""Admin"", ""display_name"": ""Two"", ""otp"": ""123456"" } ],
+             { ""email"": ""two@example.com"", ""password"": ""pw2"", ""role"": ""Admin"", ""display_name"": ""Two"", ""otp"": ""123456"" },
+             { ""email"": ""ro@example.com"", ""password"": ""pw3"", ""role"": ""ReadOnlyUser"", ""display_name"": ""Reader"" } ],
   ""installers"": { ""folder"": ""inst"", ""version"": ""4.1.2"" },
   ""machines"": [ { ""id"": ""m0"" }, { ""id"": ""m1"" }, { ""id"": ""m2"" }, { ""id"": ""m3"" }, { ""id"": ""m4"", ""host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""", ""fully_qualified_host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""",
       ""domain_name"": ""example.com"", ""os_release_name"": ""Debian"", ""last_seen_at"": """ + DateTime.UtcNow.ToString("o") + @""", ""nics"": [ { ""ips"": [ ""127.0.0.1"", ""::1"" ] } ] } ],

@@ -81,6 +81,16 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
             Assert.Equal(string.Empty, login.TwoFACode);
         }
 
+        [Fact]
+        public async Task J5_ReadOnlyUserIsRefusedAndTheToolCloses()
+        {
+            await SignIn(StandIns.ReadOnly, "pw3");
+
+            Assert.Equal(TranslationService.GetValue("LoginErrorPermissions"), ui.Alerts.Single());
+            Assert.Equal("Exit", ui.Calls.Single());
+            Assert.False(login.IsAuthenticated);
+        }
+
         [Theory]
         [InlineData(StandIns.Admin, "LoginEmailSent")]
         [InlineData("nobody@example.com", "LoginErrorNotFound")]
