@@ -68,9 +68,6 @@ namespace DrameRex.Business.LocalMachineDeployment
             this.cancelToken = cancelToken;
 
             this.nebulaCommunication.AuthenticatedSuccessfully += NebulaCommunication_AuthenticatedSuccessfully;
-
-            // The SSH library takes its licence key once per process.
-            SshCommunication.InitSSB();
         }
 
         #endregion
