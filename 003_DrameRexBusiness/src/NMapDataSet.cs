@@ -19,13 +19,13 @@ namespace DrameRex.Business
         public NMapDataSet()
         {
             DataSetName = "nmaprun";
-            Tables.Add(new hostDataTable());
-            Tables.Add(new hostnamesDataTable());
-            Tables.Add(new hostnameDataTable());
-            Tables.Add(new addressDataTable());
-            Tables.Add(new osDataTable());
-            Tables.Add(new osmatchDataTable());
-            Tables.Add(new osclassDataTable());
+            Tables.Add(new NMapDataTable<hostRow>("host", b => new hostRow(b)));
+            Tables.Add(new NMapDataTable<hostnamesRow>("hostnames", b => new hostnamesRow(b)));
+            Tables.Add(new NMapDataTable<hostnameRow>("hostname", b => new hostnameRow(b), "name"));
+            Tables.Add(new NMapDataTable<addressRow>("address", b => new addressRow(b), "addr"));
+            Tables.Add(new NMapDataTable<osRow>("os", b => new osRow(b)));
+            Tables.Add(new NMapDataTable<osmatchRow>("osmatch", b => new osmatchRow(b)));
+            Tables.Add(new NMapDataTable<osclassRow>("osclass", b => new osclassRow(b), "osfamily"));
             AddNestedRelation("host", "hostnames");
             AddNestedRelation("hostnames", "hostname");
             AddNestedRelation("host", "address");
@@ -58,153 +58,33 @@ namespace DrameRex.Business
             Tables[child].Columns.Add(foreignKey);
             Relations.Add(new DataRelation(parent + "_" + child, key, foreignKey, false) { Nested = true });
         }
-
-        /// <summary>
-        /// Adds a string column read from the XML attribute of the same name.
-        /// </summary>
-        private static void AddAttributeColumn(DataTable table, string name)
-        {
-            table.Columns.Add(new DataColumn(name, typeof(string), null, MappingType.Attribute));
-        }
         #endregion
 
         #region Tables
         /// <summary>
-        /// Base of the typed tables: makes the table create rows of type TRow.
+        /// A table named as the element it maps, with a string column for each XML attribute read,
+        /// whose rows are of type TRow.
         /// </summary>
-        public abstract class NMapDataTable<TRow> : DataTable where TRow : DataRow
+        private class NMapDataTable<TRow> : DataTable where TRow : DataRow
         {
-            /// <summary>
-            /// Creates the table with the element name it maps.
-            /// </summary>
-            protected NMapDataTable(string name) : base(name)
+            private readonly Func<DataRowBuilder, TRow> createRow;
+            private readonly string[] attributes;
+
+            public NMapDataTable(string name, Func<DataRowBuilder, TRow> createRow, params string[] attributes) : base(name)
             {
+                this.createRow = createRow;
+                this.attributes = attributes;
+                foreach (var attribute in attributes)
+                {
+                    Columns.Add(new DataColumn(attribute, typeof(string), null, MappingType.Attribute));
+                }
             }
 
-            /// <inheritdoc />
-            protected override Type GetRowType()
-            {
-                return typeof(TRow);
-            }
+            protected override Type GetRowType() => typeof(TRow);
 
-            /// <summary>
-            /// Creates the typed row for the builder.
-            /// </summary>
-            protected abstract TRow CreateRow(DataRowBuilder builder);
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) => createRow(builder);
 
-            /// <inheritdoc />
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return CreateRow(builder);
-            }
-        }
-
-        /// <summary>The "host" elements.</summary>
-        public class hostDataTable : NMapDataTable<hostRow>
-        {
-            /// <summary>Creates the table.</summary>
-            public hostDataTable() : base("host")
-            {
-            }
-
-            /// <inheritdoc />
-            protected override hostRow CreateRow(DataRowBuilder builder) => new hostRow(builder);
-
-            /// <inheritdoc />
-            protected override DataTable CreateInstance() => new hostDataTable();
-        }
-
-        /// <summary>The "hostnames" elements under a host.</summary>
-        public class hostnamesDataTable : NMapDataTable<hostnamesRow>
-        {
-            /// <summary>Creates the table.</summary>
-            public hostnamesDataTable() : base("hostnames")
-            {
-            }
-
-            /// <inheritdoc />
-            protected override hostnamesRow CreateRow(DataRowBuilder builder) => new hostnamesRow(builder);
-
-            /// <inheritdoc />
-            protected override DataTable CreateInstance() => new hostnamesDataTable();
-        }
-
-        /// <summary>The "hostname" elements under hostnames.</summary>
-        public class hostnameDataTable : NMapDataTable<hostnameRow>
-        {
-            /// <summary>Creates the table with its "name" attribute.</summary>
-            public hostnameDataTable() : base("hostname")
-            {
-                AddAttributeColumn(this, "name");
-            }
-
-            /// <inheritdoc />
-            protected override hostnameRow CreateRow(DataRowBuilder builder) => new hostnameRow(builder);
-
-            /// <inheritdoc />
-            protected override DataTable CreateInstance() => new hostnameDataTable();
-        }
-
-        /// <summary>The "address" elements under a host.</summary>
-        public class addressDataTable : NMapDataTable<addressRow>
-        {
-            /// <summary>Creates the table with its "addr" attribute.</summary>
-            public addressDataTable() : base("address")
-            {
-                AddAttributeColumn(this, "addr");
-            }
-
-            /// <inheritdoc />
-            protected override addressRow CreateRow(DataRowBuilder builder) => new addressRow(builder);
-
-            /// <inheritdoc />
-            protected override DataTable CreateInstance() => new addressDataTable();
-        }
-
-        /// <summary>The "os" element under a host.</summary>
-        public class osDataTable : NMapDataTable<osRow>
-        {
-            /// <summary>Creates the table.</summary>
-            public osDataTable() : base("os")
-            {
-            }
-
-            /// <inheritdoc />
-            protected override osRow CreateRow(DataRowBuilder builder) => new osRow(builder);
-
-            /// <inheritdoc />
-            protected override DataTable CreateInstance() => new osDataTable();
-        }
-
-        /// <summary>The "osmatch" elements under os.</summary>
-        public class osmatchDataTable : NMapDataTable<osmatchRow>
-        {
-            /// <summary>Creates the table.</summary>
-            public osmatchDataTable() : base("osmatch")
-            {
-            }
-
-            /// <inheritdoc />
-            protected override osmatchRow CreateRow(DataRowBuilder builder) => new osmatchRow(builder);
-
-            /// <inheritdoc />
-            protected override DataTable CreateInstance() => new osmatchDataTable();
-        }
-
-        /// <summary>The "osclass" elements under osmatch.</summary>
-        public class osclassDataTable : NMapDataTable<osclassRow>
-        {
-            /// <summary>Creates the table with its "osfamily" attribute.</summary>
-            public osclassDataTable() : base("osclass")
-            {
-                AddAttributeColumn(this, "osfamily");
-            }
-
-            /// <inheritdoc />
-            protected override osclassRow CreateRow(DataRowBuilder builder) => new osclassRow(builder);
-
-            /// <inheritdoc />
-            protected override DataTable CreateInstance() => new osclassDataTable();
+            protected override DataTable CreateInstance() => new NMapDataTable<TRow>(TableName, createRow, attributes);
         }
         #endregion
 

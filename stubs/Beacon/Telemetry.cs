@@ -29,7 +29,6 @@ namespace Beacon
     /// </summary>
     public interface ITelemetryItem
     {
-        Guid ItemId { get; }
         string Payload { get; set; }
         TelemetryItemStatus Status { get; set; }
         Exception Error { get; set; }

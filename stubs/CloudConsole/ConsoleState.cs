@@ -43,7 +43,6 @@ namespace CloudConsole
         private readonly Dictionary<string, Tuple<string, string, DateTime>> tokens = new Dictionary<string, Tuple<string, string, DateTime>>();
         private readonly JArray adMappings = new JArray();
         private readonly Dictionary<string, JObject> migrations = new Dictionary<string, JObject>();
-        private readonly JArray passwordResets = new JArray();
         private readonly JArray telemetry = new JArray();
 
         #endregion
@@ -120,14 +119,7 @@ namespace CloudConsole
                     case "GET auth/refreshuser":
                         return UserOf(r.Bearer, "refresh") is JObject refreshing ? Reply.Json(IssueTokens(refreshing)) : Reply.Error(401, "invalid refresh token");
                     case "POST auth/initpasswordreset":
-                        var resetting = FindUser((string)r.Json["email"]);
-                        if (resetting == null)
-                        {
-                            return Reply.Error(404, "user not found");
-                        }
-
-                        passwordResets.Add(resetting["email"]);
-                        return Reply.Json(new JObject());
+                        return FindUser((string)r.Json["email"]) == null ? Reply.Error(404, "user not found") : Reply.Json(new JObject());
                     case "GET customers":
                         return UserOf(r.Bearer, "oneview") != null ? Reply.Json(new JObject { ["customers"] = new JArray(customers) }) : Reply.Error(401, "invalid token");
                 }

@@ -114,7 +114,7 @@ namespace CloudConsole
 
             var body = reply.Body ?? new byte[0];
             response.ContentType = reply.ContentType;
-            response.ContentLength64 = reply.Length ?? body.Length;
+            response.ContentLength64 = body.Length;
             if (context.Request.HttpMethod != "HEAD")
             {
                 response.OutputStream.Write(body, 0, body.Length);
@@ -184,11 +184,6 @@ namespace CloudConsole
         public int Status { get; set; } = 200;
 
         public byte[] Body { get; set; }
-
-        /// <summary>
-        /// Content-Length when it differs from the body (HEAD).
-        /// </summary>
-        public long? Length { get; set; }
 
         public string ContentType { get; set; } = "application/json";
 

@@ -69,7 +69,7 @@ namespace SecureBlackbox
         private void Client_HostKeyReceived(object sender, HostKeyEventArgs e)
         {
             bool validate = false;
-            OnKeyValidate?.Invoke(this, new TElSSHKey(e.HostKeyName, e.FingerPrintSHA256), ref validate);
+            OnKeyValidate?.Invoke(this, new TElSSHKey(), ref validate);
             e.CanTrust = validate;
         }
 

@@ -62,8 +62,8 @@ namespace DrameRex.Business.LocalMachineDeployment
         /// <param name="cancelToken">The application's token; stops the downloads.</param>
         public DeployTechniqueManager(INebulaCommunication nebulaCommunication, IDnDSettings settings, IMessageBox messageBox, CancellationToken cancelToken)
         {
-            this.nebulaCommunication = nebulaCommunication ?? throw new ArgumentNullException(nameof(nebulaCommunication));
-            this.settings = settings ?? throw new ArgumentNullException(nameof(settings));
+            this.nebulaCommunication = nebulaCommunication;
+            this.settings = settings;
             this.messageBox = messageBox;
             this.cancelToken = cancelToken;
 
@@ -133,11 +133,6 @@ namespace DrameRex.Business.LocalMachineDeployment
         /// </summary>
         private async Task<RemoteTechniqueResult> RunTechnique(ITargetMachine target, CancellationToken cancelToken, bool install)
         {
-            if (target == null)
-            {
-                throw new ArgumentNullException(nameof(target));
-            }
-
             // The techniques may write from process and SSH event threads.
             var outputText = new StringWriter();
             var errorText = new StringWriter();
@@ -271,27 +266,14 @@ namespace DrameRex.Business.LocalMachineDeployment
                 var status = await nebulaCommunication.GetAccountInstallerInformation();
                 var installers = status?.Installers?.Values.ToList() ?? new List<InstallerStatus>();
 
-                var ready = true;
-                var result = await FetchInstaller(installers, InstallerStatusTypeEnum.win_full, settings.MsiInstallerVersion, accountChanged);
-                if (result.IsReady)
-                {
-                    settings.MsiInstallerVersion = result.NewVersion;
-                }
-                ready &= result.IsReady;
-
-                result = await FetchInstaller(installers, InstallerStatusTypeEnum.win_xp_full, settings.MsiInstallerXPVersion, accountChanged);
-                if (result.IsReady)
-                {
-                    settings.MsiInstallerXPVersion = result.NewVersion;
-                }
-                ready &= result.IsReady;
-
-                result = await FetchInstaller(installers, InstallerStatusTypeEnum.mac_os, settings.MacInstallerVersion, accountChanged);
-                if (result.IsReady)
-                {
-                    settings.MacInstallerVersion = result.NewVersion;
-                }
-                ready &= result.IsReady;
+                // A result that is not ready carries the current version back.
+                var win = await FetchInstaller(installers, InstallerStatusTypeEnum.win_full, settings.MsiInstallerVersion, accountChanged);
+                settings.MsiInstallerVersion = win.NewVersion;
+                var xp = await FetchInstaller(installers, InstallerStatusTypeEnum.win_xp_full, settings.MsiInstallerXPVersion, accountChanged);
+                settings.MsiInstallerXPVersion = xp.NewVersion;
+                var mac = await FetchInstaller(installers, InstallerStatusTypeEnum.mac_os, settings.MacInstallerVersion, accountChanged);
+                settings.MacInstallerVersion = mac.NewVersion;
+                var ready = win.IsReady && xp.IsReady && mac.IsReady;
 
                 // The account is kept only once all its installers are there, so a partial pass
                 // is fetched again on the next sign-in.
@@ -308,7 +290,7 @@ namespace DrameRex.Business.LocalMachineDeployment
             catch (Exception e)
             {
                 Logger.Error("Unable to fetch the installers", e);
-                messageBox?.Alert(e.Message, GlobalStrings.Warning);
+                messageBox.Alert(e.Message, GlobalStrings.Warning);
                 ApplicationShutdownRequired?.Invoke(this, EventArgs.Empty);
             }
             finally

@@ -26,7 +26,6 @@ namespace DrameRex.Business.Services
         private readonly List<Task> copies = new List<Task>();
         private readonly object sync = new object();
         private bool connected;
-        private bool disposed;
 
         #region Constructor
         /// <summary>
@@ -93,12 +92,6 @@ namespace DrameRex.Business.Services
         /// </summary>
         public void Dispose()
         {
-            if (disposed)
-            {
-                return;
-            }
-
-            disposed = true;
             Task[] running;
             lock (sync)
             {

@@ -16,8 +16,8 @@ namespace EndpointAgentDeploymentTool
             Title = caption;
             MessageText.Text = message;
             OkButton.Visibility = buttons == MessageBoxButton.OK || buttons == MessageBoxButton.OKCancel ? Visibility.Visible : Visibility.Collapsed;
-            CancelButton.Visibility = buttons == MessageBoxButton.OKCancel || buttons == MessageBoxButton.YesNoCancel ? Visibility.Visible : Visibility.Collapsed;
-            YesButton.Visibility = NoButton.Visibility = buttons == MessageBoxButton.YesNo || buttons == MessageBoxButton.YesNoCancel ? Visibility.Visible : Visibility.Collapsed;
+            CancelButton.Visibility = buttons == MessageBoxButton.OKCancel ? Visibility.Visible : Visibility.Collapsed;
+            YesButton.Visibility = NoButton.Visibility = buttons == MessageBoxButton.YesNo ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void Accept_Click(object sender, RoutedEventArgs e)

@@ -27,11 +27,6 @@ namespace DrameRex.Domain.Encryption
         /// </summary>
         public static byte[] GetEncryptionKey(string secret)
         {
-            if (secret == null)
-            {
-                throw new ArgumentNullException(nameof(secret));
-            }
-
             using (var sha = SHA256.Create())
             {
                 return sha.ComputeHash(Encoding.UTF8.GetBytes(secret));
@@ -43,11 +38,6 @@ namespace DrameRex.Domain.Encryption
         /// </summary>
         public string Encrypt(string plainText)
         {
-            if (plainText == null)
-            {
-                throw new ArgumentNullException(nameof(plainText));
-            }
-
             using (var aes = Aes.Create())
             {
                 aes.Key = Key;

@@ -105,11 +105,6 @@ namespace DrameRex.Migration.Data.Connectivity
         /// <inheritdoc />
         public Task<IEnumerable<TBL_Client>> GetClients(TBL_ClientGroup group)
         {
-            if (group == null)
-            {
-                throw new ArgumentNullException(nameof(group));
-            }
-
             return Run(connection => connection.Query<TBL_Client>(
                 "SELECT ID, HostName, MacAddress, IPAddress, PolicyID, PolicyName, GroupID FROM TBL_Client WHERE GroupID = @GroupID",
                 new { GroupID = group.ID }), true);
@@ -118,11 +113,6 @@ namespace DrameRex.Migration.Data.Connectivity
         /// <inheritdoc />
         public Task<IEnumerable<TBL_Policy>> GetPolicies(IEnumerable<Guid> policyIds)
         {
-            if (policyIds == null)
-            {
-                throw new ArgumentNullException(nameof(policyIds));
-            }
-
             // Dapper expands the list into one parameter per ID.
             return Run(connection => connection.Query<TBL_Policy>(
                 "SELECT ID, Content FROM TBL_Policy WHERE ID IN @PolicyIds",
