@@ -41,8 +41,9 @@ namespace DrameRex.Migration
                     if (cancelToken.IsCancellationRequested) return;
 
                     // Every client needs its Group set, because the group name and NebulaID are
-                    // read from it.
-                    machineFound(new TargetMachine((System.Net.IPAddress)null) 
+                    // read from it. The probes read the address from IPAddresses.
+                    System.Net.IPAddress.TryParse(client.IPAddress, out var address);
+                    machineFound(new TargetMachine(address) 
                     {
                         HostName = client.HostName, 
                         IPAddress = client.IPAddress, 

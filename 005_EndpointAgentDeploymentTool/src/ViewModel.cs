@@ -1036,9 +1036,13 @@ namespace EndpointAgentDeploymentTool
                     {
                         Logger.Info("Begin authentication in Nebula");
                         var loginTask = LoginViewModel.ExecuteLoginCommand();
-                        // A failed login surfaces here as an exception from Wait and ends the run
-                        // through the catch below.
+                        // A login that failed or did not authenticate ends the run through the
+                        // catch below.
                         loginTask.Wait();
+                        if (!LoginViewModel.IsAuthenticated)
+                        {
+                            throw new InvalidOperationException($"Authentication failed: {LoginViewModel.AuthError}");
+                        }
                         Logger.Info("Authentication successful");
 
                         Logger.Info("Load computer list into tool and probe");

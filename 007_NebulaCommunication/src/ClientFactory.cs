@@ -131,7 +131,7 @@ namespace NebulaCommunication
                                     new UnAuthenticatedHandler(baseHandler, this.store, this.authenticateMethod),
                                     this.store,
                                     this.BaseUri,
-                                    isUserAuth: false,
+                                    isUserAuth: true,
                                     factory: this);
 
             this.authenticatedClient = new MBWebClient(refreshHandler);

@@ -1,5 +1,8 @@
 // Stand-in for the commercial SecureBlackbox library (no registry serves it): the licence-key
-// setter that SshCommunication.InitSSB calls. It takes the key and checks nothing.
+// setter that SshCommunication.InitSSB calls. The stand-in cannot verify the library's keys, so it
+// refuses every key: SSH runs only behind the licence check.
+using System;
+
 namespace SBUtils
 {
     /// <summary>
@@ -8,10 +11,11 @@ namespace SBUtils
     public static class __Global
     {
         /// <summary>
-        /// Takes the licence key for the library.
+        /// Refuses the licence key: throws for every key.
         /// </summary>
         public static void SetLicenseKey(string key)
         {
+            throw new InvalidOperationException("The licence key cannot be verified");
         }
     }
 }

@@ -2,6 +2,7 @@
 // and SFTP clients share (address, account, host-key check, open/close), handed on to SSH.NET.
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using SBSSHCommon;
@@ -44,7 +45,8 @@ namespace SecureBlackbox
 
         /// <summary>
         /// Connects and authenticates; throws when the server cannot be reached, its key is not
-        /// trusted or the account is refused.
+        /// trusted, the account is refused or the connection is not open within the client's
+        /// timeout (under Mono SSH.NET's own wait does not end at it).
         /// </summary>
         public virtual void Open()
         {
@@ -63,7 +65,15 @@ namespace SecureBlackbox
             var info = new ConnectionInfo(Address, Port, Username, new PasswordAuthenticationMethod(Username, Password ?? string.Empty), keyboard);
             Client = CreateClient(info);
             Client.HostKeyReceived += Client_HostKeyReceived;
-            Client.Connect();
+            var client = Client;
+            var connect = Task.Run(() => client.Connect());
+            if (Task.WhenAny(connect, Task.Delay(info.Timeout)).GetAwaiter().GetResult() != connect)
+            {
+                Client = null;
+                client.Dispose();
+                throw new SshOperationTimeoutException($"No SSH connection to {Address}:{Port} within {info.Timeout}");
+            }
+            connect.GetAwaiter().GetResult();
         }
 
         private void Client_HostKeyReceived(object sender, HostKeyEventArgs e)

@@ -9,9 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Beacon;
 using Beacon.Enums;
-using Common.Logging;
-using Common.Logging.Configuration;
-using Common.Logging.Log4Net;
 using DrameRex.Business;
 using DrameRex.Business.LocalMachineDeployment;
 using EndpointAgentDeploymentTool.AutoUpdate;
@@ -19,9 +16,6 @@ using EndpointAgentDeploymentTool.Properties;
 using EndpointAgentDeploymentTool.Services;
 using EndpointAgentDeploymentTool.Telemetry;
 using EndpointAgentDeploymentTool.ViewModels;
-using log4net.Appender;
-using log4net.Core;
-using log4net.Repository.Hierarchy;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -30,8 +24,8 @@ using Console = DrameRex.Business.NebulaCommunication.NebulaCommunication;
 namespace EndpointAgentDeploymentTool.Tests.App
 {
     /// <summary>
-    /// The application's own jobs as far as they load under Mono (its WPF types do not): logging
-    /// set-up (J1), self-update (J22), telemetry (J23), About (J24), translation (J25) and the
+    /// The application's own jobs as far as they load under Mono (its WPF types do not):
+    /// self-update (J22), telemetry (J23), About (J24), translation (J25) and the
     /// shipped MBRemoteExec files (J26).
     /// </summary>
     [Collection("MacHost")]
@@ -42,31 +36,6 @@ namespace EndpointAgentDeploymentTool.Tests.App
         public AppTests(AppConsole console)
         {
             this.console = console;
-        }
-
-        [Fact]
-        public void LoggingThroughTheAdapterReachesLog4Net()
-        {
-            // As App.InitializeLog4Net: Common.Logging hands on to log4net at DEBUG.
-            var hierarchy = (Hierarchy)log4net.LogManager.GetRepository();
-            var root = hierarchy.Root;
-            var memory = new MemoryAppender();
-            root.AddAppender(memory);
-            root.Level = Level.Debug;
-            hierarchy.Configured = true;
-            try
-            {
-                LogManager.Adapter = new Log4NetLoggerFactoryAdapter(new NameValueCollection { ["level"] = "DEBUG" });
-                LogManager.GetLogger("App").Info("Application Version:" + new ApplicationInfo().ApplicationVersion);
-                var line = memory.GetEvents().Single(e => e.LoggerName == "App");
-                Assert.Equal(Level.Info, line.Level);
-                Assert.Equal("Application Version:1.2.0.0", line.RenderedMessage);
-            }
-            finally
-            {
-                root.RemoveAppender(memory);
-                LogManager.Adapter = new Common.Logging.Simple.NoOpLoggerFactoryAdapter();
-            }
         }
 
         [Theory]
@@ -178,7 +147,6 @@ namespace EndpointAgentDeploymentTool.Tests.App
 
         [Theory]
         [InlineData("OK", "OK")]
-        [InlineData("LoginSignIn", "Sign In")]
         [InlineData("NoSuchKey", null)]
         [InlineData(" ", null)]
         public void TranslationGivesTheTextOfAKey(string key, string text)

@@ -4,11 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using DrameRex.Migration.Data.Connectivity;
 using DrameRex.Migration.Dto;
+using EndpointAgentDeploymentTool.Properties;
 using EndpointAgentDeploymentTool.Tests.NebulaCommunication;
 using EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels;
 using EndpointAgentDeploymentTool.ViewModels;
@@ -160,6 +162,39 @@ namespace EndpointAgentDeploymentTool.Tests.App
             await ((AsyncCommand)wizard.Next).ExecuteAsync(null);
             Assert.Contains(hosts.Calls, c => c.StartsWith("Validation error: "));
             Assert.Same(connect, wizard.CurrentPageViewModel);
+        }
+
+        /// <summary>
+        /// The wizard as the program builds it, on a start after a SQL-authentication migration
+        /// (the user name is saved); Next on the finish page with endpoints probes them at their
+        /// address and leaves the wizard on its first page.
+        /// </summary>
+        [Fact]
+        public async Task WizardStartsWithASavedSqlUser_AndRestsOnItsFirstPageAfterTheProbe()
+        {
+            var hosts = new ImportHosts();
+            UpgradeViewModel wizard;
+            Settings.Default.ZENLETIXSqlUsername = "sa";
+            try
+            {
+                wizard = new UpgradeViewModel(null, hosts, CancellationToken.None, SignedInUser.Of("acc-1"), hosts, hosts, hosts, null);
+            }
+            finally
+            {
+                Settings.Default.ZENLETIXSqlUsername = string.Empty;
+            }
+            var connect = (ConnectToSqlViewModel)wizard.CurrentPageViewModel;
+            Assert.True(connect.UseSqlServerAuthentication);
+            // The endpoints a migration hands the worker (its upload needs the old console's SQL Server).
+            var worker = typeof(UpgradeViewModel).GetField("migrationStatusWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+            typeof(MigrationStatusWorker).GetField("clients", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(worker,
+                new[] { new TBL_Client { HostName = "pc1", IPAddress = "127.0.0.1", Group = new TBL_ClientGroup { GroupName = "Sales", NebulaID = "g1" } } });
+
+            wizard.DisplayLastPage();
+            await ((AsyncCommand)wizard.Next).ExecuteAsync(null);
+
+            Assert.Same(connect, wizard.CurrentPageViewModel);
+            Assert.Equal(IPAddress.Loopback, (await hosts.Probed).Single().IPAddresses.Single());
         }
 
         [Theory]

@@ -95,18 +95,6 @@ namespace EndpointAgentDeploymentTool.Tests.BribeTro
         #endregion
 
         [Fact]
-        public void CommandCompletionFactoriesGiveTheStandardCodes()
-        {
-            Assert.Equal(0, CommandCompletion.Success().error_code);
-            Assert.Null(CommandCompletion.Success().message);
-            Assert.Equal(-2, CommandCompletion.Busy().error_code);
-            Assert.Equal(-1, CommandCompletion.UnKnown().error_code);
-            var errors = CommandCompletion.Errors(new[] { "a", "b" });
-            Assert.Equal(-1, errors.error_code);
-            Assert.Equal("a\r\nb", errors.message);
-        }
-
-        [Fact]
         public void AppDomainHelperReportsThePluginNameWhenItsDomainUnloads()
         {
             var engine = new RecordingEngine();

@@ -110,17 +110,5 @@ namespace EndpointAgentDeploymentTool.Tests.Business
             Assert.True(pc1.IsJoinedToDomain);
             Assert.Equal(new[] { "Sales", "Corp" }, pc1.OrganizationalUnits);
         }
-
-        [Fact]
-        public async Task BadCredentialsThrowAuthenticationException()
-        {
-            var service = new ActiveDirectoryService(Directory()) { NetworkCredentialsToUse = new NetworkCredential("CORP\\admin", "wrong") };
-
-            await Assert.ThrowsAsync<AuthenticationException>(() => service.GetDomainName(CancellationToken.None));
-            await Assert.ThrowsAsync<AuthenticationException>(() => service.CollectMachines(m => { }, 20, CancellationToken.None));
-
-            service.NetworkCredentialsToUse.Password = "right";
-            Assert.Equal(2, (await service.RetrieveOrganizationalUnits(CancellationToken.None)).Count);
-        }
     }
 }

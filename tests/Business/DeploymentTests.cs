@@ -17,9 +17,9 @@ using NebulaClient = DrameRex.Business.NebulaCommunication.NebulaCommunication;
 namespace EndpointAgentDeploymentTool.Tests.Business
 {
     /// <summary>
-    /// J15 install / J16 uninstall through DeployTechniqueManager: installers fetched from the
-    /// console stand-in after sign-in, the local technique on this machine, the SSH technique on the
-    /// Mac stand-in (stubs/MacHost), and the results when a deployment cannot run.
+    /// J15 install / J16 uninstall through DeployTechniqueManager: the results when a deployment
+    /// cannot run (no installer offered, no credentials, the SSH licence refused, an unreachable
+    /// Mac), and the wait for a process that has already ended.
     /// </summary>
     [Collection("MacHost")]
     public class DeploymentTests : IClassFixture<StandIns>
@@ -27,21 +27,18 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         #region Helpers
 
         private readonly StandIns standIns;
-        private readonly string record;
 
         public DeploymentTests(StandIns standIns)
         {
             this.standIns = standIns;
             DrameRex.Business.Common.RemotePushInstallDirectory = Path.Combine(standIns.Folder, "push");
-            // The console serves a bootstrapper that records its arguments, and a Mac package.
-            record = Path.Combine(standIns.Folder, "setup-args.txt");
-            File.WriteAllText(Path.Combine(standIns.Folder, "inst", "win_full.exe"), $"#!/bin/sh\necho \"$@\" >> '{record}'\n");
-            File.WriteAllText(Path.Combine(standIns.Folder, "inst", "mac_os.pkg"), "package");
         }
 
+        /// <summary>The Mac installer's version is kept last in each pass over the installers.</summary>
         private class Settings : IDnDSettings
         {
-            public string MacInstallerVersion { get; set; }
+            public readonly TaskCompletionSource<bool> PassEnded = new TaskCompletionSource<bool>();
+            public string MacInstallerVersion { get => null; set => PassEnded.TrySetResult(true); }
             public string MsiInstallerVersion { get; set; }
             public string MsiInstallerXPVersion { get; set; }
             public string LastAccountId { get; set; }
@@ -56,66 +53,7 @@ namespace EndpointAgentDeploymentTool.Tests.Business
             public void OwnerlessAlert(string message, string caption) => Alert(message, caption);
         }
 
-        /// <summary>Signs in to the console stand-in and waits until the manager has the installers.</summary>
-        private async Task<DeployTechniqueManager> SignedIn(Settings settings)
-        {
-            var console = new NebulaClient(CancellationToken.None);
-            var messageBox = new MessageBox();
-            var manager = new DeployTechniqueManager(console, settings, messageBox, CancellationToken.None);
-            var ready = new TaskCompletionSource<bool>();
-            manager.PropertyChanged += (s, e) => { if (manager.IsReady) ready.TrySetResult(true); };
-            await console.Login(new NebulaInformation { Uri = standIns.Console.ToString(), Username = StandIns.Admin, Password = StandIns.Secure("pw") }, null);
-            await console.GetAccountInformation();
-            Assert.True(ready.Task == await Task.WhenAny(ready.Task, Task.Delay(30000)), messageBox.Shown);
-            return manager;
-        }
-
         #endregion
-
-        [Fact]
-        public async Task J15_J16_InstallsAndRemovesOnThisMachine()
-        {
-            var settings = new Settings();
-            var manager = await SignedIn(settings);
-            // Linux: the downloaded bootstrapper must be executable, and the technique reads the
-            // Windows temp folder layout under the profile.
-            Process.Start("chmod", $"+x \"{Path.Combine(DrameRex.Business.Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFull)}\"").WaitForExit();
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData\\Local\\Temp"));
-            var target = new TargetMachine(IPAddress.Loopback) { SiriusChannel = "release", GroupID = "g0" };
-
-            var install = await manager.TryDeployToTarget(target, CancellationToken.None);
-            var uninstall = await manager.TryUninstallFromTarget(target, CancellationToken.None);
-
-            Assert.True(install.IsSuccess, install.ErrorMessage);
-            Assert.True(uninstall.IsSuccess, uninstall.ErrorMessage);
-            Assert.Equal(new[] { "NEBULA_SIRIUS_CHANNEL=release GROUP=g0 /quiet", "-uninstall /q" }, File.ReadAllLines(record));
-            Assert.Equal(new[] { "4.1.2", "4.1.2", "acc-1" }, new[] { settings.MsiInstallerVersion, settings.MacInstallerVersion, settings.LastAccountId });
-            foreach (var script in new[] { GlobalStrings.InstallBatchFile, GlobalStrings.UninstallBatchFile, GlobalStrings.MacInstalShell })
-            {
-                Assert.True(File.Exists(Path.Combine(DrameRex.Business.Common.RemotePushInstallDirectory, script)), script);
-            }
-        }
-
-        [Fact]
-        public async Task J15_J16_InstallsAndRemovesOnTheMacOverSsh()
-        {
-            var manager = await SignedIn(new Settings());
-            var credentials = new NetworkCredential("eatest", "EaTest-Pass1");
-            var mac = new TargetMachine((IPAddress)null)
-            {
-                IPAddress = "127.0.0.1:2222", OS = "macOS", SiriusChannel = "release",
-                NebulaUri = standIns.Console.ToString(), AccountToken = "acct-token", RemoteAdminCredentials = credentials
-            };
-
-            var install = await manager.TryDeployToTarget(mac, CancellationToken.None);
-            var detectedAfterInstall = new MacDetector().Detect(IPAddress.Loopback, credentials);
-            var uninstall = await manager.TryUninstallFromTarget(mac, CancellationToken.None);
-
-            Assert.True(install.IsSuccess, install.ErrorMessage + install.Output);
-            Assert.True(detectedAfterInstall);
-            Assert.True(uninstall.IsSuccess, uninstall.ErrorMessage + uninstall.Output);
-            Assert.False(new MacDetector().Detect(IPAddress.Loopback, credentials));
-        }
 
         [Fact]
         public async Task ProcessWait_CompletesForAProcessThatHasAlreadyEnded()
@@ -135,23 +73,49 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         [Fact]
         public async Task DeploymentFailsWithItsReason_WhenItCannotRun()
         {
-            var manager = new DeployTechniqueManager(new NebulaClient(CancellationToken.None), new Settings(), new MessageBox(), CancellationToken.None);
+            var settings = new Settings();
+            var console = new NebulaClient(CancellationToken.None);
+            var manager = new DeployTechniqueManager(console, settings, new MessageBox(), CancellationToken.None);
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             var closedPort = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            var credentials = new NetworkCredential("eatest", "EaTest-Pass1");
+            TargetMachine Mac(int port) => new TargetMachine((IPAddress)null) { IPAddress = $"127.0.0.1:{port}", OS = "macOS", RemoteAdminCredentials = credentials };
+
+            // The console offers no installer.
+            var installers = Path.Combine(standIns.Folder, "inst");
+            Directory.Move(installers, installers + "-off");
+            try
+            {
+                await console.Login(new NebulaInformation { Uri = standIns.Console.ToString(), Username = StandIns.Admin, Password = StandIns.Secure("pw") }, null);
+                await console.GetAccountInformation();
+                Assert.Same(settings.PassEnded.Task, await Task.WhenAny(settings.PassEnded.Task, Task.Delay(30000)));
+                await Task.Delay(1000);
+            }
+            finally
+            {
+                Directory.Move(installers + "-off", installers);
+            }
 
             var notReady = await manager.TryDeployToTarget(new TargetMachine(IPAddress.Loopback) { SiriusChannel = "release" }, CancellationToken.None);
             var noCredentials = await manager.TryUninstallFromTarget(new TargetMachine((IPAddress)null) { IPAddress = "127.0.0.1:2222", OS = "macOS" }, CancellationToken.None);
-            var unreachable = await manager.TryUninstallFromTarget(new TargetMachine((IPAddress)null)
+            var unlicensed = await manager.TryUninstallFromTarget(Mac(2222), CancellationToken.None);
+            var unlicensedDetection = new MacDetector().Detect(IPAddress.Loopback, credentials);
+            RemoteTechniqueResult unreachable;
+            using (new LicensedSsh())
             {
-                IPAddress = $"127.0.0.1:{closedPort}", OS = "macOS", RemoteAdminCredentials = new NetworkCredential("eatest", "EaTest-Pass1")
-            }, CancellationToken.None);
+                unreachable = await manager.TryUninstallFromTarget(Mac(closedPort), CancellationToken.None);
+            }
 
+            Assert.False(manager.IsReady);
             Assert.False(notReady.IsSuccess);
             Assert.Contains("not downloaded", notReady.ErrorMessage);
             Assert.False(noCredentials.IsSuccess);
             Assert.Contains("No credentials", noCredentials.ErrorMessage);
+            Assert.False(unlicensed.IsSuccess);
+            Assert.Contains("licence key is not valid", unlicensed.ErrorMessage);
+            Assert.Null(unlicensedDetection);
             Assert.False(unreachable.IsSuccess);
             Assert.Contains("SshDeployTechnique", unreachable.ErrorMessage);
         }

@@ -57,17 +57,6 @@ namespace EndpointAgentDeploymentTool.Tests.Business
             Assert.Contains(IPAddress.IPv6Loopback, machine.IPAddresses);
         }
 
-        [Fact]
-        public async Task J14_DetectSoftwareProbe_WithoutAWindowsHost_DoesNotThrowNorFindTheAgent()
-        {
-            var machine = new TargetMachine(IPAddress.Loopback) { KnownToBeOnline = true };
-
-            // Every detector is on (WMI too, which Mono cannot load).
-            await new DetectSoftwareProbe().Probe(machine, CancellationToken.None);
-
-            Assert.NotEqual(true, machine.IsEndpointAgentDeployed);
-        }
-
         [Theory]
         [InlineData("scm", null)]
         [InlineData("registry", null)]

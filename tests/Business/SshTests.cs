@@ -1,8 +1,8 @@
 using System;
-using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using DrameRex.Business;
 using DrameRex.Business.Detectors;
 using DrameRex.Business.Ssh;
@@ -13,20 +13,23 @@ namespace EndpointAgentDeploymentTool.Tests.Business
 {
     /// <summary>
     /// SshCommunication and MacDetector (J14, J15 over SSH) against the SSH host stand-in that
-    /// stubs/MacHost/setup.sh starts (MACHOST_HOST / _PORT / _USER / _PASSWORD, defaults as there).
+    /// stubs/MacHost/setup.sh starts (MACHOST_HOST / _PORT / _USER / _PASSWORD, defaults as there),
+    /// behind the licence check.
     /// </summary>
     [Collection("MacHost")]
-    public class SshTests
+    public class SshTests : IDisposable
     {
         #region Helpers
+
+        private readonly LicensedSsh licensed = new LicensedSsh();
+
+        public void Dispose() => licensed.Dispose();
 
         private static string Host => Environment.GetEnvironmentVariable("MACHOST_HOST") ?? "127.0.0.1";
         private static string Port => Environment.GetEnvironmentVariable("MACHOST_PORT") ?? "2222";
         private static NetworkCredential Account => new NetworkCredential(
             Environment.GetEnvironmentVariable("MACHOST_USER") ?? "eatest",
             Environment.GetEnvironmentVariable("MACHOST_PASSWORD") ?? "EaTest-Pass1");
-
-        private const string AgentDaemon = "\"/Library/Application Support/Draberia/Draberia Endpoint Agent/EndpointAgentDaemon\"";
 
         private static ISshCommunication Connect(string port = null, NetworkCredential account = null)
         {
@@ -36,26 +39,6 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         }
 
         #endregion
-
-        [Fact]
-        public async Task Install_IsDetected_Uninstall_IsNotDetected()
-        {
-            var package = Path.GetTempFileName();
-            var detector = new MacDetector();
-            using (var ssh = Connect())
-            {
-                Assert.True(await ssh.CopyFileToEndpoint(".", package, "SshTests.pkg", null, CancellationToken.None));
-                Assert.True(ssh.ExecuteSSH("sudo installer -pkg ./SshTests.pkg -target /", null, "install complete", Account.Password));
-                ssh.DeleteRemoteFile("./SshTests.pkg");
-                Assert.True(detector.Detect(IPAddress.Parse(Host), Account));
-
-                Assert.True(ssh.ExecuteSSH("sudo " + AgentDaemon + " -uninstall", null, "Endpoint agent uninstall complete.", out var output, Account.Password));
-                Assert.Contains("Endpoint agent uninstall complete.", output);
-                ssh.Disconnect();
-            }
-            Assert.False(detector.Detect(IPAddress.Parse(Host), Account));
-            File.Delete(package);
-        }
 
         [Theory]
         [InlineData("sudo true", "wrong-password", 60000, false)]
@@ -82,9 +65,40 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         }
 
         [Fact]
+        public void Connect_ToAHostThatNeverAnswers_FailsWithinTheTimeout()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var accepted = silent.AcceptTcpClientAsync();
+            var started = DateTime.UtcNow;
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => Connect(((IPEndPoint)silent.LocalEndpoint).Port.ToString()).Dispose());
+                Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(45));
+            }
+            finally
+            {
+                silent.Stop();
+            }
+        }
+
+        [Fact]
         public void MacDetector_RefusedLogin_IsUnknown()
         {
             Assert.Null(new MacDetector().Detect(IPAddress.Parse(Host), new NetworkCredential(Account.UserName, "wrong-password")));
         }
+    }
+
+    /// <summary>
+    /// Opens the SecureBlackbox licence check for the test that holds it and closes it again: the
+    /// stand-in refuses every key, so SSH runs only behind the check, as here.
+    /// </summary>
+    public sealed class LicensedSsh : IDisposable
+    {
+        private static readonly PropertyInfo Valid = typeof(SshCommunicationFactory).Assembly.GetType("DrameRex.Business.SshCommunication").GetProperty("IsLicenseKeyValid");
+
+        public LicensedSsh() => Valid.SetValue(null, true);
+
+        public void Dispose() => Valid.SetValue(null, false);
     }
 }

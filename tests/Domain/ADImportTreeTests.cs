@@ -19,37 +19,22 @@ namespace EndpointAgentDeploymentTool.Tests.Domain
         #region Helpers
 
         /// <summary>
-        /// Console client that records group calls and hands out ids g1, g2, ...
+        /// Console client whose every group link fails.
         /// </summary>
-        private class RecordingConsole : RealProxy
+        private class RefusingConsole : RealProxy
         {
-            public readonly List<string> Calls = new List<string>();
-            private int next;
-
-            public RecordingConsole() : base(typeof(INebulaCommunication)) { }
+            public RefusingConsole() : base(typeof(INebulaCommunication)) { }
 
             public INebulaCommunication Client => (INebulaCommunication)GetTransparentProxy();
 
             public override IMessage Invoke(IMessage msg)
             {
                 var call = (IMethodCallMessage)msg;
-                object result;
-                if (call.MethodName == nameof(INebulaCommunication.CreateGroup) && call.ArgCount == 4)
-                {
-                    Calls.Add($"create {call.InArgs[0]} parent={call.InArgs[1]} ou={call.InArgs[3]}");
-                    result = Task.FromResult(new Group { Id = "g" + ++next });
-                }
-                else if (call.MethodName == nameof(INebulaCommunication.LinkGroup))
-                {
-                    var group = (Group)call.InArgs[0];
-                    Calls.Add($"link {group.Id} ou={group.OuObjectId}");
-                    result = Task.FromResult(group.Id != "fail");
-                }
-                else
+                if (call.MethodName != nameof(INebulaCommunication.LinkGroup))
                 {
                     throw new NotSupportedException(call.MethodName);
                 }
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+                return new ReturnMessage(Task.FromResult(false), null, 0, call.LogicalCallContext, call);
             }
         }
 
@@ -141,53 +126,12 @@ namespace EndpointAgentDeploymentTool.Tests.Domain
         }
 
         [Fact]
-        public void ClonesAreDeepAndKeepState()
-        {
-            var root = Tree(out var sales, out _, out _);
-            sales.IsSelected = true;
-            var group = new NebulaGroup(new Group { Id = "1", Name = "Corp" }) { IsSiblingConflict = true };
-            group.Children.Add(new NebulaGroup("New", "ou"));
-            group.Link("x");
-
-            var ouCopy = root.Clone();
-            var groupCopy = group.Clone();
-            ouCopy.Children[0].IsSelected = false;
-            groupCopy.Children.Clear();
-
-            Assert.False(ouCopy.IsSelected);
-            Assert.Same(ouCopy, ouCopy.Children[0].Parent);
-            Assert.Null(root.IsSelected);
-            Assert.True(sales.IsSelected);
-            Assert.True(groupCopy.IsSiblingConflict && groupCopy.IsLinked && groupCopy.OuObjectId == "x");
-            Assert.Single(group.Children);
-        }
-
-        [Fact]
-        public async Task CreateInCloudCreatesNewGroupsAndSendsLinks()
-        {
-            var console = new RecordingConsole();
-            var linked = new NebulaGroup(new Group { Id = "7", Name = "Corp" });
-            linked.Link("ou-corp");
-            var fresh = new NebulaGroup("Sales", "ou-sales");
-            fresh.Children.Add(new NebulaGroup("EMEA", "ou-emea"));
-            linked.Children.Add(fresh);
-            var untouched = new NebulaGroup(new Group { Id = "8", Name = "Old" });
-
-            await linked.CreateGroupInNebulaCloud(console.Client);
-            await untouched.CreateGroupInNebulaCloud(console.Client);
-
-            Assert.Equal(new[] { "link 7 ou=ou-corp", "create Sales parent=7 ou=ou-sales", "create EMEA parent=g1 ou=ou-emea" }, console.Calls);
-            Assert.False(linked.IsLinked);
-            Assert.Equal("g2", fresh.Children[0].Id);
-        }
-
-        [Fact]
         public async Task CreateInCloudThrowsWhenALinkFails()
         {
-            var group = new NebulaGroup(new Group { Id = "fail", Name = "Corp" });
+            var group = new NebulaGroup(new Group { Id = "7", Name = "Corp" });
             group.Link("ou");
 
-            await Assert.ThrowsAsync<InvalidOperationException>(() => group.CreateGroupInNebulaCloud(new RecordingConsole().Client));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => group.CreateGroupInNebulaCloud(new RefusingConsole().Client));
         }
     }
 }

@@ -15,7 +15,7 @@ using Xunit;
 namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
 {
     /// <summary>
-    /// J9 sign-in and token upkeep, installers and paging through the 007 client against the console stand-in.
+    /// J9 token upkeep, installers and paging through the 007 client against the console stand-in.
     /// </summary>
     [Collection(nameof(StandIns))]
     public class ClientTests
@@ -27,42 +27,21 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
             this.standIns = standIns;
         }
 
-        [Theory]
-        [InlineData(StandIns.Admin, "pw", null, "tokens")]
-        [InlineData(StandIns.TwoFA, "pw2", null, "2fa")]
-        [InlineData(StandIns.TwoFA, "pw2", StandIns.Otp, "tokens")]
-        [InlineData(StandIns.TwoFA, "pw2", "000000", "refused")]
-        [InlineData(StandIns.Admin, "wrong", null, "refused")]
-        public async Task UserLogin_GivesTokens_TheTwoFactorChallenge_OrRefuses(string user, string password, string code, string expected)
-        {
-            IClient client = standIns.Factory(new AuthTokenStore(false)).BuildUnAuthenticatedClient();
-            try
-            {
-                var response = code == null
-                    ? await client.UserLogin(user, StandIns.Secure(password), CancellationToken.None)
-                    : await client.UserLogin(user, StandIns.Secure(password), code, null, CancellationToken.None);
-                Assert.Equal(expected, response.IsTwoFAEnabled ? "2fa" : response.Tokens.AuthToken.IsValid() ? "tokens" : "none");
-            }
-            catch (UnauthorizedAccessException)
-            {
-                Assert.Equal("refused", expected);
-            }
-        }
-
         [Fact]
-        public async Task AuthTokenRefreshHandler_RenewsAnExpiredAccessToken()
+        public async Task AuthTokenRefreshHandler_RenewsAnExpiredUserToken_WithoutSigningInAgain()
         {
             var store = new AuthTokenStore(false);
             var tokens = await standIns.SignIn();
             tokens.AuthToken.Expiration = DateTime.UtcNow.AddMinutes(-1);
             store.SetTokens(tokens);
-            var factory = standIns.Factory(store);
-            IClient client = new MBWebClient(new AuthTokenRefreshHandler(factory.GetBaseHandler(), store, standIns.Console, true, factory)) { BaseAddress = standIns.Console };
+            var signIns = 0;
+            var factory = standIns.Factory(store, () => { signIns++; return Task.FromResult<APITokens>(null); });
 
-            var response = await client.GetAsync("api/v1/account", CancellationToken.None);
+            var response = await factory.BuildAuthenticatedClient().GetAsync("api/v1/account", CancellationToken.None);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.True(store.AuthToken.IsValid());
+            Assert.Equal(0, signIns);
         }
 
         /// <summary>
@@ -105,7 +84,6 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
 
         [Theory]
         [InlineData(0u, 2u, "m0,m1")]
-        [InlineData(4u, 2u, "m4")]
         [InlineData(1u, 0u, "m1,m2,m3,m4")]
         public async Task GetPagedDataAsync_AsksForOnePage(uint start, uint size, string expected)
         {

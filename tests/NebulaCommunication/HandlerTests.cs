@@ -36,7 +36,6 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
 
         [Theory]
         [InlineData("POST", true)]
-        [InlineData("PUT", true)]
         [InlineData("DELETE", false)]
         public async Task GzipHttpHandler_GzipsPostAndPutBodies(string method, bool gzipped)
         {

@@ -80,7 +80,8 @@ namespace DrameRex.Business.LocalMachineDeployment
         public event EventHandler ApplicationShutdownRequired;
 
         /// <summary>
-        /// True once every installer the console offers is in the push install folder.
+        /// True once every installer the console offers is in the push install folder, and it
+        /// offers at least one.
         /// </summary>
         public bool IsReady
         {
@@ -273,7 +274,8 @@ namespace DrameRex.Business.LocalMachineDeployment
                 settings.MsiInstallerXPVersion = xp.NewVersion;
                 var mac = await FetchInstaller(installers, InstallerStatusTypeEnum.mac_os, settings.MacInstallerVersion, accountChanged);
                 settings.MacInstallerVersion = mac.NewVersion;
-                var ready = win.IsReady && xp.IsReady && mac.IsReady;
+                // A console that offers no installer leaves nothing to deploy.
+                var ready = win.IsReady && xp.IsReady && mac.IsReady && installers.Any(i => (InstallerState)i.Status == InstallerState.Ok);
 
                 // The account is kept only once all its installers are there, so a partial pass
                 // is fetched again on the next sign-in.

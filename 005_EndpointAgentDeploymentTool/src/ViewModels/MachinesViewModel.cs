@@ -100,6 +100,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
             RefreshCommand = new ActionCommand { Action = Refresh };
             ClearCommand = new ActionCommand { Action = ClearGrid };
+            CheckAllCommand = new ActionCommand { Action = () => CheckAll(!AllChecked) };
 
             // Subscribe to view changes
             view.CollectionChanged += View_CollectionChanged;

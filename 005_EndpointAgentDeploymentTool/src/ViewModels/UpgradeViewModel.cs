@@ -163,11 +163,13 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 return;
             }
 
-            await this.wizardPageViewModels[this.currentPageIndex].Save();
+            var savedPage = this.currentPageIndex;
+            await this.wizardPageViewModels[savedPage].Save();
 
             // On the selection page, Next stops after saving: the index does not change and no
-            // page is loaded here.
-            if (currentPageIndex == 1) return;
+            // page is loaded here. A page whose Save moved the wizard (the finish page resets it)
+            // stays where it was put.
+            if (currentPageIndex == 1 || currentPageIndex != savedPage) return;
 
             if (CurrentPage < wizardPageViewModels.Count - 1)
             {

@@ -7,9 +7,11 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using DrameRex.Business;
+using DrameRex.Business.Detectors;
 using DrameRex.Business.LocalMachineDeployment;
 using DrameRex.Business.Services;
 using DrameRex.Domain;
+using EndpointAgentDeploymentTool.Tests.Business;
 using EndpointAgentDeploymentTool.Tests.NebulaCommunication;
 using EndpointAgentDeploymentTool.ViewModels;
 using Xunit;
@@ -20,9 +22,10 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
     /// <summary>
     /// J15-J17 from the Tasks screen's view model: MachineTasksViewModel.Deploy / Uninstall ->
     /// RemoteTaskViewModel -> DeployTechniqueManager, after a sign-in through LoginViewModel against
-    /// the console stand-in. This machine is installed with the local technique; a Mac target on a
-    /// loopback port fails or hangs in the SSH technique. (EndpointsViewModel's Install / Uninstall
-    /// commands open the WPF Credentials dialog first, so they start here.)
+    /// the console stand-in. This machine is installed with the local technique, the Mac stand-in
+    /// (stubs/MacHost) over SSH behind the licence check; a Mac target that never answers holds its
+    /// batch. (EndpointsViewModel's Install / Uninstall commands open the WPF Credentials dialog
+    /// first, so they start here.)
     /// </summary>
     [Collection("MacHost")]
     public class DeployTests : IClassFixture<StandIns>, IDisposable
@@ -33,6 +36,7 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private readonly LoginViewModel login;
         private readonly MachineTasksViewModel tasks;
+        private readonly Versions versions = new Versions();
         private readonly NetworkCredViewModel credentials = new NetworkCredViewModel { Username = "eatest", Password = StandIns.Secure("EaTest-Pass1") };
 
         public DeployTests(StandIns standIns)
@@ -44,11 +48,12 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
             record = Path.Combine(standIns.Folder, "setup-args.txt");
             File.Delete(record);
             File.WriteAllText(Path.Combine(standIns.Folder, "inst", "win_full.exe"), $"#!/bin/sh\necho \"$@\" >> '{record}'\n");
+            File.WriteAllText(Path.Combine(standIns.Folder, "inst", "mac_os.pkg"), "package");
             Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData\\Local\\Temp"));
 
             var console = new Console(cancel.Token);
             login = new LoginViewModel(ui, console, new OneViewService(cancel.Token, console), cancel.Token) { ApplicationHost = ui, NebulaUri = standIns.Console.ToString(), IsOneViewSignIn = false };
-            tasks = new MachineTasksViewModel(login, ui, new DeployTechniqueManager(console, new Versions(), ui, cancel.Token), ui, cancel.Token);
+            tasks = new MachineTasksViewModel(login, ui, new DeployTechniqueManager(console, versions, ui, cancel.Token), ui, cancel.Token);
         }
 
         public void Dispose() => cancel.Cancel();
@@ -79,37 +84,39 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
             Machine = new TargetMachine((IPAddress)null) { IPAddress = "127.0.0.1:" + port, OS = "macOS" }
         };
 
-        private static int ClosedPort()
-        {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            free.Stop();
-            return ((IPEndPoint)free.LocalEndpoint).Port;
-        }
-
         [Fact]
         public async Task J15_J16_DeployAndUninstallReportEachMachine()
         {
             var batchesDone = 0;
             tasks.AllBatchesCompleted += (s, e) => batchesDone++;
             var here = new EndpointMachineViewModel { Machine = new TargetMachine(IPAddress.Loopback) { GroupID = "g0" }, IsSelected = true };
-            var mac = Mac(ClosedPort());
+            var mac = Mac(2222);
+            var account = new NetworkCredential(credentials.Username, "EaTest-Pass1");
             await SignIn();
 
-            await tasks.Deploy(credentials, new[] { here, mac });
+            using (new LicensedSsh())
+            {
+                await tasks.Deploy(credentials, new[] { here, mac });
 
-            Assert.Equal(new[] { "Complete", "Failed" }, tasks.FilteredEndpoints.Select(t => t.DeploymentStatus));
-            var installed = Assert.Single(here.Deployments);
-            Assert.Equal("Successfully performed Install", installed.DeploymentMessage);
-            Assert.Contains("SshDeployTechnique", Assert.Single(mac.Deployments).ExtendedMessage);
-            Assert.Equal((1, 1, 0, 0, false), (tasks.SuccessCount, tasks.FailCount, tasks.QueuedCount, tasks.RunningCount, here.IsSelected));
-            Assert.True(batchesDone > 0);
+                Assert.Equal(new[] { "Complete", "Complete" }, tasks.FilteredEndpoints.Select(t => t.DeploymentStatus));
+                Assert.Equal("Successfully performed Install", Assert.Single(here.Deployments).DeploymentMessage);
+                Assert.True(new MacDetector().Detect(IPAddress.Loopback, account));
+                Assert.Equal((2, 0, 0, 0, false), (tasks.SuccessCount, tasks.FailCount, tasks.QueuedCount, tasks.RunningCount, here.IsSelected));
+                Assert.True(batchesDone > 0);
 
-            await tasks.Uninstall(credentials, new[] { here });
+                await tasks.Uninstall(credentials, new[] { here, mac });
 
-            Assert.Equal("Successfully performed Uninstall", here.Deployments.Last().DeploymentMessage);
-            Assert.Equal("UnInstall", here.Deployments.Last().CurrentAction);
+                Assert.Equal("Successfully performed Uninstall", mac.Deployments.Last().DeploymentMessage);
+                Assert.Equal("UnInstall", here.Deployments.Last().CurrentAction);
+                Assert.False(new MacDetector().Detect(IPAddress.Loopback, account));
+            }
+
             Assert.Equal(new[] { "NEBULA_SIRIUS_CHANNEL=release GROUP=g0 /quiet", "-uninstall /q" }, File.ReadAllLines(record));
+            Assert.Equal(new[] { "4.1.2", "4.1.2", "acc-1" }, new[] { versions.MsiInstallerVersion, versions.MacInstallerVersion, versions.LastAccountId });
+            foreach (var script in new[] { GlobalStrings.InstallBatchFile, GlobalStrings.UninstallBatchFile, GlobalStrings.MacInstalShell })
+            {
+                Assert.True(File.Exists(Path.Combine(DrameRex.Business.Common.RemotePushInstallDirectory, script)), script);
+            }
         }
 
         [Fact]
@@ -118,20 +125,23 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
             await SignIn();
             var silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
-            var first = tasks.Deploy(credentials, new[] { Mac(((IPEndPoint)silent.LocalEndpoint).Port) });
-            Task second;
-            using (await silent.AcceptTcpClientAsync())
+            Task first, second;
+            using (new LicensedSsh())
             {
-                // The first batch waits for the Mac's SSH greeting; the next one stays queued.
-                second = tasks.Deploy(credentials, new[] { new EndpointMachineViewModel { Machine = new TargetMachine(IPAddress.Loopback) } });
-                Assert.Equal((1, 1, true), (tasks.RunningCount, tasks.QueuedCount, tasks.HasUnfinished));
-                var queued = tasks.FilteredEndpoints.Last();
-                queued.IsSelected = true;
+                first = tasks.Deploy(credentials, new[] { Mac(((IPEndPoint)silent.LocalEndpoint).Port) });
+                using (await silent.AcceptTcpClientAsync())
+                {
+                    // The first batch waits for the Mac's SSH greeting; the next one stays queued.
+                    second = tasks.Deploy(credentials, new[] { new EndpointMachineViewModel { Machine = new TargetMachine(IPAddress.Loopback) } });
+                    Assert.Equal((1, 1, true), (tasks.RunningCount, tasks.QueuedCount, tasks.HasUnfinished));
+                    var queued = tasks.FilteredEndpoints.Last();
+                    queued.IsSelected = true;
 
-                tasks.CancelMachines.Execute(null);
+                    tasks.CancelMachines.Execute(null);
 
-                Assert.Equal(("Canceled", 1, 0), (queued.DeploymentStatus, tasks.CancelCount, tasks.QueuedCount));
-                silent.Stop();
+                    Assert.Equal(("Canceled", 1, 0), (queued.DeploymentStatus, tasks.CancelCount, tasks.QueuedCount));
+                    silent.Stop();
+                }
             }
 
             await first;

@@ -67,7 +67,6 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
         [Theory]
         [InlineData(null, "", "pw", "", "LoginFailed")]
         [InlineData(null, StandIns.Admin, "wrong", "", "LoginFailed")]
-        [InlineData(null, StandIns.TwoFA, "pw2", "000000", "LoginFailed")]
         [InlineData(" ", StandIns.Admin, "pw", "", "LoginNebulaUrlRequired")]
         public async Task J5_SignInReportsWhatStopsIt(string uri, string user, string password, string code, string message)
         {

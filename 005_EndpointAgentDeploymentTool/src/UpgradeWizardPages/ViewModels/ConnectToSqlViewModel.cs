@@ -44,7 +44,7 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
         private bool canCancel = true;
         public readonly string DefaultCatalogEmbedded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"DRABERIA MANAGEMENT SERVER\APP_DATA\SCDB.MDF");
 
-        private ObservableCollection<string> _databases;
+        private ObservableCollection<string> _databases = new ObservableCollection<string>();
 
         /// <summary>
         /// Set to true whenever the server, login or Windows credentials change, or a connection
