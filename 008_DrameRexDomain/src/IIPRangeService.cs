@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 
 namespace DrameRex.Domain
@@ -9,9 +8,6 @@ namespace DrameRex.Domain
     /// </summary>
     public interface IIPRangeService
     {
-        /// <summary>Addresses of a network given as address/CIDR or address/mask.</summary>
-        ParallelQuery<IPAddress> GetRangeAsParalledQuery(string ipAddressWithMask);
-
         /// <summary>Addresses from start to end.</summary>
         IEnumerable<IPAddress> GetRange(string stringIpStart, string strIpEnd);
 

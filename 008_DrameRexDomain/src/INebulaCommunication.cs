@@ -17,9 +17,6 @@ namespace DrameRex.Domain
         /// <summary>Raised after the account was read following a sign-in.</summary>
         event EventHandler<AccountInfoEventArgs> AuthenticatedSuccessfully;
 
-        /// <summary>Console address the clients are built for.</summary>
-        Uri ClientFactoryUri { get; }
-
         /// <summary>Gives the credentials for a new sign-in when tokens run out.</summary>
         Func<NebulaInformation> CredentialFetcher { get; set; }
 
@@ -56,15 +53,6 @@ namespace DrameRex.Domain
         /// <summary>Reads the group tree (root groups with their children).</summary>
         Task<IEnumerable<NebulaGroup>> GetNebulaGroupTree();
 
-        /// <summary>Reads every group.</summary>
-        Task<IEnumerable<Group>> GetAllGroups();
-
-        /// <summary>Reads one group.</summary>
-        Task<Group> GetGroup(string groupId);
-
-        /// <summary>Creates a group from the given one.</summary>
-        Task<Group> CreateGroup(Group group);
-
         /// <summary>Updates a group (links it to an OU); false on failure.</summary>
         Task<bool> LinkGroup(Group toLink);
 
@@ -82,8 +70,5 @@ namespace DrameRex.Domain
 
         /// <summary>Stores tokens got elsewhere (OneView).</summary>
         void SetAuthTokens(APITokens tokens);
-
-        /// <summary>Checks that a download host answers.</summary>
-        Task<ConnectionTestResult> TestDownloadServerConnection(Uri uriToTest);
     }
 }

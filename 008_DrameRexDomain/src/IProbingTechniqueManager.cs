@@ -22,9 +22,6 @@ namespace DrameRex.Domain
         /// <summary>Cancels running probes and empties the queue.</summary>
         void ClearProbes();
 
-        /// <summary>Empties the queue, cancelling running probes when asked.</summary>
-        void ClearProbes(bool cancelProbes);
-
         /// <summary>Resets the machines and probes them again.</summary>
         Task RequeueMachines(IEnumerable<ITargetMachine> machines);
 

@@ -9,9 +9,6 @@ namespace DrameRex.Domain
     /// </summary>
     public interface IRemoteTechnique
     {
-        /// <summary>Name of the technique.</summary>
-        string Name { get; }
-
         /// <summary>Installs the agent; true on success.</summary>
         Task<bool> InstallToSingleTarget(ITargetMachine target, CancellationToken cancelToken, TextWriter output, TextWriter errorOutput);
 

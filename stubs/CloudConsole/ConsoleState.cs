@@ -26,7 +26,7 @@ namespace CloudConsole
 
         private readonly object sync = new object();
         private readonly TimeSpan tokenLifetime;
-        private readonly TimeSpan refreshLifetime;
+        private static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(30);
         private readonly JObject account;
         private readonly List<JObject> users;
         private readonly List<JObject> machines;
@@ -49,10 +49,9 @@ namespace CloudConsole
 
         #region Constructor
 
-        public ConsoleState(string dataFile, TimeSpan tokenLifetime, TimeSpan refreshLifetime)
+        public ConsoleState(string dataFile, TimeSpan tokenLifetime)
         {
             this.tokenLifetime = tokenLifetime;
-            this.refreshLifetime = refreshLifetime;
             var data = dataFile != null ? JObject.Parse(File.ReadAllText(dataFile)) : new JObject();
             var dir = dataFile != null ? Path.GetDirectoryName(Path.GetFullPath(dataFile)) : Environment.CurrentDirectory;
             account = data["account"] as JObject ?? new JObject { ["id"] = Guid.NewGuid().ToString() };
@@ -230,7 +229,7 @@ namespace CloudConsole
         private JObject IssueTokens(JObject user) => new JObject
         {
             ["auth_token"] = Token(user, "access", tokenLifetime),
-            ["refresh_token"] = Token(user, "refresh", refreshLifetime)
+            ["refresh_token"] = Token(user, "refresh", RefreshLifetime)
         };
 
         /// <summary>

@@ -3,7 +3,7 @@
 // it keeps its state in memory, loaded from a small JSON data file and changed by what clients
 // send, and answers from that state.
 //
-//   mono CloudConsole.exe --port N [--data file.json] [--token-lifetime seconds] [--refresh-lifetime seconds]
+//   mono CloudConsole.exe --port N [--data file.json] [--token-lifetime seconds]
 //
 // The data file (every part optional; paths are relative to the file):
 //   { "account":   { "id", "name", "account_token", "endpoint_installer_uri" },
@@ -44,15 +44,14 @@ namespace CloudConsole
 
             if (!options.TryGetValue("--port", out var port))
             {
-                Console.Error.WriteLine("usage: CloudConsole.exe --port N [--data file.json] [--token-lifetime s] [--refresh-lifetime s]");
+                Console.Error.WriteLine("usage: CloudConsole.exe --port N [--data file.json] [--token-lifetime s]");
                 return 2;
             }
 
             options.TryGetValue("--data", out var dataFile);
             var state = new ConsoleState(
                 dataFile,
-                TimeSpan.FromSeconds(double.Parse(options.TryGetValue("--token-lifetime", out var life) ? life : "3600")),
-                TimeSpan.FromSeconds(double.Parse(options.TryGetValue("--refresh-lifetime", out var refresh) ? refresh : "2592000")));
+                TimeSpan.FromSeconds(double.Parse(options.TryGetValue("--token-lifetime", out var life) ? life : "3600")));
 
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");

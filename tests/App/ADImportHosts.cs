@@ -113,7 +113,7 @@ namespace EndpointAgentDeploymentTool.Tests.App
         public void ResetWizard() => Calls.Enqueue("reset");
 
         /// <summary>The program's console client signed in to the stand-in as its admin.</summary>
-        public static async Task<INebulaCommunication> SignIn(StandIns standIns, Nebula nebula = null)
+        public static async Task<Nebula> SignIn(StandIns standIns, Nebula nebula = null)
         {
             var info = new NebulaInformation { Uri = standIns.Console.ToString(), Username = StandIns.Admin, Password = StandIns.Secure("pw") };
             nebula = nebula ?? new Nebula(CancellationToken.None);

@@ -46,8 +46,7 @@ namespace EndpointAgentDeploymentTool.Tests.Business
 
         private class MessageBox : IMessageBox
         {
-            public string Shown { get; private set; }
-            public void Alert(string message, string caption) => Shown = message;
+            public void Alert(string message, string caption) { }
             public bool OKCancel(string message, string caption) => true;
             public bool YesNo(string message, string caption) => true;
             public void OwnerlessAlert(string message, string caption) => Alert(message, caption);
