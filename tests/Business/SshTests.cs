@@ -69,7 +69,7 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         {
             var silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
-            var accepted = silent.AcceptTcpClientAsync();
+            silent.AcceptTcpClientAsync();
             var started = DateTime.UtcNow;
             try
             {
