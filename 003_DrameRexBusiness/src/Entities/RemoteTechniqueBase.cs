@@ -108,7 +108,18 @@ namespace DrameRex.Business.Entities
         {
             var tcs = new TaskCompletionSource<int>();
             process.EnableRaisingEvents = true;
-            process.Exited += (sender, args) => tcs.TrySetResult(process.ExitCode);
+            process.Exited += (sender, args) =>
+            {
+                // Once the task is complete the process may already be disposed, so it is not read.
+                if (!tcs.Task.IsCompleted)
+                {
+                    try
+                    {
+                        tcs.TrySetResult(process.ExitCode);
+                    }
+                    catch (InvalidOperationException) { }
+                }
+            };
             // Exited is not raised again for a handler added after the process ended.
             if (process.HasExited)
             {

@@ -140,21 +140,23 @@ namespace DrameRex.Business.Probing
                                 {
                                     while (!cancelToken.IsCancellationRequested)
                                     {
+                                        bool wait;
                                         lock (runningProbesSync)
                                         {
                                             // Starting is skipped while more than 15 probes run,
                                             // so at most 16 machines are probed at once. WaitOne
                                             // returns early if the caller's token is cancelled.
-                                            if (machineQueue.IsEmpty || runningProbes.Count > 15 || isPaused == true)
+                                            wait = machineQueue.IsEmpty || runningProbes.Count > 15 || isPaused == true;
+                                        }
+                                        if (wait)
+                                        {
+                                            try
                                             {
-                                                try
-                                                {
-                                                    cancelToken.WaitHandle.WaitOne(300);
-                                                }
-                                                catch (Exception) { }
-
-                                                continue;
+                                                cancelToken.WaitHandle.WaitOne(300);
                                             }
+                                            catch (Exception) { }
+
+                                            continue;
                                         }
 
                                         ITargetMachine machineToProbe = null;
