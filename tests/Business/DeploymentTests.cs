@@ -19,7 +19,8 @@ namespace EndpointAgentDeploymentTool.Tests.Business
     /// <summary>
     /// J15 install / J16 uninstall through DeployTechniqueManager: the results when a deployment
     /// cannot run (no installer offered, no credentials, the SSH licence refused, an unreachable
-    /// Mac), and the wait for a process that has already ended.
+    /// Mac), the wait for a process that has already ended, and an SSH install into a remote folder
+    /// given as an absolute path.
     /// </summary>
     [Collection("MacHost")]
     public class DeploymentTests : IClassFixture<StandIns>
@@ -66,6 +67,26 @@ namespace EndpointAgentDeploymentTool.Tests.Business
                 var wait = new LocalMachineDeployTechnique().WaitForExitAsync(process, CancellationToken.None);
                 Assert.Same(wait, await Task.WhenAny(wait, Task.Delay(5000)));
                 Assert.Equal(3, await wait);
+            }
+        }
+
+        [Fact]
+        public async Task SshInstall_IntoAnAbsoluteRemoteFolder()
+        {
+            var push = Directory.CreateDirectory(DrameRex.Business.Common.RemotePushInstallDirectory).FullName;
+            File.WriteAllText(Path.Combine(push, GlobalStrings.BootstrapperMac), "package");
+            using (var script = typeof(SshDeployTechnique).Assembly.GetManifestResourceStream("DrameRex.Business.Scripts." + GlobalStrings.MacInstalShell))
+            using (var file = File.Create(Path.Combine(push, GlobalStrings.MacInstalShell)))
+            {
+                script.CopyTo(file);
+            }
+            var mac = new TargetMachine((IPAddress)null) { IPAddress = "127.0.0.1:2222", SiriusChannel = "release", AccountToken = "abc", RemoteAdminCredentials = new NetworkCredential("eatest", "EaTest-Pass1") };
+            var technique = new SshDeployTechnique { CurrentRemotePath = "/tmp" };
+
+            using (new LicensedSsh())
+            {
+                Assert.True(await technique.InstallToSingleTarget(mac, CancellationToken.None, new StringWriter(), new StringWriter()));
+                Assert.True(await technique.UninstallFromSingleTarget(mac, CancellationToken.None, new StringWriter(), new StringWriter()));
             }
         }
 

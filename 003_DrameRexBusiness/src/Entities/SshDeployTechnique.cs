@@ -86,7 +86,7 @@ namespace DrameRex.Business.Entities
                 {
                     string localFile = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.MacInstalShell);
                     string remoteShellFilePath = this.CurrentRemotePath + "/" + GlobalStrings.MacInstalShell;
-                    copySuccessful = await communicator.CopyFileToEndpoint(this.CurrentRemotePath, localFile, remoteShellFilePath, targetMachine, cancelToken);
+                    copySuccessful = await communicator.CopyFileToEndpoint(this.CurrentRemotePath, localFile, GlobalStrings.MacInstalShell, targetMachine, cancelToken);
                     if (copySuccessful)
                     {
                         // Both values are single-quoted, so spaces or shell characters in the URI
