@@ -137,7 +137,7 @@ namespace DrameRex.Business.Entities
                 return;
             }
             var msg = "ERROR: " + e.Data;
-            this.exeErrorOutput.WriteLine(msg);
+            this.exeErrorOutput?.WriteLine(msg);
             Logger.Error(msg);
         }
 
