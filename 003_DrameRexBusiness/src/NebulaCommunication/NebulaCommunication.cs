@@ -275,10 +275,8 @@ namespace DrameRex.Business.NebulaCommunication
                     {
                         using (var outStream = File.Create(downloadPath))
                         {
-                            if (!cancelToken.IsCancellationRequested)
-                            {
-                                await response.CopyToStream(outStream);
-                            }
+                            cancelToken.ThrowIfCancellationRequested();
+                            await response.CopyToStream(outStream);
                         }
                     }
                     catch (Exception e)
@@ -288,6 +286,12 @@ namespace DrameRex.Business.NebulaCommunication
                         {
                             File.Delete(downloadPath);
                         }
+                        // The installer that was there before is put back.
+                        if (File.Exists(oldFile))
+                        {
+                            File.Move(oldFile, downloadPath);
+                        }
+                        throw;
                     }
                 }
 
@@ -297,11 +301,11 @@ namespace DrameRex.Business.NebulaCommunication
                 }
                 return true;
             }
-            catch (TaskCanceledException e)
+            catch (OperationCanceledException e)
             {
                 // HttpClient reports its own Timeout as a TaskCanceledException too. Only our
                 // token being cancelled means the user stopped it.
-                if (e.CancellationToken.IsCancellationRequested)
+                if (cancelToken.IsCancellationRequested)
                 {
                     Logger.Info("Download cancelled");
                 }
