@@ -102,11 +102,11 @@ namespace DrameRex.Business.Detectors
             }
 
             ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_Product");
-            var searcher = new ManagementObjectSearcher(scope, query);
+            using var searcher = new ManagementObjectSearcher(scope, query);
 
             // The count is logged before enumeration. Products are then checked in order until the
             // first match.
-            var productCollection = searcher.Get();
+            using var productCollection = searcher.Get();
             Logger.Debug($"Beginning check of {productCollection.Count} products on \"{endPoint}\"");
             foreach (var service in productCollection)
             {
@@ -138,7 +138,7 @@ namespace DrameRex.Business.Detectors
         /// <returns><inheritdoc /></returns>
         public bool? Detect(IPAddress endPoint, NetworkCredential networkCredential, Action<string> messageCallback = null)
         {
-            return Detect(endPoint.ToString(), networkCredential, messageCallback);
+            return Detect(endPoint.ToIP6SafeString(), networkCredential, messageCallback);
         }
 
         /// <summary>

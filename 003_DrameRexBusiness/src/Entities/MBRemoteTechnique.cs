@@ -98,7 +98,7 @@ namespace DrameRex.Business.Entities
             }
 
             // Try MB remote again using the machine host name.
-            if (!remoteStatus && !tryUseTheHostName)
+            if (!remoteStatus && !tryUseTheHostName && !string.IsNullOrWhiteSpace(target.HostName))
             {
                 Logger.Error("Uninstall: MBRemote technique did not succeed for any of the ip addresses " +
                              $"of target machine: {target} to uninstall. Using host name: {target.HostName}");

@@ -91,7 +91,7 @@ namespace DrameRex.Business.Services
                     if (!string.IsNullOrEmpty(TwoFACode) && OneViewToken2FA != null)
                     {
                         // 2FA Endpoint
-                        var httpContent = new StringContent("token=" + OneViewToken2FA.Payload.Token + "&userCode=" + TwoFACode,
+                        var httpContent = new StringContent("token=" + Uri.EscapeDataString(OneViewToken2FA.Payload.Token) + "&userCode=" + Uri.EscapeDataString(TwoFACode),
                             Encoding.UTF8, "application/x-www-form-urlencoded");
                         response = await client.PostAsync("api/v1/user/token/mfa/generate/" + base64Username,
                             httpContent);

@@ -165,7 +165,6 @@ namespace DrameRex.Business.Sources
             var addressNodes = rowToProcess.GetaddressRows();
             IList<IPAddress> resultingList = null;
 
-            //We're only going to process the first one
             if (addressNodes.Any())
             {
                 resultingList = new List<IPAddress>();
@@ -174,7 +173,7 @@ namespace DrameRex.Business.Sources
                 {
                     IPAddress address;
 
-                    if (IPAddress.TryParse(addressNodes.First().addr, out address) &&
+                    if (IPAddress.TryParse(node.addr, out address) &&
                         !resultingList.Contains(address))
                     {
                         resultingList.Add(address);
