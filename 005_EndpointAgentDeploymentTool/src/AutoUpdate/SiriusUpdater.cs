@@ -108,7 +108,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
             try
             {
                 var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                var localSemver = $"{version.Major}.{version.Minor}.{version.Revision}";
+                var localSemver = $"{version.Major}.{version.Minor}.{version.Build}";
                 var siriusLogger = new SirusLogger();
                 var client = new SiriusClient(siriusLogger);
                 client.ConsumerApiToken = token;
@@ -161,7 +161,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
                                     modalHost.ShowModal(modalDialog);
                                 }
 
-                                RunUpdate(client, availablePackage);
+                                await RunUpdate(client, availablePackage);
                             }
                         }
                     }
@@ -188,7 +188,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
             CleanupProgressDialog();
         }
 
-        private async void RunUpdate(SiriusClient client, AvailablePackage availablePackage)
+        private async Task RunUpdate(SiriusClient client, AvailablePackage availablePackage)
         {
             var errorCaption = "Error Downloading Updates";
             try
@@ -228,7 +228,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
                 var yes = messageBox.YesNo("An error has occured while updating." + Environment.NewLine + Environment.NewLine + e.Message + Environment.NewLine + Environment.NewLine + "Would you like to try again?", errorCaption);
                 if (yes)
                 {
-                    RunUpdate(client, availablePackage);
+                    await RunUpdate(client, availablePackage);
                 }
                 else
                 {
@@ -310,7 +310,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
 
         private void RenameNewExeAndLaunch(string tempFile, string filename)
         {
-            var path = Path.Combine(Environment.CurrentDirectory, filename);
+            var path = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), filename);
             if (File.Exists(path))
             {
                 Logger.Error("file still exists, so can't update");
