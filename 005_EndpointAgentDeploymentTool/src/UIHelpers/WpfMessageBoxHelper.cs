@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Threading;
 using DrameRex.Domain;
 
 namespace EndpointAgentDeploymentTool.UIHelpers
@@ -18,7 +17,7 @@ namespace EndpointAgentDeploymentTool.UIHelpers
         public void Alert(string message, string caption)
         {
             // Invoke blocks until the modal dialog closes.
-            Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+            owner.Dispatcher.Invoke(new Action(() =>
             {
                 // The host replaces this owner with its own before showing.
                 var messageWindow = new MessageBoxDialog(message, caption, MessageBoxButton.OK) { Owner = this.owner };
@@ -34,7 +33,7 @@ namespace EndpointAgentDeploymentTool.UIHelpers
         /// <returns>True if the user selected 'Ok', false otherwise.</returns>
         public bool OKCancel(string message, string caption)
         {
-            return Dispatcher.CurrentDispatcher.Invoke(new Func<bool>(() =>
+            return owner.Dispatcher.Invoke(new Func<bool>(() =>
                 {
                     var messageWindow = new MessageBoxDialog(message, caption, MessageBoxButton.OKCancel) { Owner = this.owner };
                     return this.dialogHost.ShowDialog(messageWindow).Value;
@@ -47,7 +46,7 @@ namespace EndpointAgentDeploymentTool.UIHelpers
         /// </summary>
         public bool YesNo(string message, string caption)
         {
-            return Dispatcher.CurrentDispatcher.Invoke(new Func<bool>(() =>
+            return owner.Dispatcher.Invoke(new Func<bool>(() =>
             {
                 var messageWindow = new MessageBoxDialog(message, caption, MessageBoxButton.YesNo) { Owner = this.owner };
                 return this.dialogHost.ShowDialog(messageWindow).Value;
