@@ -62,6 +62,7 @@ namespace EndpointAgentDeploymentTool.Tests.App
             public string SqlAuthenticationUserName { get; set; }
             public SecureString SqlAuthenticationPassword { get; set; }
             public NetworkCredential ImpersonationCredential { get; set; }
+            public bool Lost { get; set; }
             public Task<bool> TestConnection(bool useDatabase) => Task.FromResult(true);
             public Task<string> GetCurrentUser() => Task.FromResult("sa");
             public Task<IEnumerable<string>> GetDatabases() => Task.FromResult<IEnumerable<string>>(new[] { "master", "scdb" });
@@ -70,6 +71,11 @@ namespace EndpointAgentDeploymentTool.Tests.App
 
             public Task<IEnumerable<TBL_Policy>> GetPolicies(IEnumerable<Guid> policyIds)
             {
+                if (Lost)
+                {
+                    throw new InvalidOperationException("connection lost");
+                }
+
                 return Task.FromResult(policyIds.Select(id => new TBL_Policy { ID = id, Content = $"<ZENLETIXPolicy><Name>{(id == Standard ? "Standard" : "Strict")}</Name></ZENLETIXPolicy>" }));
             }
         }
@@ -140,6 +146,31 @@ namespace EndpointAgentDeploymentTool.Tests.App
         }
 
         /// <summary>
+        /// J21: the old console's SQL Server is lost while the selection is saved; the page says so
+        /// and starts no import.
+        /// </summary>
+        [Fact]
+        public async Task ASaveThatFailsIsShown()
+        {
+            var hosts = new ImportHosts();
+            var oldConsole = new OldConsole();
+            var page = new SelectObjectsToMigrateViewModel(hosts, oldConsole, new MigrationStatusWorker(null, SignedInUser.Of("acc-1")), SignedInUser.Of("acc-1"), hosts, hosts);
+            await page.Load();
+            page.Groups.Single(g => g.ID == Sales).IsSelected = true;
+            oldConsole.Lost = true;
+            var before = Directory.GetDirectories(Path.GetTempPath());
+
+            await page.Save();
+
+            foreach (var folder in Directory.GetDirectories(Path.GetTempPath()).Except(before).Where(f => File.Exists(Path.Combine(f, "groups.json"))))
+            {
+                Directory.Delete(folder, true);
+            }
+            Assert.Contains("Import: Unable to save the selected groups for import\n\nconnection lost", hosts.Calls);
+            Assert.Empty(hosts.Modals);
+        }
+
+        /// <summary>
         /// J20: the wizard's first page goes through the real SqlCommunication; with no server at
         /// the address, Next shows the connection error and stays on the page.
         /// </summary>
@@ -185,6 +216,10 @@ namespace EndpointAgentDeploymentTool.Tests.App
             }
             var connect = (ConnectToSqlViewModel)wizard.CurrentPageViewModel;
             Assert.True(connect.UseSqlServerAuthentication);
+            Assert.Equal(("scdb", "scdb"), (connect.Databases.Single(), connect.InitialCatalog));
+            connect.UseWindowsAuthentication = true;
+            connect.UseWindowsAuthentication = false;
+            Assert.Equal(("scdb", "scdb"), (connect.Databases.Single(), connect.InitialCatalog));
             // The endpoints a migration hands the worker (its upload needs the old console's SQL Server).
             var worker = typeof(UpgradeViewModel).GetField("migrationStatusWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
             typeof(MigrationStatusWorker).GetField("clients", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(worker,

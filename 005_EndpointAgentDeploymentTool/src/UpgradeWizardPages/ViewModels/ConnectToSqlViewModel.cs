@@ -227,8 +227,8 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
                     // Switching mode replaces the list with that mode's default catalog and
                     // selects it. Windows auth uses the embedded file path, SQL auth uses "scdb".
                     Databases.Clear();
-                    Databases.Add(DefaultCatalogEmbedded);
-                    InitialCatalog = DefaultCatalogEmbedded;
+                    Databases.Add(value ? DefaultCatalogEmbedded : DefaultCatalogExternal);
+                    InitialCatalog = value ? DefaultCatalogEmbedded : DefaultCatalogExternal;
                     FirePropertyChanged("UseWindowsAuthentication");
                     FirePropertyChanged("UseSqlServerAuthentication");
                     FirePropertyChanged("IsAuthenticationAvailable");
@@ -311,7 +311,7 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
                 {
                     Databases = new ObservableCollection<string> { DefaultCatalogExternal };
                 }
-                InitialCatalog = DefaultCatalogEmbedded;
+                InitialCatalog = UseWindowsAuthentication ? DefaultCatalogEmbedded : DefaultCatalogExternal;
             }
             else
             {

@@ -31,6 +31,7 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
         private readonly IMigrationStatusWorker _migrationStatusWorker;
         private readonly IModalHost _modalHost;
         private readonly IUpgradeViewModel _upgradeViewModel;
+        private readonly IMessageBox _messageBox;
         private InWindowModalDialogViewModel _modalDialog;
         private static readonly ILog Logger = LogManager.GetLogger("SelectObjectsToMigrateViewModel");
 
@@ -52,6 +53,7 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
             IUpgradeViewModel upgradeViewModel)
         {
             _modalHost = modalHost;
+            _messageBox = messageBox;
             _sqlConnectivity = sqlConnectivity;
             _loginViewModel = loginViewModel;
             _upgradeViewModel = upgradeViewModel;
@@ -157,8 +159,8 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
         /// <summary>
         /// groups.json is written first because it yields the policy IDs that SavePolicies writes,
         /// and the zip is made from the finished folder. MigrationFile must be set before
-        /// StartMigration. Any failure is only logged; one before ShowModal leaves no modal and no
-        /// migration.
+        /// StartMigration. Any failure is logged and shown; one before ShowModal leaves no modal and
+        /// no migration.
         /// </summary>
         public async Task Save()
         {
@@ -193,6 +195,7 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
                 catch (Exception e)
                 {
                     Logger.Error("Could not save payload", e);
+                    _messageBox.Alert("Unable to save the selected groups for import\n\n" + e.Message, "Import");
                 }
         }
 
