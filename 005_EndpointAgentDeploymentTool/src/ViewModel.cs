@@ -520,18 +520,18 @@ namespace EndpointAgentDeploymentTool
         {
             // runningTasks is changed from the continuation's thread as well, hence the lock on
             // both sides.
-            var task = probingManager.BeginProbing(source, MachineFound)
-                                     .ContinueWith((tk) =>
-                                     {
-                                         lock (runningTasksSync)
-                                         {
-                                             runningTasks.Remove(tk);
-                                         }
-                                     });
+            var task = probingManager.BeginProbing(source, MachineFound);
             lock (runningTasksSync)
             {
                 runningTasks.Add(task);
             }
+            task.ContinueWith((tk) =>
+            {
+                lock (runningTasksSync)
+                {
+                    runningTasks.Remove(tk);
+                }
+            });
         }
 
         private bool PrepForProbing()
@@ -1337,7 +1337,7 @@ namespace EndpointAgentDeploymentTool
                 }
 
                 // The exe config file is removed whether or not the batch cleanup succeeded.
-                var pathToExeConfig = GlobalStrings.ExeConfigFile;
+                var pathToExeConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GlobalStrings.ExeConfigFile);
                 if (File.Exists(pathToExeConfig))
                 {
                     if (!DrameRex.Business.Common.SafeFileDelete(pathToExeConfig) && Logger != null)
