@@ -141,6 +141,11 @@ namespace EndpointAgentDeploymentTool.ViewModels
                     case NotifyCollectionChangedAction.Reset:
                         _machineCount = view.Count;
                         FirePropertyChanged(nameof(this.MachineCount));
+                        FirePropertyChanged(nameof(Selected));
+                        FirePropertyChanged(nameof(HasItems));
+                        FirePropertyChanged(nameof(AllChecked));
+                        FirePropertyChanged(nameof(HasUninstallableMachines));
+                        FirePropertyChanged(nameof(SelectedMachineCount));
                         break;
                 }
             }
@@ -436,15 +441,15 @@ namespace EndpointAgentDeploymentTool.ViewModels
         }
         /// <summary>
         /// A null value becomes an empty, unquoted field. Otherwise the value is wrapped in quotes,
-        /// inner quotes become \" and Environment.NewLine becomes a space so each record stays on
-        /// one line. Example: ab"c becomes "ab\"c".
+        /// inner quotes are doubled and Environment.NewLine or a bare line feed becomes a space so
+        /// each record stays on one line. Example: ab"c becomes "ab""c".
         /// </summary>
         private string EscapeForCSV(string value)
         {
             if (value == null)
                 return String.Empty;
 
-            return "\"" + value.Replace("\"", "\\\"").Replace(Environment.NewLine, " ") + "\"";
+            return "\"" + value.Replace("\"", "\"\"").Replace(Environment.NewLine, " ").Replace("\n", " ") + "\"";
         }
 
         /// <summary>

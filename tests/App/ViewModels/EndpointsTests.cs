@@ -61,7 +61,7 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
             {
                 "Host Name, IP address, Status, Installed,\"Full Message\"",
                 "\"web01\",\"127.0.0.1\",\"Online\",\"Installed\",\"Complete:Successfully performed Install\"",
-                "\"db \\\"main\\\"\",\"127.0.0.3\",\"Offline\",\"Unknown\""
+                "\"db \"\"main\"\"\",\"127.0.0.3\",\"Offline\",\"Unknown\""
             }, File.ReadAllLines(file));
             File.Delete(file);
         }
