@@ -367,7 +367,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
                     int startIpInt = 0;
                     int endIpInt = 0;
-                    if (int.TryParse(strStartIP, out startIpInt) && int.TryParse(strStartIP, out endIpInt))
+                    if (int.TryParse(strStartIP, out startIpInt) && int.TryParse(token2Match, out endIpInt))
                     {
                         Logger.Error(e => e("A malformed range was specified: " + expression + ". Both boundries are integers and such expression not allowed to be a host name"));
                         return new CriteriaResultValidated()
@@ -410,7 +410,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
                         else
                         {
                             // is still not digit
-                            return new CriteriaResultValidated()
+                            returnValue = new CriteriaResultValidated()
                             {
                                 isRange = false,
                                 isValid = true,
@@ -419,6 +419,9 @@ namespace EndpointAgentDeploymentTool.ViewModels
                                 canBeTriedAsMachineName = true,
                                 OriginalString = expression
                             };
+                            // The getter replaces isValid with the machine-name validator's verdict.
+                            _ = returnValue.IsMachineNameValid;
+                            return returnValue;
                         }
                     }
 
