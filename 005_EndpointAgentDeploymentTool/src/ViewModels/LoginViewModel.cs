@@ -956,6 +956,12 @@ namespace EndpointAgentDeploymentTool.ViewModels
             // Apply proxy settings
             this.ApplyProxySettings();
 
+            // A validation error keeps the proxy screen open and nothing is saved.
+            if (!string.IsNullOrEmpty(this.ProxyError))
+            {
+                return;
+            }
+
             // Save
             this.SaveProxySettings();
 
