@@ -91,7 +91,7 @@ namespace EndpointAgentDeploymentTool
             // later renames are ignored.
             if (e.Name.Equals(GlobalStrings.ExeConfigFile))
             {
-                File.SetAttributes(GlobalStrings.ExeConfigFile, FileAttributes.Hidden);
+                File.SetAttributes(e.FullPath, FileAttributes.Hidden);
                 ConfigFileWatcher.EnableRaisingEvents = false;
                 ConfigFileWatcher.Renamed -= ConfigFileWatcher_Renamed;
                 ConfigFileWatcher.Dispose();
