@@ -78,14 +78,17 @@ namespace EndpointAgentDeploymentTool.Telemetry
         {
             // Only the first Win32_BIOS instance is read. With no instances the result is
             // "Unknown".
-            ManagementObjectSearcher searcher =
-                           new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BIOS");
-
-            ManagementObjectCollection collection = searcher.Get();
-
-            foreach (ManagementObject o in collection)
+            using (ManagementObjectSearcher searcher =
+                           new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BIOS"))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                return (string)o["SerialNumber"];
+                foreach (ManagementObject o in collection)
+                {
+                    using (o)
+                    {
+                        return (string)o["SerialNumber"];
+                    }
+                }
             }
 
             //Serial number was not found.

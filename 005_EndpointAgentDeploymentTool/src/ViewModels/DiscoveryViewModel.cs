@@ -28,7 +28,14 @@ namespace EndpointAgentDeploymentTool.ViewModels
             {
                 // The ?? applies only to the Windows name. Without supplied credentials, the
                 // current Windows account is shown.
-                var userName = creds != null ? creds.Username : WindowsIdentity.GetCurrent().Name ?? "";
+                var userName = creds?.Username;
+                if (creds == null)
+                {
+                    using (var identity = WindowsIdentity.GetCurrent())
+                    {
+                        userName = identity.Name ?? "";
+                    }
+                }
 
                 return "Searching the network as " + userName;
             }

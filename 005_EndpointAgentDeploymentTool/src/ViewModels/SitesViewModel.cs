@@ -44,6 +44,11 @@ namespace EndpointAgentDeploymentTool.ViewModels
                         customers.Add(cust);
                     }
                     customers = customers.OrderBy(o => o.CompanyName).ToList();
+                    // The new list has a view of its own, so an active search is applied to it.
+                    if (!string.IsNullOrEmpty(this.searchText))
+                    {
+                        this.ApplySearchFilters();
+                    }
                 }
                 return customers;
             }
