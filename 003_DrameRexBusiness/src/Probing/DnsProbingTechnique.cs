@@ -37,7 +37,14 @@ namespace DrameRex.Business.Probing
 
                     Task<IPHostEntry> hostEntryTask = ResolveIPToHostName(ipAddress);
 
-                    hostEntryTask.Wait(cancelToken);
+                    try
+                    {
+                        hostEntryTask.Wait(cancelToken);
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
 
                     if (!cancelToken.IsCancellationRequested)
                     {
@@ -53,6 +60,15 @@ namespace DrameRex.Business.Probing
             else if (!machine.IPAddresses.Any() && !string.IsNullOrEmpty(machine.HostName))
             {
                 Task<IEnumerable<IPAddress>> addressesTask = ResolveHostToIPAddresses(machine.HostName);
+
+                try
+                {
+                    addressesTask.Wait(cancelToken);
+                }
+                catch (Exception)
+                {
+                    return Task.FromResult(false);
+                }
 
                 if (!cancelToken.IsCancellationRequested)
                 {
