@@ -58,6 +58,18 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         }
 
         [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task J10_TcpProbe_WhereNoPortAccepts_AnswersOffline_AlsoWhenCancelled(bool cancelled)
+        {
+            // Nothing listens on 127.0.0.2.
+            var machine = new TargetMachine(IPAddress.Parse("127.0.0.2"));
+
+            Assert.False(await new TcpMachineProbingTechnique().Probe(machine, new CancellationToken(cancelled)));
+            Assert.Null(machine.KnownToBeOnline);
+        }
+
+        [Theory]
         [InlineData("scm", null)]
         [InlineData("registry", null)]
         [InlineData("adminshare", false)]

@@ -74,7 +74,15 @@ namespace DrameRex.Business.Probing
                     do
                     {
                         Task[] discoveryTasksArr = discoveryTasks.ToArray();
-                        int taskIndex = Task.WaitAny(discoveryTasksArr, cancelToken);
+                        int taskIndex;
+                        try
+                        {
+                            taskIndex = Task.WaitAny(discoveryTasksArr, cancelToken);
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            break;
+                        }
                         if (cancelToken.IsCancellationRequested)
                         {
                             break;
@@ -90,7 +98,7 @@ namespace DrameRex.Business.Probing
                     while (discoveryTasks.Count() > 0 && !cancelToken.IsCancellationRequested);
 
                 }
-                return Task.FromResult(true);
+                return Task.FromResult(machine.KnownToBeOnline == true);
             }
             return Task.FromResult(false);
         }
