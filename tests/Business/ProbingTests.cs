@@ -57,6 +57,22 @@ namespace EndpointAgentDeploymentTool.Tests.Business
             Assert.Contains(IPAddress.IPv6Loopback, machine.IPAddresses);
         }
 
+        [Fact]
+        public async Task J10_ConsoleDataProbe_MatchesAMachineTheConsoleKnowsWithoutNetworkCards()
+        {
+            var console = new NebulaClient(CancellationToken.None);
+            // A manager built on a token already cancelled starts as well.
+            Assert.False(new ProbingTechniqueManager(new int[0], console, new CancellationToken(true)).IsProbing);
+            var probe = new NebulaDataProbe(console, CancellationToken.None);
+            await console.Login(new NebulaInformation { Uri = standIns.Console.ToString(), Username = StandIns.Admin, Password = StandIns.Secure("pw") }, null);
+            await console.GetAccountInformation();
+            await probe.RefreshDataFromNebula();
+            var machine = new TargetMachine("nonics", null, null);
+
+            Assert.True(await probe.Probe(machine, CancellationToken.None));
+            Assert.Equal("NoNics", machine.OS);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

@@ -38,14 +38,15 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
             new Random(7).NextBytes(Installer);
             Directory.CreateDirectory(Path.Combine(Folder, "inst"));
             File.WriteAllBytes(Path.Combine(Folder, "inst", "win_msi.msi"), Installer);
-            // Machine m4 is this machine as the console knows it (by the name 127.0.0.1 resolves to).
+            // Machine m4 is this machine as the console knows it (by the name 127.0.0.1 resolves to);
+            // m3 is a machine the console knows without network cards.
             File.WriteAllText(Path.Combine(Folder, "data.json"), @"{
   ""account"": { ""id"": ""acc-1"", ""name"": ""Example"", ""account_token"": ""acct-token"" },
   ""users"": [ { ""email"": ""admin@example.com"", ""password"": ""pw"", ""role"": ""Admin"", ""display_name"": ""Admin"" },
              { ""email"": ""two@example.com"", ""password"": ""pw2"", ""role"": ""Admin"", ""display_name"": ""Two"", ""otp"": ""123456"" },
              { ""email"": ""ro@example.com"", ""password"": ""pw3"", ""role"": ""ReadOnlyUser"", ""display_name"": ""Reader"" } ],
   ""installers"": { ""folder"": ""inst"", ""version"": ""4.1.2"" },
-  ""machines"": [ { ""id"": ""m0"" }, { ""id"": ""m1"" }, { ""id"": ""m2"" }, { ""id"": ""m3"" }, { ""id"": ""m4"", ""host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""", ""fully_qualified_host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""",
+  ""machines"": [ { ""id"": ""m0"" }, { ""id"": ""m1"" }, { ""id"": ""m2"" }, { ""id"": ""m3"", ""host_name"": ""nonics"", ""os_release_name"": ""NoNics"" }, { ""id"": ""m4"", ""host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""", ""fully_qualified_host_name"": """ + Dns.GetHostEntry(IPAddress.Loopback).HostName + @""",
       ""domain_name"": ""example.com"", ""os_release_name"": ""Debian"", ""last_seen_at"": """ + DateTime.UtcNow.ToString("o") + @""", ""nics"": [ { ""ips"": [ ""127.0.0.1"", ""::1"" ] } ] } ],
   ""groups"": [ { ""id"": ""g0"", ""name"": ""Default Group"" } ],
   ""customers"": [ { ""id"": ""c1"", ""company_name"": ""Acme"", ""nebula_user"": ""admin@example.com"" } ]

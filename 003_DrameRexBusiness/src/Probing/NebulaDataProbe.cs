@@ -93,9 +93,9 @@ namespace DrameRex.Business.Probing
                     machine.OS = nebulaMachine.OsReleaseName;
                     machine.LastSeenByNebula = nebulaMachine.LastSeenUTC;
                     machine.IsSyslogProxy = nebulaMachine.SyslogProxyEndpoint;
-                    if (nebulaMachine.Nics.Any())
+                    if (nebulaMachine.Nics != null && nebulaMachine.Nics.Any())
                     {
-                        foreach (string nicIP in nebulaMachine.Nics.SelectMany(n => n.Ips))
+                        foreach (string nicIP in nebulaMachine.Nics.Where(n => n.Ips != null).SelectMany(n => n.Ips))
                         {
                             if (cancelToken.IsCancellationRequested)
                             {

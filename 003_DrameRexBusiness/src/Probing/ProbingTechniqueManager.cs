@@ -34,13 +34,12 @@ namespace DrameRex.Business.Probing
         public ProbingTechniqueManager(IEnumerable<int> deployPorts, INebulaCommunication nebulaCommunication, CancellationToken cancelToken)
         {
             this.cancelToken = cancelToken;
-            // When the caller's token is cancelled, CancelInternal runs on the cancelling thread
-            // and cancels the internal source as well.
-            this.cancelToken.Register(CancelInternal);
-
             // In-flight probes watch this internal source. CancelInternal swaps it for a fresh
             // one, so machines dispatched after a cancel get a token that is not cancelled.
             this.internalCancelSource = new CancellationTokenSource();
+            // When the caller's token is cancelled, CancelInternal runs on the cancelling thread
+            // and cancels the internal source as well.
+            this.cancelToken.Register(CancelInternal);
             this.deployPorts = deployPorts;
             this.nebulaCommunication = nebulaCommunication;
             this.DoDetectEndPointSoftware = true;
@@ -220,6 +219,11 @@ namespace DrameRex.Business.Probing
                                                 }
                                             }, ct);
 
+                                            lock (runningProbesSync)
+                                            {
+                                                runningProbes.Add(probingTask);
+                                            }
+
                                             // The task is removed whatever its outcome, which lets
                                             // IsProbing turn false.
                                             probingTask.ContinueWith((ant) =>
@@ -229,11 +233,6 @@ namespace DrameRex.Business.Probing
                                                     runningProbes.Remove(ant);
                                                 }
                                             });
-
-                                            lock (runningProbesSync)
-                                            {
-                                                runningProbes.Add(probingTask);
-                                            }
                                         }
                                     }
                                 }, cancelToken);
