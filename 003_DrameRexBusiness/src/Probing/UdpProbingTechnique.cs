@@ -65,13 +65,13 @@ namespace DrameRex.Business.Probing
             {
                 for (int x = 0; x < 18; x++)
                 {
-                    storageArray[x] = new byte[(receivedData - 56) % 18];
-                    for (int y = 0; y < (receivedData - 56) % 18; y++)
+                    storageArray[x] = new byte[(receivedData - 56) / 18];
+                    for (int y = 0; y < (receivedData - 56) / 18; y++)
                     {
                         storageArray[x][y] = bytes[57 + (18 * y) + x];
                     }
                 }
-                for (int i = 0; i < (receivedData - 56) % 18; i++)
+                for (int i = 0; i < (receivedData - 56) / 18; i++)
                 {
 
                     try
@@ -134,7 +134,7 @@ namespace DrameRex.Business.Probing
                                         mac = mac + (Convert.ToString(storageArray[s][temporaryVariable], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture));
                                     }
                                 }
-                                i = (receivedData - 56) % 18;
+                                i = (receivedData - 56) / 18;
                             }
                         }
                     }
