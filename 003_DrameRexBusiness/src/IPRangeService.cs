@@ -68,9 +68,7 @@ namespace DrameRex.Business
 
                 if (ipStart.Equals(ipEnd) && IPNetwork.ToIPAddress(ipStart.ConvertIPAddressToUint(), ipStart.AddressFamily) != null)
                 {
-                    byte cdirNotation = 0;
-                    IPNetwork.TryGuessCidr(stringIpStart, out cdirNotation);
-                    return IPNetwork.ListIPAddress(IPNetwork.Parse(stringIpStart, cdirNotation));
+                    return new List<IPAddress> { ipStart };
                 }
 
                 IPNetwork ipNWtemp, ipNWtemp1 = null;

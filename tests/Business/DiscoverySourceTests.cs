@@ -81,13 +81,11 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         }
 
         [Fact]
-        public void SameStartAndEndExpandsToTheGuessedNetwork()
+        public void SameStartAndEndIsThatOneAddress()
         {
-            var range = new IPRangeService().GetRange("192.168.5.7", "192.168.5.7").Select(a => a.ToString()).ToList();
+            var range = new IPRangeService().GetRange("192.168.5.7", "192.168.5.7").Select(a => a.ToString());
 
-            Assert.Equal(256, range.Count);
-            Assert.Equal("192.168.5.0", range[0]);
-            Assert.Contains("192.168.5.7", range);
+            Assert.Equal(new[] { "192.168.5.7" }, range);
         }
 
         [Theory]
