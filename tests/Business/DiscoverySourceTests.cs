@@ -43,6 +43,8 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         [InlineData("cidr", "host/24", false)]
         [InlineData("mask", "10.0.0.0/255.255.255.0", true)]
         [InlineData("mask", "10.0.0.0/mask", false)]
+        [InlineData("mask", "10.0.0.0/24", false)]
+        [InlineData("mask", "10.0.0.0/255.0.255.0", false)]
         [InlineData("mask", "", false)]
         [InlineData("range", "10.0.0.1-10.0.0.9", true)]
         [InlineData("range", "10.0.0.1-10.0.0.5-10.0.0.9", false)]

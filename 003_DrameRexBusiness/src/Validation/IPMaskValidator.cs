@@ -35,7 +35,7 @@ namespace DrameRex.Business.Validation
             }
 
             IPAddress mask = null;
-            if (!IPAddress.TryParse(pieces[1],out mask))
+            if (!IPAddress.TryParse(pieces[1],out mask) || !IPNetwork.ValidNetmask(mask))
             {
                 message = NotValidMask;
                 return false;
