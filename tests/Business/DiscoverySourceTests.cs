@@ -43,6 +43,8 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         [InlineData("cidr", "host/24", false)]
         [InlineData("mask", "10.0.0.0/255.255.255.0", true)]
         [InlineData("mask", "10.0.0.0/mask", false)]
+        [InlineData("mask", "10.0.0.0/24", false)]
+        [InlineData("mask", "10.0.0.0/255.0.255.0", false)]
         [InlineData("mask", "", false)]
         [InlineData("range", "10.0.0.1-10.0.0.9", true)]
         [InlineData("range", "10.0.0.1-10.0.0.5-10.0.0.9", false)]
@@ -81,13 +83,11 @@ namespace EndpointAgentDeploymentTool.Tests.Business
         }
 
         [Fact]
-        public void SameStartAndEndExpandsToTheGuessedNetwork()
+        public void SameStartAndEndIsThatOneAddress()
         {
-            var range = new IPRangeService().GetRange("192.168.5.7", "192.168.5.7").Select(a => a.ToString()).ToList();
+            var range = new IPRangeService().GetRange("192.168.5.7", "192.168.5.7").Select(a => a.ToString());
 
-            Assert.Equal(256, range.Count);
-            Assert.Equal("192.168.5.0", range[0]);
-            Assert.Contains("192.168.5.7", range);
+            Assert.Equal(new[] { "192.168.5.7" }, range);
         }
 
         [Theory]
