@@ -228,6 +228,12 @@ namespace NebulaCommunication
                 this.authenticatedClient.Dispose();
                 this.authenticatedClient = null;
             }
+
+            if (this.unAuthenticatedClient != null)
+            {
+                this.unAuthenticatedClient.Dispose();
+                this.unAuthenticatedClient = null;
+            }
         }
     }
 }

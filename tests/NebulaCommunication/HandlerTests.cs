@@ -1,19 +1,23 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Common.Logging.Simple;
+using NebulaCommunication.Auth;
 using NebulaCommunication.Compression;
+using NebulaCommunication.Contract;
 using NebulaCommunication.Logging;
 using Xunit;
 
 namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
 {
     /// <summary>
-    /// Host-free J9/J27 handlers: gzip of request bodies and masked request logging.
+    /// Host-free J9/J27 handlers: gzip of request bodies, the resend after a 401 and masked request logging.
     /// </summary>
     public class HandlerTests
     {
@@ -24,26 +28,48 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
         {
             public string Body;
             public bool Gzipped;
+            public HttpStatusCode Status = HttpStatusCode.OK;
 
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                Gzipped = request.Content.Headers.ContentEncoding.Contains("gzip");
-                var body = await request.Content.ReadAsStreamAsync();
-                Body = new StreamReader(Gzipped ? new GZipStream(body, CompressionMode.Decompress) : body).ReadToEnd();
-                return new HttpResponseMessage();
+                Gzipped = request.Content?.Headers.ContentEncoding.Contains("gzip") == true;
+                var body = new MemoryStream();
+                await (request.Content?.CopyToAsync(body) ?? Task.CompletedTask);
+                body.Position = 0;
+                Body = new StreamReader(Gzipped ? new GZipStream(body, CompressionMode.Decompress) : (Stream)body).ReadToEnd();
+                return new HttpResponseMessage(Status);
             }
         }
 
         [Theory]
-        [InlineData("POST", true)]
-        [InlineData("DELETE", false)]
-        public async Task GzipHttpHandler_GzipsPostAndPutBodies(string method, bool gzipped)
+        [InlineData("POST", "{\"a\":1}", true)]
+        [InlineData("DELETE", "{\"a\":1}", false)]
+        [InlineData("PUT", null, false)]
+        public async Task GzipHttpHandler_GzipsPostAndPutBodies(string method, string body, bool gzipped)
         {
             var capture = new Capture();
 
-            await new HttpClient(new GzipHttpHandler(capture)).SendAsync(new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1/x") { Content = new StringContent("{\"a\":1}") });
+            await new HttpClient(new GzipHttpHandler(capture)).SendAsync(new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1/x") { Content = body == null ? null : new StringContent(body) });
 
-            Assert.Equal((gzipped, "{\"a\":1}"), (capture.Gzipped, capture.Body));
+            Assert.Equal((gzipped, body ?? ""), (capture.Gzipped, capture.Body));
+        }
+
+        /// <summary>
+        /// A 401 makes the handler sign in again and resend the request; its body stays gzipped once.
+        /// </summary>
+        [Fact]
+        public async Task UnAuthenticatedHandler_ResendsThePostBodyGzippedOnce()
+        {
+            var capture = new Capture { Status = HttpStatusCode.Unauthorized };
+            var handler = new UnAuthenticatedHandler(new GzipHttpHandler(capture), new AuthTokenStore(false), () =>
+            {
+                capture.Status = HttpStatusCode.OK;
+                return Task.FromResult(new APITokens { AuthToken = new APIToken { Token = "new", Expiration = DateTime.UtcNow.AddHours(1) } });
+            });
+
+            var response = await new HttpClient(handler).PostAsync("http://127.0.0.1/x", new StringContent("{\"a\":1}"));
+
+            Assert.Equal((HttpStatusCode.OK, true, "{\"a\":1}"), (response.StatusCode, capture.Gzipped, capture.Body));
         }
 
         [Theory]

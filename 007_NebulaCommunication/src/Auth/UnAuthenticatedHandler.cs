@@ -37,6 +37,7 @@ namespace NebulaCommunication.Auth
                 {
                     store.SetTokens(tokens);
                     AddAuthHeader(store.AuthToken, request);
+                    response.Dispose();
                     // The same request object is sent again, now with the new header.
                     return await base.SendAsync(request, cancellationToken);
                 }

@@ -47,5 +47,14 @@ namespace NebulaCommunication.Compression
 
             return false;
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                content.Dispose();
+            }
+            base.Dispose(disposing);
+        }
     }
 }

@@ -22,8 +22,9 @@ namespace NebulaCommunication.Compression
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             // Only POST and PUT bodies are compressed. Other methods, including GET and DELETE,
-            // pass through unchanged.
-            if ( request.Method == HttpMethod.Post | request.Method == HttpMethod.Put)
+            // pass through unchanged, as do a request without a body and a body already gzipped
+            // here (a request resent after a 401).
+            if ((request.Method == HttpMethod.Post | request.Method == HttpMethod.Put) && request.Content != null && !(request.Content is GzipContent))
             {
                 request.Content = new GzipContent(request.Content);
             }
