@@ -1,7 +1,10 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using NebulaCommunication.Auth;
@@ -40,6 +43,43 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
             }
         }
 
+        /// <summary>
+        /// Serves one file in process, with or without an ETag, a HEAD length and Range support.
+        /// </summary>
+        private class FileServer : HttpMessageHandler
+        {
+            public readonly byte[] Bytes = new byte[3000];
+            public bool ETag, Length, Ranges;
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var range = Ranges ? request.Headers.Range?.Ranges.Single() : null;
+                var from = (int)(range?.From ?? 0);
+                var to = (int)Math.Min(range?.To ?? int.MaxValue, Bytes.Length - 1);
+                var response = new HttpResponseMessage(range == null ? HttpStatusCode.OK : from > to ? HttpStatusCode.RequestedRangeNotSatisfiable : HttpStatusCode.PartialContent)
+                {
+                    Content = new ByteArrayContent(request.Method == HttpMethod.Head || from > to ? new byte[0] : Bytes.Skip(from).Take(to - from + 1).ToArray())
+                };
+                if (response.StatusCode == HttpStatusCode.PartialContent)
+                {
+                    response.Content.Headers.ContentRange = new ContentRangeHeaderValue(from, to, Bytes.Length);
+                }
+
+                if (request.Method == HttpMethod.Head && Length)
+                {
+                    response.Content.Headers.ContentLength = Bytes.Length;
+                }
+
+                if (ETag)
+                {
+                    response.Headers.ETag = new EntityTagHeaderValue("\"v1\"");
+                }
+
+                return Task.FromResult(response);
+            }
+        }
+
         private static async Task<T> Within<T>(Task<T> task, string what)
         {
             Assert.True(task == await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(20))), what);
@@ -60,6 +100,26 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
             Assert.Equal(standIns.Installer, File.ReadAllBytes(first));
             Assert.Equal(new[] { "win_msi.msi", "win_msi(1).msi" }, new[] { Path.GetFileName(first), Path.GetFileName(second) });
             Assert.True(counter.Ranges >= 10, counter.Ranges + " ranges");
+        }
+
+        /// <summary>
+        /// A server without ETags, one that ignores Range and answers the whole file, and one whose
+        /// HEAD carries no length.
+        /// </summary>
+        [Theory]
+        [InlineData(false, true, true)]
+        [InlineData(true, true, false)]
+        [InlineData(true, false, true)]
+        public async Task PartialDownloader_FetchesTheWholeFile_FromPlainServers(bool eTag, bool length, bool ranges)
+        {
+            var server = new FileServer { ETag = eTag, Length = length, Ranges = ranges };
+            new Random(3).NextBytes(server.Bytes);
+            var downloader = new PartialDownloader(new HttpClient(server), standIns.Folder, 1);
+
+            var file = await downloader.DownloadFile($"http://127.0.0.1/plain-{eTag}-{length}-{ranges}.bin", new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token, null);
+
+            Assert.Equal(server.Bytes, File.ReadAllBytes(file));
+            File.Delete(file);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -175,8 +176,13 @@ namespace NebulaCommunication.Download
                 var head = await CallHead(url, headers);
                 lock (sync)
                 {
-                    data = head;
-                    urlDownloadProgress.Add(url, data);
+                    // Another download of the same URL may have added its entry meanwhile; that
+                    // one is shared.
+                    if (urlDownloadProgress.TryGetValue(url, out data) == false)
+                    {
+                        data = head;
+                        urlDownloadProgress.Add(url, data);
+                    }
                 }
             }
 
@@ -192,7 +198,7 @@ namespace NebulaCommunication.Download
                 await responseMessage.EnsureSuccessStatusCodeAndReadBody();
 
                 // no need to do any work with that request, bailfast
-                if (responseMessage.Headers.ETag.Tag.Equals(data.Etag) == false)
+                if (responseMessage.Headers.ETag?.Tag != data.Etag)
                 {
                     //last request to the temp file, delete it
                     if (File.Exists(data.TempPath))
@@ -200,8 +206,17 @@ namespace NebulaCommunication.Download
                         File.Delete(data.TempPath);
                     }
                     //remove from cache
-                    urlDownloadProgress.Remove(url);
+                    lock (sync)
+                    {
+                        urlDownloadProgress.Remove(url);
+                    }
                     return new DownloadData();
+                }
+
+                // Without a length on HEAD, the total comes from the ranged answer's Content-Range.
+                if (data.TotalBytes == 0)
+                {
+                    data.TotalBytes = responseMessage.Content.Headers.ContentRange?.Length ?? 0;
                 }
 
                 //no temp file yet, create one
@@ -216,6 +231,14 @@ namespace NebulaCommunication.Download
                     using (var fileToWriteTo = File.OpenWrite(data.TempPath))
                     {
                         byte[] buffer = new byte[BufferSize];
+                        // A server that ignores Range answers 200 with the whole file, which
+                        // replaces what the temp file holds; the Read below then finds nothing left.
+                        if (responseMessage.StatusCode == HttpStatusCode.OK)
+                        {
+                            fileToWriteTo.SetLength(0);
+                            streamToReadFrom.CopyTo(fileToWriteTo);
+                            data.BytesRead = data.TotalBytes = fileToWriteTo.Length;
+                        }
                         // A single Read per request. BytesRead advances only by what that call
                         // returned, which may be less than a chunk, and the next range starts from
                         // there.
@@ -266,7 +289,7 @@ namespace NebulaCommunication.Download
                 var headResponse = await client.SendAsync(head);
                 await headResponse.EnsureSuccessStatusCodeAndReadBody();
 
-                var eTag = headResponse.Headers.ETag.Tag;
+                var eTag = headResponse.Headers.ETag?.Tag;
                 var contentLength = headResponse.Content.Headers.ContentLength ?? 0;
 
                 var filename = headResponse.Content.Headers.ContentDisposition?.FileName?.Replace("\"", string.Empty);
