@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using NebulaCommunication.Auth;
@@ -142,6 +143,51 @@ namespace EndpointAgentDeploymentTool.Tests.NebulaCommunication
             socket.Disconnect();
             Assert.True(await Within(states[1].Task, "disconnected"));
             Assert.False(socket.IsReady() || socket.IsConnected);
+        }
+
+        /// <summary>
+        /// The first attempt finds no server; with AutoReconnect the socket keeps trying and
+        /// connects once the server is up (a forwarder to the socket.io stand-in on that port).
+        /// </summary>
+        [Fact]
+        public async Task IOSocketWrapper_WithAutoReconnect_ConnectsOnceTheServerIsUp()
+        {
+            var server = standIns.SocketIo;
+            var store = new AuthTokenStore(false);
+            store.SetTokens(await standIns.SignIn());
+            var socket = new IOSocketWrapper(store) { AutoReconnect = true, AutoReconnectDelayInSeconds = 1 };
+            var connected = new TaskCompletionSource<bool>();
+            socket.ConnectionStateChanged += (s, e) => connected.TrySetResult(e.IsConnectionAvailable);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var listener = new TcpListener(IPAddress.Loopback, ((IPEndPoint)probe.LocalEndpoint).Port);
+            probe.Stop();
+            var endpoint = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+            ServicePointManager.FindServicePoint(endpoint).ConnectionLimit = 16;
+
+            socket.Connect(endpoint);
+            await Task.Delay(TimeSpan.FromSeconds(2));
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    var upstream = new TcpClient();
+                    await upstream.ConnectAsync(server.Host, server.Port);
+                    _ = client.GetStream().CopyToAsync(upstream.GetStream());
+                    _ = upstream.GetStream().CopyToAsync(client.GetStream());
+                }
+            });
+            try
+            {
+                Assert.True(await Within(connected.Task, "connected"));
+            }
+            finally
+            {
+                socket.Disconnect();
+                listener.Stop();
+            }
         }
 
         [Fact]

@@ -98,7 +98,8 @@ namespace NebulaCommunication.WebSocket
                 }
             }
 
-            // create the socket instance
+            // create the socket instance, in place of any earlier one
+            Disconnect();
             socket = IO.Socket(endpoint, opts);
             socket.On(Socket.EVENT_CONNECT, () =>
             {
@@ -115,9 +116,13 @@ namespace NebulaCommunication.WebSocket
                 log.Info("Socket Connect Error.");
                 log.Debug($"Socket Connect Error.{e}");
                 IsConnected = false;
-                // A connect error drops the socket and clears connectionInitiated, so a later
-                // token change will not reconnect on its own.
-                Disconnect();
+                // Without AutoReconnect a connect error drops the socket and clears
+                // connectionInitiated, so a later token change will not reconnect on its own; with
+                // it the socket is kept and tries again.
+                if (!AutoReconnect)
+                {
+                    Disconnect();
+                }
             });
             socket.On(Socket.EVENT_CONNECT_TIMEOUT, () =>
             {
