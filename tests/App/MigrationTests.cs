@@ -9,11 +9,14 @@ using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using DrameRex.Migration.Data.Connectivity;
+using DrameRex.Migration.Data.ZENLETIXPolicy;
+using DrameRex.Migration.Data.ZENLETIXPolicy.Enums;
 using DrameRex.Migration.Dto;
 using EndpointAgentDeploymentTool.Properties;
 using EndpointAgentDeploymentTool.Tests.NebulaCommunication;
 using EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels;
 using EndpointAgentDeploymentTool.ViewModels;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace EndpointAgentDeploymentTool.Tests.App
@@ -207,6 +210,25 @@ namespace EndpointAgentDeploymentTool.Tests.App
             new ConnectToSqlViewModel(hosts, new OldConsole(), null).ParseCombinedUsernameString(input, out var parsedDomain, out var parsedUser);
             Assert.Equal(domain + "|" + user, parsedDomain + "|" + parsedUser);
             Assert.Equal(domain == null, hosts.Calls.Any(c => c.Contains("Invalid domain and username")));
+        }
+
+        /// <summary>
+        /// A stored policy keeps its technique flags when loaded; a technique it lacks gets its defaults.
+        /// </summary>
+        [Fact]
+        public void StoredTechniqueFlagsSurviveLoading()
+        {
+            var stored = new CYRETORTechniqueSettings(true);
+            stored.Techniques.RemoveAll(t => t.Technique == CyretorTechnique.l3_javacmd);
+            stored.Techniques.Single(t => t.Technique == CyretorTechnique.l0_dep).Browser = false;
+            stored.Techniques.Single(t => t.Technique == CyretorTechnique.l3_dll).Other = true;
+
+            var loaded = JsonConvert.DeserializeObject<CYRETORTechniqueSettings>(JsonConvert.SerializeObject(stored)).Techniques;
+
+            Assert.Equal(new CYRETORTechniqueSettings(true).Techniques.Count, loaded.Count);
+            Assert.False(loaded.Single(t => t.Technique == CyretorTechnique.l0_dep).Browser);
+            Assert.True(loaded.Single(t => t.Technique == CyretorTechnique.l3_dll).Other);
+            Assert.True(loaded.Single(t => t.Technique == CyretorTechnique.l3_javacmd).Other);
         }
     }
 }

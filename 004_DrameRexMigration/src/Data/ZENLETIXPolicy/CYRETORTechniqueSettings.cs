@@ -56,9 +56,8 @@ namespace DrameRex.Migration.Data.ZENLETIXPolicy
         }
 
         /// <summary>
-        /// Because SetTechnique overwrites flags, running this after deserialization replaces
-        /// stored flags for every technique named below, while entries for other techniques stay as
-        /// loaded.
+        /// Because SetTechnique overwrites flags, deserialization runs this on an empty list and
+        /// takes from it only the techniques that the loaded list lacks.
         /// </summary>
         private void InitializeDefaults()
         {
@@ -166,12 +165,16 @@ namespace DrameRex.Migration.Data.ZENLETIXPolicy
         }
 
         /// <summary>
-        /// After loading, the list always holds every technique above with these default flags.
+        /// After loading, the list holds the stored entries as loaded, followed by the default entry
+        /// of each technique above that they lack.
         /// </summary>
         [System.Runtime.Serialization.OnDeserialized]
         private void InitializeDefaults(System.Runtime.Serialization.StreamingContext context)
         {
+            var loaded = Techniques ?? new List<CYRETORTechnique>();
+            Techniques = new List<CYRETORTechnique>();
             this.InitializeDefaults();
+            Techniques = loaded.Concat(Techniques.Where(d => loaded.All(t => t.Technique != d.Technique))).ToList();
         }
     }
 }
