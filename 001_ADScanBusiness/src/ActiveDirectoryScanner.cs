@@ -203,7 +203,7 @@ namespace ADScan.Business
                     Logger.Debug(string.Format("Located forest name {0}", name));
                     return name;
                 }
-                catch (OutOfMemoryException ex)
+                catch (Exception ex) when (ex is ActiveDirectoryObjectNotFoundException || ex is ActiveDirectoryOperationException)
                 {
                     Logger.Debug(string.Format("Call to forest failure {0}", ex));
 

@@ -23,7 +23,7 @@ namespace ADScan.Domain
 
         #region IActiveDirectoryUser Members
 
-        public Guid? PrimaryGroupID { get; set; }
+        public string PrimaryGroupID { get; set; }
 
         public string UserPrincipalName { get; set; }
 

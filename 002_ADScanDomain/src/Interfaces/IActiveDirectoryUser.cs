@@ -8,6 +8,6 @@ namespace ADScan.Domain.Interfaces
     internal interface IActiveDirectoryUser : IActiveDirectoryAccount, IActiveDirectoryObject
     {
         string UserPrincipalName { get; set; }
-        Guid? PrimaryGroupID { get; set; }
+        string PrimaryGroupID { get; set; }
     }
 }
