@@ -269,7 +269,10 @@ namespace EndpointAgentDeploymentTool.ViewModels
             rt.IsSelected = true;
 
             // Once added here, the background loop picks the batch up within about two seconds.
-            remoteBatches.Add(rt);
+            lock (syncLock)
+            {
+                remoteBatches.Add(rt);
+            }
 
             // This is the batch's own running task, so it finishes only when the scheduler has run
             // the whole batch.
@@ -321,7 +324,10 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
             var rt = new RemoteTaskViewModel(taskMachines, RemoteJobType.UnInstall, deploymentManager);
             rt.PropertyChanged += OnTaskPropertyChanged;
-            remoteBatches.Add(rt);
+            lock (syncLock)
+            {
+                remoteBatches.Add(rt);
+            }
 
             return rt.RunningTask;
         }
@@ -410,7 +416,10 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 rmTask.PropertyChanged -= OnTaskPropertyChanged;
             }
 
-            remoteBatches.Clear();
+            lock (syncLock)
+            {
+                remoteBatches.Clear();
+            }
             FireAllProperties();
         }
 
@@ -472,8 +481,10 @@ namespace EndpointAgentDeploymentTool.ViewModels
                         switch (rt.CurrentState)
                         {
                             case RemoteTaskState.Completed:
-                                if (remoteBatches.Contains(rt)) {
-                                    remoteBatches.Remove(rt);
+                                lock (syncLock) {
+                                    if (remoteBatches.Contains(rt)) {
+                                        remoteBatches.Remove(rt);
+                                    }
                                 }
                                 break;
                             default:
@@ -505,7 +516,10 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 while (!cancelToken.IsCancellationRequested) {
                     //skip this run if a task is already running or there isn't a task to run
                     if (this.currentlyRunningTask == null) {
-                        nextTask = remoteBatches.FirstOrDefault(r => r.CurrentState == RemoteTaskState.Queued);
+                        // The UI thread adds and removes batches while this loop reads them.
+                        lock (syncLock) {
+                            nextTask = remoteBatches.FirstOrDefault(r => r.CurrentState == RemoteTaskState.Queued);
+                        }
 
                         if (nextTask != null) {
                             this.currentlyRunningTask = nextTask;

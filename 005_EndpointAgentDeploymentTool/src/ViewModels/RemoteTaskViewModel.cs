@@ -205,7 +205,12 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
         private void handleTargetComplete()
         {
-            DblCompletion = calculateCurrentCompletion(); // update our completion %, and then inturrun we update the dependant property
+            // Counted and stored under one lock, so a target finishing at the same moment on
+            // another thread cannot leave an older, lower value behind.
+            lock (syncRoot)
+            {
+                DblCompletion = calculateCurrentCompletion(); // update our completion %, and then inturrun we update the dependant property
+            }
             // Completed is reached only once every target counts as complete.
             if (DblCompletion >= 1) // only call this out if we have finished
             {
@@ -382,10 +387,11 @@ namespace EndpointAgentDeploymentTool.ViewModels
                             }
                         });
                     }
-                    catch (TaskCanceledException)
+                    catch (OperationCanceledException)
                     {
                         Logger.Info("Cancelled");
                         CurrentState = RemoteTaskState.Completed;
+                        taskCompletion.TrySetCanceled();
                     }
                 });
 

@@ -279,11 +279,11 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
         public void CancelDeployment()
         {
-            // Started or unqueued targets only log a warning. The flags below are applied
-            // regardless.
+            // Started or unqueued targets only log a warning and keep their flags.
             if (this.IsInstalling || this.IsUninstalling || !this.IsQueued)
             {
                 Logger.Warn("Deployment can not be canceled after once it has begun.");
+                return;
             }
             // Requires Machine to be set.
             Logger.Info("Canceling deployment " + machine.HostName + ":" + machine.IPAddress);

@@ -140,6 +140,10 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
                     tasks.CancelMachines.Execute(null);
 
                     Assert.Equal(("Canceled", 1, 0), (queued.DeploymentStatus, tasks.CancelCount, tasks.QueuedCount));
+                    // A machine already installing is not cancelled.
+                    var running = tasks.FilteredEndpoints.First();
+                    running.CancelDeployment();
+                    Assert.Equal((true, 1), (running.IsInstalling, tasks.CancelCount));
                     silent.Stop();
                 }
             }
@@ -149,6 +153,26 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
             Assert.False(tasks.HasUnfinished);
             Assert.Equal(new[] { "Failed", "Canceled" }, tasks.FilteredEndpoints.Select(t => t.DeploymentStatus));
             Assert.False(File.Exists(record));
+        }
+
+        [Fact]
+        public async Task J15_ABatchStoppedByTheApplicationEndsCancelled()
+        {
+            await SignIn();
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            using (new LicensedSsh())
+            {
+                var batch = tasks.Deploy(credentials, new[] { Mac(((IPEndPoint)silent.LocalEndpoint).Port) });
+                using (await silent.AcceptTcpClientAsync())
+                {
+                    // The program closes while the batch waits for the Mac.
+                    cancel.Cancel();
+                    silent.Stop();
+                }
+
+                await Assert.ThrowsAsync<TaskCanceledException>(() => batch);
+            }
         }
     }
 }
