@@ -37,6 +37,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
             // The manager keeps a reference to this instance for as long as this handler stays
             // subscribed.
             this.deploymentManager.PropertyChanged += DeploymentManager_PropertyChanged;
+            // A manager that is already ready raises no further event, so its versions are read now.
+            DeploymentManager_PropertyChanged(deploymentManager, new PropertyChangedEventArgs("IsReady"));
 
             // These values come from the version resource of the executing assembly's file and are
             // read once. Their setters raise no change notification, so later assignments don't
@@ -56,9 +58,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
         private void DeploymentManager_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Installer versions are filled only when the manager raises "IsReady" while ready. If
-            // it was already ready before this constructor subscribed, no event arrives and the
-            // versions stay empty.
+            // Installer versions are filled only while the manager is ready: when it raises
+            // "IsReady", or at construction if it was ready already.
             if (e.PropertyName == "IsReady" &&
                 deploymentManager.IsReady)
             {

@@ -25,7 +25,7 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
     /// the console stand-in. This machine is installed with the local technique, the Mac stand-in
     /// (stubs/MacHost) over SSH behind the licence check; a Mac target that never answers holds its
     /// batch. (EndpointsViewModel's Install / Uninstall commands open the WPF Credentials dialog
-    /// first, so they start here.)
+    /// first, so they start here.) J24: the About screen opened once the installers are there.
     /// </summary>
     [Collection("MacHost")]
     public class DeployTests : IClassFixture<StandIns>, IDisposable
@@ -36,6 +36,7 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private readonly LoginViewModel login;
         private readonly MachineTasksViewModel tasks;
+        private readonly DeployTechniqueManager manager;
         private readonly Versions versions = new Versions();
         private readonly NetworkCredViewModel credentials = new NetworkCredViewModel { Username = "eatest", Password = StandIns.Secure("EaTest-Pass1") };
 
@@ -53,7 +54,8 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
 
             var console = new Console(cancel.Token);
             login = new LoginViewModel(ui, console, new OneViewService(cancel.Token, console), cancel.Token) { ApplicationHost = ui, NebulaUri = standIns.Console.ToString(), IsOneViewSignIn = false };
-            tasks = new MachineTasksViewModel(login, ui, new DeployTechniqueManager(console, versions, ui, cancel.Token), ui, cancel.Token);
+            manager = new DeployTechniqueManager(console, versions, ui, cancel.Token);
+            tasks = new MachineTasksViewModel(login, ui, manager, ui, cancel.Token);
         }
 
         public void Dispose() => cancel.Cancel();
@@ -173,6 +175,16 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
 
                 await Assert.ThrowsAsync<TaskCanceledException>(() => batch);
             }
+        }
+
+        [Fact]
+        public async Task J24_AboutOpenedAfterTheInstallersArrivedShowsTheirVersion()
+        {
+            await SignIn();
+            // Where the program's DnDSettings keeps the version the manager fetched.
+            Properties.Settings.Default.MsiInstallerVersion = versions.MsiInstallerVersion;
+
+            Assert.Equal("4.1.2", new AboutViewModel(manager).WinInstallerVersion);
         }
     }
 }
