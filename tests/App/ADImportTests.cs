@@ -40,9 +40,13 @@ namespace EndpointAgentDeploymentTool.Tests.App
         /// <summary>
         /// Corp { Sales { EMEA } }, Devices, Finance with a computer in Sales, EMEA and Devices;
         /// credentials other than the current user's need the password "right" (LDAP code 49).
+        /// The password "slow" holds the calling thread until the search is cancelled, and the
+        /// search fails a moment later.
         /// </summary>
         private class Directory : IActiveDirectoryScanner
         {
+            public readonly ManualResetEventSlim Waiting = new ManualResetEventSlim();
+
             private readonly List<IActiveDirectoryObject> objects = new List<IActiveDirectoryObject>
             {
                 new ActiveDirectoryDomain { NetBiosName = "CORP", DnsRoot = "corp.test", NCName = "DC=corp,DC=test" },
@@ -59,6 +63,13 @@ namespace EndpointAgentDeploymentTool.Tests.App
             public Task BeginGetObjectsInForestAsync<T>(CancellationToken token, Action<IList<T>> callback, int pageSize, NetworkCredential credentials = null)
                 where T : IActiveDirectoryObject, new()
             {
+                if (credentials?.Password == "slow")
+                {
+                    Waiting.Set();
+                    token.WaitHandle.WaitOne();
+                    return Task.Delay(50).ContinueWith(t => token.ThrowIfCancellationRequested());
+                }
+
                 if (credentials != null && credentials.Password != "right")
                 {
                     throw new LdapException(49, "The supplied credential is invalid.");
@@ -72,9 +83,9 @@ namespace EndpointAgentDeploymentTool.Tests.App
                 where T : IActiveDirectoryObject, new() => throw new NotSupportedException();
         }
 
-        private static ActiveDirectoryViewModel Screen(INebulaCommunication nebula, ImportHosts hosts)
+        private static ActiveDirectoryViewModel Screen(INebulaCommunication nebula, ImportHosts hosts, Directory directory = null, UiThread ui = null)
         {
-            return new ActiveDirectoryViewModel(new ActiveDirectoryService(new Directory()), new UiThread(), hosts, null, nebula, hosts, hosts, hosts, CancellationToken.None) { IsActiveView = true };
+            return new ActiveDirectoryViewModel(new ActiveDirectoryService(directory ?? new Directory()), ui ?? new UiThread(), hosts, null, nebula, hosts, hosts, hosts, CancellationToken.None) { IsActiveView = true };
         }
 
         private async Task<ActiveDirectoryViewModel> Loaded(ImportHosts hosts)
@@ -185,6 +196,23 @@ namespace EndpointAgentDeploymentTool.Tests.App
         }
 
         [Fact]
+        public async Task InitializeDuringALoadDropsThatLoad_NoErrorNoDuplicateGroups()
+        {
+            var directory = new Directory();
+            var ui = new UiThread();
+            var screen = Screen(await ImportHosts.SignIn(standIns), new ImportHosts(), directory, ui);
+            screen.ADActionPanelViewModel.Creds = new NetworkCredViewModel { Username = "CORP\\admin", Password = StandIns.Secure("slow") };
+            directory.Waiting.Wait();
+
+            // The user changes the credentials while the first load still waits for the directory.
+            screen.ADActionPanelViewModel.Creds = new NetworkCredViewModel { Username = "CORP\\admin", Password = StandIns.Secure("right") };
+            await ImportHosts.Until(() => !ui.Errors.IsEmpty);
+            await ImportHosts.Until(() => screen.IsReady);
+            Assert.Equal(new[] { "Corp", "Devices", "Finance" }, screen.OUs.Select(o => o.Name));
+            Assert.Equal(screen.NebulaGroups.Count, screen.NebulaGroups.Select(g => g.Id).Distinct().Count());
+        }
+
+        [Fact]
         public async Task OuSearchStepsThroughMatchesDepthFirstAndWraps()
         {
             var screen = await Loaded(new ImportHosts());
@@ -206,6 +234,37 @@ namespace EndpointAgentDeploymentTool.Tests.App
             search.SearchOU = "zz";
             await ImportHosts.Until(() => search.SearchIndexCounter == "0/0");
             Assert.False(search.SearchNextCommand.CanExecute(null));
+        }
+
+        [Fact]
+        public async Task OuSearchTextShortenedWhileAStepRunsLeavesNoMatchSelected()
+        {
+            var screen = await Loaded(new ImportHosts());
+            var search = screen.ADSearchViewModel;
+            var sales = Ou(screen, Sales);
+            var stepping = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var selected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The step for "es" pauses after expanding Sales, before it makes Sales the current match.
+            sales.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(OrganizationalUnit.IsExpanded)) { stepping.Set(); release.Wait(); }
+            };
+            search.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(search.CurrentSearchItem) && search.CurrentSearchItem == sales) selected.TrySetResult(true);
+            };
+
+            search.SearchOU = "es";
+            stepping.Wait();
+            var deleting = Task.Run(() => search.SearchOU = "e");
+            await Task.WhenAny(deleting, Task.Delay(500));
+            release.Set();
+            await selected.Task;
+            await deleting;
+
+            Assert.Null(search.CurrentSearchItem);
+            Assert.False(sales.IsSearchSelection);
         }
     }
 }

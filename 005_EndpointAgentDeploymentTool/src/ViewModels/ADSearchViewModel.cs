@@ -36,6 +36,11 @@ namespace EndpointAgentDeploymentTool.ViewModels
         private int searchSelectionStart;
         private int searchSelectionLength;
         private OrganizationalUnit currentSearchItem;
+        /// <summary>
+        /// Guards the results, the index and the current item, which the UI thread resets while a
+        /// search step runs on the thread pool.
+        /// </summary>
+        private readonly object searchLock = new object();
 
         public string SearchOU
         {
@@ -187,8 +192,11 @@ namespace EndpointAgentDeploymentTool.ViewModels
         {
             Logger.Debug("-----> Called Initialize");
             this.SearchOU = string.Empty;
-            this.searchResults = null;
-            this.currentSearchResultsIndex = -1;
+            lock (this.searchLock)
+            {
+                this.searchResults = null;
+                this.currentSearchResultsIndex = -1;
+            }
             this.IsSearchOUFocused = false;
             this.SearchNextEnabled = false;
             this.SearchPrevEnabled = false;
@@ -229,8 +237,11 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
         private void SearchTextEntry()
         {
-            this.CurrentSearchItem = null;
-            this.searchResults = null;
+            lock (this.searchLock)
+            {
+                this.CurrentSearchItem = null;
+                this.searchResults = null;
+            }
 
             if (this.searchOU.Length >= MinNumberCharsRequired)
             {
@@ -246,70 +257,90 @@ namespace EndpointAgentDeploymentTool.ViewModels
         {
             Logger.Debug("-----> Called GetPrevSearchItem");
             // Steps back with wrap-around: with 3 matches, index 0 moves to 2.
+            var results = this.searchResults;
             return System.Threading.Tasks.Task.Run(() =>
             {
-                if (this.searchResults != null && this.searchResults.Any())
+                lock (this.searchLock)
                 {
-                    this.currentSearchResultsIndex--;
-                    if (currentSearchResultsIndex < 0)
+                    // A step started for results that a newer text has since replaced does nothing.
+                    if (results != this.searchResults)
                     {
-                        this.currentSearchResultsIndex = this.searchResults.Count - 1;
+                        return;
                     }
 
-                    var item = this.searchResults[currentSearchResultsIndex];
-
-                    if (item != null) 
+                    if (this.searchResults != null && this.searchResults.Any())
                     {
-                        item.IsExpanded = true;
-                        this.CurrentSearchItem = item;
+                        this.currentSearchResultsIndex--;
+                        if (currentSearchResultsIndex < 0)
+                        {
+                            this.currentSearchResultsIndex = this.searchResults.Count - 1;
+                        }
+
+                        var item = this.searchResults[currentSearchResultsIndex];
+
+                        if (item != null) 
+                        {
+                            item.IsExpanded = true;
+                            this.CurrentSearchItem = item;
+                        }
                     }
+
+                    this.UpdateSearchNavigationControls();
                 }
-
-                this.UpdateSearchNavigationControls();
             });
         }
 
         private System.Threading.Tasks.Task GetNextSearchItem()
         {
             Logger.Debug("-----> Called GetNextSearchItem");
+            var results = this.searchResults;
             return System.Threading.Tasks.Task.Run(() =>
             {
-                // Results are built on the first step after the text changes. The index is then
-                // set to -1 so the increment below lands on the first match.
-                if (this.searchResults == null)
+                lock (this.searchLock)
                 {
-                    Logger.Debug("-----> Looking for " + this.SearchOU);
-                    this.searchResults = this.SearchTree(this.SearchOU, this.adViewModel.OUs);
-                    Logger.Debug($"-----> Total items found: '{this.searchResults.Count()}'");
-                    this.currentSearchResultsIndex = this.searchResults.Count();
-                    if (!this.searchResults.Any())
+                    // A step started for results that a newer text has since replaced does nothing.
+                    if (results != this.searchResults)
                     {
-                        this.searchResults = null;
+                        return;
                     }
 
-                    this.currentSearchResultsIndex = -1;
+                    // Results are built on the first step after the text changes. The index is then
+                    // set to -1 so the increment below lands on the first match.
+                    if (this.searchResults == null)
+                    {
+                        Logger.Debug("-----> Looking for " + this.SearchOU);
+                        this.searchResults = this.SearchTree(this.SearchOU, this.adViewModel.OUs);
+                        Logger.Debug($"-----> Total items found: '{this.searchResults.Count()}'");
+                        this.currentSearchResultsIndex = this.searchResults.Count();
+                        if (!this.searchResults.Any())
+                        {
+                            this.searchResults = null;
+                        }
+
+                        this.currentSearchResultsIndex = -1;
+                    }
+
+                    if (this.searchResults != null && this.searchResults.Any())
+                    {
+                        this.currentSearchResultsIndex++;
+                        // Wraps after the last match: with 3 matches, index 2 moves to 0.
+                        if (this.currentSearchResultsIndex >= this.searchResults.Count)
+                        {
+                            this.currentSearchResultsIndex = 0;
+                        }
+
+                        var item = this.searchResults[this.currentSearchResultsIndex];
+                        if (item != null)
+                        {
+                            // Visited matches are expanded and are not collapsed again when navigation
+                            // moves on.
+                            item.IsExpanded = true;
+                            this.CurrentSearchItem = item;
+                        }
+                    }
+
+                    this.UpdateSearchNavigationControls();
                 }
-
-                if (this.searchResults != null && this.searchResults.Any())
-                {
-                    this.currentSearchResultsIndex++;
-                    // Wraps after the last match: with 3 matches, index 2 moves to 0.
-                    if (this.currentSearchResultsIndex >= this.searchResults.Count)
-                    {
-                        this.currentSearchResultsIndex = 0;
-                    }
-
-                    var item = this.searchResults[this.currentSearchResultsIndex];
-                    if (item != null)
-                    {
-                        // Visited matches are expanded and are not collapsed again when navigation
-                        // moves on.
-                        item.IsExpanded = true;
-                        this.CurrentSearchItem = item;
-                    }
-                }
-
-                this.UpdateSearchNavigationControls();
             });
         }
 

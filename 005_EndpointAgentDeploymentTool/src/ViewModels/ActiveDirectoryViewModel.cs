@@ -724,6 +724,9 @@ namespace EndpointAgentDeploymentTool.ViewModels
 				ADSearchViewModel.Initialize();
 			}
 
+			// Each load keeps the token it started with, so once a later Initialize cancels it, it
+			// neither reports an error nor fills the new lists.
+			var token = this.linked.Token;
 			lastSync = Task.Run(() =>
 			{
 				// The body runs through the dispatcher, so the bound OUs and NebulaGroups
@@ -742,13 +745,17 @@ namespace EndpointAgentDeploymentTool.ViewModels
 							adService.NetworkCredentialsToUse = null;
 						}
 
-						DomainName = await adService.GetDomainName(linked.Token);
-						List<OrganizationalUnit> ous = await adService.RetrieveOrganizationalUnits(linked.Token);
+						DomainName = await adService.GetDomainName(token);
+						List<OrganizationalUnit> ous = await adService.RetrieveOrganizationalUnits(token);
 
 						//minor optimization
 						//get the endpoint/ou association from a different search
 						//so as to avoid re-iterating over all ous and their endpoints again
-						adComputers = await adService.RetrieveComputers(linked.Token);
+						adComputers = await adService.RetrieveComputers(token);
+						if (token.IsCancellationRequested)
+						{
+							return;
+						}
 						// Each computer carries the domain name read just before.
 						foreach (ADComputer computer in adComputers)
 						{
@@ -775,7 +782,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
 						IsADLoading = false;
 					}
-					catch (Exception ex)
+					catch (Exception ex) when (!token.IsCancellationRequested)
 					{
 						IsADInitError = true;
 						throw ex;
@@ -790,6 +797,10 @@ namespace EndpointAgentDeploymentTool.ViewModels
 					try
 					{
 						IEnumerable<NebulaGroup> groups = await this.nebulaCommunication.GetNebulaGroupTree();
+						if (token.IsCancellationRequested)
+						{
+							return;
+						}
 
 						foreach (NebulaGroup group in groups)
 						{
@@ -809,7 +820,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
 						IsNebulaLoading = false;
 					}
-					catch (Exception ex)
+					catch (Exception ex) when (!token.IsCancellationRequested)
 					{
 						IsNebulaInitError = true;
 						throw ex;
