@@ -73,8 +73,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 try
                 {
                     // An authentication failure gets its own message, and any other failure of the
-                    // domain lookup is reported as a network problem. Both paths end loading with
-                    // OUs empty.
+                    // domain lookup is reported as a network problem, as is a failure to retrieve
+                    // the units below. These paths end loading with OUs empty.
                     DomainName = await this.adService.GetDomainName(cancelToken);
                 }
                 catch (AuthenticationException)
@@ -90,9 +90,17 @@ namespace EndpointAgentDeploymentTool.ViewModels
                     return;
                 }
 
-                foreach (var ou in await this.adService.RetrieveOrganizationalUnits(cancelToken))
+                try
                 {
-                    this.OUs.Add(ou);
+                    foreach (var ou in await this.adService.RetrieveOrganizationalUnits(cancelToken))
+                    {
+                        // The view is bound to OUs, so units are added on the UI dispatcher.
+                        System.Windows.Application.Current.Dispatcher.Invoke(() => this.OUs.Add(ou));
+                    }
+                }
+                catch (Exception)
+                {
+                    ShowMessageBox("Active directory domain controller could not be contacted. Please check your network settings.", "Network error");
                 }
 
                 this.IsLoading = false;
