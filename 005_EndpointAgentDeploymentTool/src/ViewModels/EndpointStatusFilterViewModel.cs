@@ -75,7 +75,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
                         case EndpointStatus.Offline:
                             return machine.Machine.KnownToBeOnline != null && !machine.Machine.KnownToBeOnline.Value;
                         case EndpointStatus.Probing:
-                            return machine.Machine.IsProbing && machine.Machine.KnownToBeOnline == null;
+                            return !machine.IsCancelled && machine.Machine.IsProbing && machine.Machine.KnownToBeOnline == null;
                         case EndpointStatus.QueuedForProbing:
                             return !machine.IsCancelled && !machine.Machine.IsProbing && machine.Machine.KnownToBeOnline == null;
                         case EndpointStatus.Cancelled:

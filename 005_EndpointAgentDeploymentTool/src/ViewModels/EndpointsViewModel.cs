@@ -370,12 +370,13 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 FirePropertyChanged("AnyMachines");
             }
 
-            // The selection affects CanInstall, so the install button and its tooltip are
+            // The selection affects CanInstall, so the install button and both tooltips are
             // refreshed.
             if (e.PropertyName == "Selected")
             {
                 FirePropertyChanged("CanInstall");
                 FirePropertyChanged("InstallToolTip");
+                FirePropertyChanged("UninstallToolTip");
             }
         }
 

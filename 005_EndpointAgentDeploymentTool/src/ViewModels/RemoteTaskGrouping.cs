@@ -45,8 +45,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
 
         public RemoteTaskGrouping()
         {
+            // The setter attaches the collection handler.
             Children = new ObservableCollection<RemoteTaskViewModel>();
-            Children.CollectionChanged += OnChildrenChanged;
         }
 
         private void OnChildrenChanged(object sender, NotifyCollectionChangedEventArgs e)
