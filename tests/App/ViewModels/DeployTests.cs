@@ -25,7 +25,7 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
     /// the console stand-in. This machine is installed with the local technique, the Mac stand-in
     /// (stubs/MacHost) over SSH behind the licence check; a Mac target that never answers holds its
     /// batch. (EndpointsViewModel's Install / Uninstall commands open the WPF Credentials dialog
-    /// first, so they start here.)
+    /// first, so they start here.) J24: the About screen opened once the installers are there.
     /// </summary>
     [Collection("MacHost")]
     public class DeployTests : IClassFixture<StandIns>, IDisposable
@@ -36,6 +36,7 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private readonly LoginViewModel login;
         private readonly MachineTasksViewModel tasks;
+        private readonly DeployTechniqueManager manager;
         private readonly Versions versions = new Versions();
         private readonly NetworkCredViewModel credentials = new NetworkCredViewModel { Username = "eatest", Password = StandIns.Secure("EaTest-Pass1") };
 
@@ -53,7 +54,8 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
 
             var console = new Console(cancel.Token);
             login = new LoginViewModel(ui, console, new OneViewService(cancel.Token, console), cancel.Token) { ApplicationHost = ui, NebulaUri = standIns.Console.ToString(), IsOneViewSignIn = false };
-            tasks = new MachineTasksViewModel(login, ui, new DeployTechniqueManager(console, versions, ui, cancel.Token), ui, cancel.Token);
+            manager = new DeployTechniqueManager(console, versions, ui, cancel.Token);
+            tasks = new MachineTasksViewModel(login, ui, manager, ui, cancel.Token);
         }
 
         public void Dispose() => cancel.Cancel();
@@ -140,6 +142,10 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
                     tasks.CancelMachines.Execute(null);
 
                     Assert.Equal(("Canceled", 1, 0), (queued.DeploymentStatus, tasks.CancelCount, tasks.QueuedCount));
+                    // A machine already installing is not cancelled.
+                    var running = tasks.FilteredEndpoints.First();
+                    running.CancelDeployment();
+                    Assert.Equal((true, 1), (running.IsInstalling, tasks.CancelCount));
                     silent.Stop();
                 }
             }
@@ -149,6 +155,36 @@ namespace EndpointAgentDeploymentTool.Tests.App.ViewModels
             Assert.False(tasks.HasUnfinished);
             Assert.Equal(new[] { "Failed", "Canceled" }, tasks.FilteredEndpoints.Select(t => t.DeploymentStatus));
             Assert.False(File.Exists(record));
+        }
+
+        [Fact]
+        public async Task J15_ABatchStoppedByTheApplicationEndsCancelled()
+        {
+            await SignIn();
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            using (new LicensedSsh())
+            {
+                var batch = tasks.Deploy(credentials, new[] { Mac(((IPEndPoint)silent.LocalEndpoint).Port) });
+                using (await silent.AcceptTcpClientAsync())
+                {
+                    // The program closes while the batch waits for the Mac.
+                    cancel.Cancel();
+                    silent.Stop();
+                }
+
+                await Assert.ThrowsAsync<TaskCanceledException>(() => batch);
+            }
+        }
+
+        [Fact]
+        public async Task J24_AboutOpenedAfterTheInstallersArrivedShowsTheirVersion()
+        {
+            await SignIn();
+            // Where the program's DnDSettings keeps the version the manager fetched.
+            Properties.Settings.Default.MsiInstallerVersion = versions.MsiInstallerVersion;
+
+            Assert.Equal("4.1.2", new AboutViewModel(manager).WinInstallerVersion);
         }
     }
 }
