@@ -474,8 +474,9 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 // Remove the task from RemoteBatches collection since it is completed
                 if (e.PropertyName.Equals(@"CurrentState"))
                 {
-                    // Invoke is synchronous, so the removal has finished before FireAllProperties
-                    // below runs.
+                    // On the UI thread Invoke runs the removal at once; from a worker thread the
+                    // application's dispatcher posts it, so this lock is never held while waiting
+                    // for the UI thread and FireAllProperties below may run first.
                     dispatcher.Invoke(new Action(() =>
                     {
                         switch (rt.CurrentState)
