@@ -7,10 +7,8 @@ namespace DrameRex.Business
     using Microsoft.Win32.SafeHandles;
     using Domain;
     using System.Net;
-    using Core.Domain;
     using global::Common.Logging;
     using System.Management;
-    using Remotely.Core;
     using System.ServiceProcess;
 
     #region Base Authentication Class for Client Access ==============================================================

@@ -7,10 +7,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Common.Logging;
-using DrameRex.Authentication;
 using DrameRex.Business.Services;
 using DrameRex.Domain;
-using DrameRex.Domain.Authentication;
 
 namespace DrameRex.Business.Entities
 {

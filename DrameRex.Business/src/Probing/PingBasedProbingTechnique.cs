@@ -1,6 +1,5 @@
 using Common.Logging;
 using DrameRex.Domain;
-using DrameRex.Domain.Probes;
 using System;
 using System.Linq;
 using System.Net;

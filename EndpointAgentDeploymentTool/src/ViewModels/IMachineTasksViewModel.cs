@@ -3,7 +3,6 @@ using System.ComponentModel;
 
 using System.Collections.ObjectModel;
 
-using DrameRex.Domain.Beacon;
 
 namespace EndpointAgentDeploymentTool.ViewModels
 {

@@ -1,6 +1,5 @@
 using DrameRex.Domain;
 using DrameRex.Domain.Enums;
-using DrameRex.Domain.Helpers;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

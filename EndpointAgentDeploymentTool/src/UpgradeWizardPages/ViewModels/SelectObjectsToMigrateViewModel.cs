@@ -1,5 +1,4 @@
 using Common.Logging;
-using DrameRex.Business.TenantsAndModules;
 using DrameRex.Domain;
 using DrameRex.Migration.Data;
 using DrameRex.Migration.Data.Connectivity;
