@@ -331,7 +331,7 @@ namespace ADScan.Business
                             GetSearchRoot(newLdapConnection, rootDse),
                             filter,
                             SearchScope.Subtree,
-                            attributesList.ToArray())
+                            attributesList)
                         {
                             RequestId = Guid.NewGuid().ToString(), TypesOnly = false, Aliases = DereferenceAlias.Never, TimeLimit = TimeSpan.FromMinutes(1), Controls = { pageResultRequestControl, showDeletedControl, new SearchOptionsControl(SearchOption.PhantomRoot) }
                         };
@@ -465,7 +465,7 @@ namespace ADScan.Business
             // attributes are requested.
             var searchRequest = new SearchRequest(
                 null,
-                $"({"objectClass"}=*)",
+                "(objectClass=*)",
                 SearchScope.Base,
                 new[] { "configurationNamingContext", "defaultNamingContext", "rootDomainNamingContext" });
             var response = conn.SendRequest(searchRequest) as SearchResponse;
