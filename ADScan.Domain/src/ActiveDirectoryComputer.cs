@@ -47,7 +47,7 @@ namespace ADScan.Domain
 
         public DateTime? LastLogon { get; set; }
 
-        private IList<IPAddress> LazyIPAddresses => new Lazy<IList<IPAddress>>(() => GetIPAddresses(Name).ToList()).Value;
+        private IList<IPAddress> ResolvedIPAddresses => GetIPAddresses(Name);
 
         public string UserPrincipalName { get; set; }
 
@@ -58,7 +58,7 @@ namespace ADScan.Domain
                 // The first read resolves and stores the result. An empty list from a failed
                 // lookup is stored too, so it is not retried.
                 if (_sourceMachineIPAddresses == null)
-                    _sourceMachineIPAddresses = LazyIPAddresses;
+                    _sourceMachineIPAddresses = ResolvedIPAddresses;
                 return _sourceMachineIPAddresses;
             }
             // The value must not be null, because ToList throws on it.
@@ -75,9 +75,8 @@ namespace ADScan.Domain
         {
             get
             {                
-                IPAddress ip = null;
-                if (LazyIPAddresses.Any()) ip = LazyIPAddresses[LazyIPAddresses.Count - 1];
-                return ip;
+                if (ResolvedIPAddresses.Any()) return ResolvedIPAddresses[ResolvedIPAddresses.Count - 1];
+                return null;
             }
         }
 

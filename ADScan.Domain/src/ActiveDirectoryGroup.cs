@@ -59,12 +59,9 @@ namespace ADScan.Domain
         {
             get
             {
-                IReadOnlyCollection<string> members = null;
                 if (_members != null)
-                    members = _members.AsReadOnly();
-                else
-                    members = new List<string>().AsReadOnly();
-                return members;
+                    return _members.AsReadOnly();
+                return new List<string>().AsReadOnly();
             }
         }
 

@@ -93,7 +93,7 @@ namespace ADScan.Domain
                                     }
                                     catch (Exception ex)
                                     {
-                                        Logger.Warn(String.Format("Unable to parse Security id \"{0}\"", propertyValue) + $". Length = {((byte[])propertyValue).Length}. {ex}");
+                                        Logger.Warn(String.Format("Unable to parse Security id \"{0}\". Length = {1}. {2}", propertyValue, ((byte[])propertyValue).Length, ex));
                                         propertyValue = null;
                                     }
                                 }
