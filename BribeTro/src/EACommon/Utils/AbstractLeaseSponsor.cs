@@ -29,7 +29,7 @@ namespace EACommon.Utils
             // Objects with an unlimited lifetime have no lease, so nothing is registered for them.
             if (lease != null)
             {
-                lease.Register(this as ISponsor);
+                lease.Register(this);
             }
         }
 
@@ -49,7 +49,7 @@ namespace EACommon.Utils
 
             if (lease != null)
             {
-                lease.Unregister(this as ISponsor);
+                lease.Unregister(this);
             }
 
         }
