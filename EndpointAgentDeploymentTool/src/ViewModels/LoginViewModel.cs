@@ -660,8 +660,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
                             Is2FARequired = false;
                             DisplayName = oneViewService.GetLoggedInUser();
                             //Bind customer data to OneView object 
-                            var result2 = await this.oneViewService.DownloadCustomersData();
-                            if (result2)
+                            var customersDownloaded = await this.oneViewService.DownloadCustomersData();
+                            if (customersDownloaded)
                             {
                                 //A customer is required for future communication
                                 this.nebulaCommunication.SetNebulaUri(NebulaUri);
