@@ -834,7 +834,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
             {
                 // A 404 gets its own warning; every other HTTP code goes through the generic reset
                 // error.
-                if (http.GetHttpCode() == 404)
+                if (http.GetHttpCode() == (int)HttpStatusCode.NotFound)
                 {
                     this.messageBox.Alert(TranslationService.GetValue("LoginErrorNotFound"), TranslationService.GetValue("Warning"));
                 }
