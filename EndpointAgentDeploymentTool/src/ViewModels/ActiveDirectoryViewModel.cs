@@ -581,7 +581,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
 				catch (Exception ex)
 				{
 					error = true;
-					Logger.Error($"Error creating groups", ex);
+					Logger.Error("Error creating groups", ex);
 				}
 			}
 			return error;
