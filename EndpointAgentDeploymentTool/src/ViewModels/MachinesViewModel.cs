@@ -512,7 +512,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 // whose result would shift as host names and IPs change.
                 foreach (var match in matches.ToList())
                 {
-                    match.PropertyChanged -= T_PropertyChanged;
+                    match.PropertyChanged -= Machine_PropertyChanged;
                     try
                     {
                         Logger.Info($"Merging {match.Machine} with {machine}");
@@ -558,7 +558,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
                     finally
                     {
                         // Restored in finally so the handler comes back even if the merge throws.
-                        match.PropertyChanged += T_PropertyChanged;
+                        match.PropertyChanged += Machine_PropertyChanged;
                     }
                 }
 
@@ -572,13 +572,13 @@ namespace EndpointAgentDeploymentTool.ViewModels
         /// </summary>
         private bool MatchAndMerge(EndpointMachineViewModel tvm)
         {
-            tvm.PropertyChanged -= T_PropertyChanged; //Remove event
+            tvm.PropertyChanged -= Machine_PropertyChanged; //Remove event
             if (MatchAndMerge(tvm.Machine))
             {
                 Machines.Remove(tvm);
                 return true;
             }
-            tvm.PropertyChanged += T_PropertyChanged; //Add event back
+            tvm.PropertyChanged += Machine_PropertyChanged; //Add event back
             return false;
         }
         /// <summary>
@@ -615,14 +615,14 @@ namespace EndpointAgentDeploymentTool.ViewModels
             {
                 foreach (EndpointMachineViewModel newMachine in e.NewItems)
                 {
-                    newMachine.PropertyChanged += T_PropertyChanged;
+                    newMachine.PropertyChanged += Machine_PropertyChanged;
                 }
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)
             {
                 foreach (EndpointMachineViewModel oldMachine in e.OldItems)
                 {
-                    oldMachine.PropertyChanged -= T_PropertyChanged;
+                    oldMachine.PropertyChanged -= Machine_PropertyChanged;
                 }
             }
             FirePropertyChanged("Selected");
@@ -636,7 +636,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
         /// Any row property may affect HasUninstallableMachines, so it is raised for every change.
         /// Selected and AllChecked are raised only for IsSelected.
         /// </summary>
-        private void T_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Machine_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "IsSelected")
             {
