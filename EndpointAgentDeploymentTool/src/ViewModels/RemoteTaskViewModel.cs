@@ -51,7 +51,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
         {
             this.deploymentManager = deploymentManager;
             synchronizedTargetBatch = new List<TargetMachineViewModel>(workBatchofRemoteTargets);
-            synchronizedTargetBatch.ToList().ForEach(a => a.PropertyChanged += A_PropertyChanged);
+            synchronizedTargetBatch.ToList().ForEach(target => target.PropertyChanged += Target_PropertyChanged);
             jobType = remoteJobType;
             // Short time, job type and target count. For example, "3:15 PM-Install-12" under a US
             // culture; the time format follows the current culture.
@@ -184,7 +184,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
         /// Reacts only when a target becomes complete or starts installing or uninstalling. Flags
         /// turning false are ignored.
         /// </summary>
-        private void A_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void Target_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName.Equals("IsComplete", StringComparison.InvariantCultureIgnoreCase)
                 && (sender as TargetMachineViewModel).IsComplete)
@@ -263,14 +263,14 @@ namespace EndpointAgentDeploymentTool.ViewModels
             {
                 // add copy's in to the last state for restore
                 lastState = new ConcurrentDictionary<TargetMachineViewModel, TargetMachineViewModel>();
-                synchronizedTargetBatch.ToList().ForEach(a =>
+                synchronizedTargetBatch.ToList().ForEach(target =>
                 {
                     // Snapshot taken before the flags below are changed.
-                    lastState.TryAdd((TargetMachineViewModel)a.Clone(), a);
-                    a.DeploymentMessage = "Canceled";
-                    a.IsInstalling = false;
-                    a.IsUninstalling = false;
-                    a.IsCanceled = true;
+                    lastState.TryAdd((TargetMachineViewModel)target.Clone(), target);
+                    target.DeploymentMessage = "Canceled";
+                    target.IsInstalling = false;
+                    target.IsUninstalling = false;
+                    target.IsCanceled = true;
                 });
                 // Forces 100% at once. Later completion events recompute the value from the actual
                 // count.
