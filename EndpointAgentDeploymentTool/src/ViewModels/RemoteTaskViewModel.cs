@@ -320,7 +320,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
                                 // still marks them complete so they count toward completion.
                                 if (!tvm.IsCanceled) // this may have been proactively cancelled by user interaction
                                 {
-                                    ITargetMachine t = tvm.Machine;
+                                    ITargetMachine machine = tvm.Machine;
                                     Task<RemoteTechniqueResult> taskRun = null;
                                     if (jobType == RemoteJobType.UnInstall)
                                     {
@@ -329,13 +329,13 @@ namespace EndpointAgentDeploymentTool.ViewModels
                                         // counts as queued. That means the task handler's
                                         // CanCancel check still includes it.
                                         tvm.IsQueued = false;
-                                        taskRun = deploymentManager.TryUninstallFromTarget(t, cancelToken);
+                                        taskRun = deploymentManager.TryUninstallFromTarget(machine, cancelToken);
                                     }
                                     else
                                     {
                                         tvm.IsInstalling = true;
                                         tvm.IsQueued = false;
-                                        taskRun = deploymentManager.TryDeployToTarget(t, cancelToken);
+                                        taskRun = deploymentManager.TryDeployToTarget(machine, cancelToken);
                                     }
                                     RemoteTechniqueResult res = null;
                                     try
