@@ -111,14 +111,14 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 // earlier file for that machine, then opens it with the default application.
                 if (!string.IsNullOrWhiteSpace(this.ExtendedMessage))
                 {
-                    string machine = this.machine.HostName ?? this.machine.IPAddress;
+                    string machineName = this.machine.HostName ?? this.machine.IPAddress;
                     // Host name is preferred with the IP address as fallback. Invalid file-name
                     // characters become '_', so "a:b" gives "a_b.log".
                     foreach (var inValidChar in Path.GetInvalidFileNameChars()) 
                     { 
-                        machine = machine.Replace(inValidChar, '_'); 
+                        machineName = machineName.Replace(inValidChar, '_'); 
                     }
-                    string logName = machine + ".log";
+                    string logName = machineName + ".log";
                     string fullFilePath = Path.Combine(DrameRex.Business.Common.LogDirectory, logName);
                     using (StreamWriter streamWriter = new StreamWriter(File.Create(fullFilePath)))
                     {
