@@ -78,7 +78,6 @@ namespace EndpointAgentDeploymentTool.ViewModels
         {
             get
             {
-                string result = null;
                 string domain = null;
                 string username = null;
 
@@ -97,9 +96,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
                     domain = machine.RemoteAdminCredentials.Domain;
                     username = machine.RemoteAdminCredentials.UserName;
                 }
-                result = (String.IsNullOrWhiteSpace(domain) ? String.Empty : domain + "\\") + username;
-
-                return result;
+                return (String.IsNullOrWhiteSpace(domain) ? String.Empty : domain + "\\") + username;
             }
         }
 
