@@ -216,7 +216,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 popUp = true;
                 var machinesWithSelectedSyslogProxy = machinesModel.GetSelectedSyslogProxyMachines().ToList();
                 var errorMachineNamesString = new StringBuilder();
-                var isPluralErrorMesage = string.Empty;
+                var pluralSuffix = string.Empty;
                 
                 if (machinesWithSelectedSyslogProxy.Count() == 1)
                     errorMachineNamesString.Append(machinesWithSelectedSyslogProxy[0].Machine.HostName);
@@ -225,10 +225,10 @@ namespace EndpointAgentDeploymentTool.ViewModels
                     errorMachineNamesString.Append(Environment.NewLine);
                     foreach (var machine in machinesWithSelectedSyslogProxy)
                         errorMachineNamesString.Append(machine.Machine.HostName + Environment.NewLine);
-                    isPluralErrorMesage = "s";
+                    pluralSuffix = "s";
                 }    
                 
-                messageBox.Alert(string.Format("Unable to remove {0} Syslog Communication Endpoint{1}", errorMachineNamesString, isPluralErrorMesage), "Error");                
+                messageBox.Alert(string.Format("Unable to remove {0} Syslog Communication Endpoint{1}", errorMachineNamesString, pluralSuffix), "Error");                
             }
             return popUp;
         }
