@@ -74,9 +74,9 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 UseProxy = false
             };
 
-            var probeHost = new Credentials(this.creds);
+            var dialog = new Credentials(this.creds);
 
-            var dialogResult = this.dialogHost.ShowDialog(probeHost);
+            var dialogResult = this.dialogHost.ShowDialog(dialog);
 
             if (!dialogResult.GetValueOrDefault() || string.IsNullOrEmpty(this.creds.Username))
             {
