@@ -596,8 +596,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
                 OriginalString = expression
             };
 
-            var isMachineNameValid2 = returnValue.IsMachineNameValid;
-            Logger.Info(f => f($"Expression {expression} is valid: {isMachineNameValid2}"));
+            var isFallbackNameValid = returnValue.IsMachineNameValid;
+            Logger.Info(f => f($"Expression {expression} is valid: {isFallbackNameValid}"));
             return returnValue;
         }
         public void AddCriteria(string expression)
