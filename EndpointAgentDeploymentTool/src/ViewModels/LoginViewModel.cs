@@ -660,8 +660,8 @@ namespace EndpointAgentDeploymentTool.ViewModels
                             Is2FARequired = false;
                             DisplayName = oneViewService.GetLoggedInUser();
                             //Bind customer data to OneView object 
-                            var result2 = await this.oneViewService.DownloadCustomersData();
-                            if (result2)
+                            var customersDownloaded = await this.oneViewService.DownloadCustomersData();
+                            if (customersDownloaded)
                             {
                                 //A customer is required for future communication
                                 this.nebulaCommunication.SetNebulaUri(NebulaUri);
@@ -834,7 +834,7 @@ namespace EndpointAgentDeploymentTool.ViewModels
             {
                 // A 404 gets its own warning; every other HTTP code goes through the generic reset
                 // error.
-                if (http.GetHttpCode() == 404)
+                if (http.GetHttpCode() == (int)HttpStatusCode.NotFound)
                 {
                     this.messageBox.Alert(TranslationService.GetValue("LoginErrorNotFound"), TranslationService.GetValue("Warning"));
                 }
