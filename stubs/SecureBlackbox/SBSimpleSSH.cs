@@ -16,7 +16,11 @@ namespace SBSimpleSSH
     /// </summary>
     public class TElSimpleSSHClient : TElSSHClientBase
     {
+        private static readonly TimeSpan EndingCommandWait = TimeSpan.FromSeconds(2);
+
         private ShellStream terminal;
+
+        private Thread terminalReader;
 
         /// <summary>Text written by the running command.</summary>
         public event TSSHTextEvent OnReceive;
@@ -38,8 +42,8 @@ namespace SBSimpleSSH
             EndCommand();
             var stream = ((SshClient)Client).CreateShellStream("vt100", 1000, 50, 0, 0, 65536);
             terminal = stream;
-            var reader = new Thread(() => ReadTerminal(stream)) { IsBackground = true };
-            reader.Start();
+            terminalReader = new Thread(() => ReadTerminal(stream)) { IsBackground = true };
+            terminalReader.Start();
             // The login shell leaves with the command's exit status, which closes the terminal.
             stream.Write(command.TrimEnd() + "; exit\n");
             stream.Flush();
@@ -81,7 +85,13 @@ namespace SBSimpleSSH
         {
             var stream = terminal;
             terminal = null;
-            stream?.Dispose();
+            // A command that has written its last output is about to close its terminal itself,
+            // and SSH.NET deadlocks when the terminal is disposed while the server closes it; so
+            // the terminal is disposed only when it is still open after a short wait.
+            if (stream != null && !terminalReader.Join(EndingCommandWait))
+            {
+                stream.Dispose();
+            }
         }
 
         /// <inheritdoc />
