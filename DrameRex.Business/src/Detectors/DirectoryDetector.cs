@@ -164,7 +164,7 @@ namespace DrameRex.Business.Detectors
                 // foundDirectory only changes the log text; both cases return false.
                 string endResult = foundDirectory ?
                 $"One or more search directory on \"{endPoint}\" was located but none matched the search pattern." :
-                $"Unable to locate the search directories";
+                "Unable to locate the search directories";
 
                 Logger.Debug(endResult);
 

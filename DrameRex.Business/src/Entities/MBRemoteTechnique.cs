@@ -193,7 +193,7 @@ namespace DrameRex.Business.Entities
             {
                 if (string.IsNullOrEmpty(targetMachine.HostName))
                 {
-                    var msg = $"No IP addresses or host name, so skipping install";
+                    var msg = "No IP addresses or host name, so skipping install";
                     errorOutput.WriteLine(msg); Logger.Warn("Target machine contains no ip addresses.");
                     return false;
                 }
