@@ -252,8 +252,8 @@ namespace DrameRex.Business.Entities
                 throw new ArgumentNullException(nameof(ipOrHost));
             }
             var installBatchFile = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.InstallBatchFile);
-            var bootstrapperFullXP = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFull);
-            var bootstrapperFullXPx86 = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFullXP);
+            var bootstrapperFull = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFull);
+            var bootstrapperFullXP = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFullXP);
 
             // Missing files are reported, but the run is still attempted.
             if (!File.Exists(installBatchFile))
@@ -262,14 +262,14 @@ namespace DrameRex.Business.Entities
                 errorOutput.WriteLine(msg);
                 Logger.Error(msg);
             }
-            if (!File.Exists(bootstrapperFullXP))
+            if (!File.Exists(bootstrapperFull))
             {
                 var msg = $"Ensure \"{GlobalStrings.BootStrapperFull}\" is in the RemotePush folder of the application";
                 errorOutput.WriteLine(msg);
                 Logger.Error(msg);
 
             }
-            if (!File.Exists(bootstrapperFullXPx86))
+            if (!File.Exists(bootstrapperFullXP))
             {
                 var msg = $"Ensure \"{GlobalStrings.BootStrapperFullXP}\" is in the RemotePush folder of the application";
                 errorOutput.WriteLine(msg);
@@ -295,7 +295,7 @@ namespace DrameRex.Business.Entities
                 AppStdOutput = output,
                 AppStdError = errorOutput,
                 CancelToken = cancelToken,
-                CopyFiles = new[] { installBatchFile, bootstrapperFullXP, bootstrapperFullXPx86 },
+                CopyFiles = new[] { installBatchFile, bootstrapperFull, bootstrapperFullXP },
                 LocalDataFolder = Common.RemotePushInstallDirectory,
                 MachineName = ipOrHost,
                 LogEnabled = true
