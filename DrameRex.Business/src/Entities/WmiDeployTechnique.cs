@@ -318,7 +318,7 @@ namespace DrameRex.Business.Entities
             string uncPathToMsiLog = string.Empty;
             bool ret = false;
 
-            string uncPath = string.Empty;
+            string message = string.Empty;
             // The install batch file and both bootstrapper builds must all exist locally, or the
             // copy throws.
             const int totalNumberOfFilesNecessaryForWmi = 3;
@@ -353,11 +353,11 @@ namespace DrameRex.Business.Entities
 
                 if (string.IsNullOrEmpty(hostName))
                 {
-                    uncPath =
+                    message =
                         $"{target} is not deployable by host name on fail-over from using ip addresses";
 
-                    output.WriteLine(uncPath);
-                    Logger.Warn(uncPath);
+                    output.WriteLine(message);
+                    Logger.Warn(message);
 
                     return false;
                 }
