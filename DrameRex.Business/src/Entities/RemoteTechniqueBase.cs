@@ -70,12 +70,12 @@ namespace DrameRex.Business.Entities
                     pr.BeginOutputReadLine();
                     pr.BeginErrorReadLine();
                     // convert and return a task that can be canceled and waits asynchronously
-                    var waiting = await this.WaitForExitAsync(pr, cancelToken);
+                    var exitCode = await this.WaitForExitAsync(pr, cancelToken);
                     if (!pr.HasExited)
                     {
                         this.exeOutput.Write("Process still running");
                     }
-                    if (pr.HasExited && waiting == 0)
+                    if (pr.HasExited && exitCode == 0)
                     {
                         retVal = true;
                     }
@@ -83,7 +83,7 @@ namespace DrameRex.Business.Entities
                     {
                         if (this.exeErrorOutput != null)
                         {
-                            this.exeErrorOutput.Write($"Returned exit code: {waiting}");
+                            this.exeErrorOutput.Write($"Returned exit code: {exitCode}");
                         }
                     }
                 }
