@@ -108,12 +108,12 @@ namespace DrameRex.Business.Detectors
             // first match.
             using var productCollection = searcher.Get();
             Logger.Debug($"Beginning check of {productCollection.Count} products on \"{endPoint}\"");
-            foreach (var service in productCollection)
+            foreach (var product in productCollection)
             {
-                Logger.Debug("Checking product \"" + (string)service["Name"] + "\" on \"" + endPoint + "\"");
+                Logger.Debug("Checking product \"" + (string)product["Name"] + "\" on \"" + endPoint + "\"");
 
                 // Case insensitive comparison
-                if (string.Equals((string)service["Name"], ProductToFind, StringComparison.InvariantCultureIgnoreCase))
+                if (string.Equals((string)product["Name"], ProductToFind, StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Current name -is- the product we are looking for
                     var details = "Located product \"" + ProductToFind + "\" on \"" + endPoint + "\"";
