@@ -247,8 +247,8 @@ namespace DrameRex.Business.Services
             {
                 // The id token is a JWT. Its middle segment holds the base64 JSON claims that
                 // include the name.
-                var sub = OneViewToken.Payload.IdToken;
-                string[] parts = sub.Split('.');
+                var idToken = OneViewToken.Payload.IdToken;
+                string[] parts = idToken.Split('.');
 
                 // Make sure the base64 encoding string has 4 string alignment with appropriate padding chars.
                 if (parts.Length == 3)
@@ -291,8 +291,8 @@ namespace DrameRex.Business.Services
             {
                 // A token that cannot be read, or that lacks three parts, counts as expired, and
                 // GetNebulaUserToken then regenerates it.
-                var expires = OneViewToken.Payload.AccessToken;
-                string[] parts = expires.Split('.');
+                var accessToken = OneViewToken.Payload.AccessToken;
+                string[] parts = accessToken.Split('.');
 
                 // Make sure the base64 encoding string has 4 string alignment with appropriate padding chars.
                 if (parts.Length == 3)
