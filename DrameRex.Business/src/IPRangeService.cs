@@ -81,8 +81,8 @@ namespace DrameRex.Business
 
                     foreach (IPAddress ip in IPNetwork.ListIPAddress(ipMegaRange))
                     {
-                        var nnn = IPNetwork.Parse(ip.ToString(), 32);
-                        if (nnn.CompareTo(ipStart_) >= 0 && nnn.CompareTo(ipEnd_) <= 0)
+                        var candidate = IPNetwork.Parse(ip.ToString(), 32);
+                        if (candidate.CompareTo(ipStart_) >= 0 && candidate.CompareTo(ipEnd_) <= 0)
                             lst.Add(ip);
                     }
 
