@@ -16,7 +16,7 @@ namespace DrameRex.Business.Probing
         private static readonly ILog Logger = LogManager.GetLogger("UdpProbingTechnique");
 
         // Byte Array containing a NetBIOS node status request, answered with the name table and adapter address of the machine
-        private static readonly byte[] bs = {
+        private static readonly byte[] nodeStatusRequest = {
                        0x00, 0x00, 0x00, 0x10, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00,
                        0x00, 0x20, 0x43, 0x4b, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41,
                        0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41, 0x41,
@@ -37,7 +37,7 @@ namespace DrameRex.Business.Probing
                 IPEndPoint ep = new IPEndPoint(ip, port);
                 try
                 {
-                    skt.SendTo(bs, bs.Length, SocketFlags.None, ep);
+                    skt.SendTo(nodeStatusRequest, nodeStatusRequest.Length, SocketFlags.None, ep);
                     EndPoint senderEP = new IPEndPoint(IPAddress.Any, 0);
                     dataReceived = skt.ReceiveFrom(bytes, ref senderEP);
                     if (dataReceived > 0)
@@ -57,7 +57,7 @@ namespace DrameRex.Business.Probing
         private BasicMachineInfo GetBasicMachineInfo(byte[] bytes, int receivedData)
         {
             byte[][] storageArray = new byte[18][];
-            int temporaryVariable = 0;
+            int macEntryIndex = 0;
             string computerName = string.Empty;
             string domain = string.Empty;
             string mac = string.Empty;
@@ -122,16 +122,16 @@ namespace DrameRex.Business.Probing
                         {
                             if ((Convert.ToString(storageArray[16][i], 16) == "0") && Convert.ToString(storageArray[17][i], 16) == "0")
                             {
-                                temporaryVariable = i;
+                                macEntryIndex = i;
                                 for (int s = 0; s < 6; s++)
                                 {
                                     if (s < 5)
                                     {
-                                        mac = mac + (Convert.ToString(storageArray[s][temporaryVariable], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture) + "-");
+                                        mac = mac + (Convert.ToString(storageArray[s][macEntryIndex], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture) + "-");
                                     }
                                     if (s == 5)
                                     {
-                                        mac = mac + (Convert.ToString(storageArray[s][temporaryVariable], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture));
+                                        mac = mac + (Convert.ToString(storageArray[s][macEntryIndex], 16).PadLeft(2, '0').ToUpper(CultureInfo.CurrentCulture));
                                     }
                                 }
                                 i = (receivedData - 56) / 18;
