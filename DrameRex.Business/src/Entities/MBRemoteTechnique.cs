@@ -102,8 +102,7 @@ namespace DrameRex.Business.Entities
             {
                 Logger.Error("Uninstall: MBRemote technique did not succeed for any of the ip addresses " +
                              $"of target machine: {target} to uninstall. Using host name: {target.HostName}");
-                var remoteExec = await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, tryUseTheHostName: true);
-                remoteStatus = remoteExec;
+                remoteStatus = await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, tryUseTheHostName: true);
             }
 
             return remoteStatus;
@@ -197,8 +196,7 @@ namespace DrameRex.Business.Entities
                     errorOutput.WriteLine(msg); Logger.Warn("Target machine contains no ip addresses.");
                     return false;
                 }
-                var mbRemote = await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
-                return mbRemote;
+                return await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
             }
             // Logs only the first address, although every address may be tried below.
             Logger.Info($"Attempting deploy to target with IP: {targetMachine.IPAddresses?.FirstOrDefault()}");
@@ -235,8 +233,7 @@ namespace DrameRex.Business.Entities
             {
                 Logger.Error("MBRemote technique did not succeed for any of the ip addresses of target " +
                              $"machine to perform remote install: {targetMachine}. Using host name: {targetMachine.HostName}");
-                var remoteExec = await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
-                remoteStatus = remoteExec;
+                remoteStatus = await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
             }
 
             return remoteStatus;
@@ -344,8 +341,7 @@ namespace DrameRex.Business.Entities
             {
                 throw new ArgumentNullException(nameof(target));
             }
-            var returnValue = await this.InstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
-            return returnValue;
+            return await this.InstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
         }
 
         /// <summary>
@@ -358,8 +354,7 @@ namespace DrameRex.Business.Entities
             {
                 throw new ArgumentNullException(nameof(target));
             }
-            var returnValue = await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
-            return returnValue;
+            return await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
         }
     }
 }
