@@ -528,9 +528,7 @@ namespace DrameRex.Business.NebulaCommunication
                 var response = await client.PostJsonAsync("api/v1/groups", content, cancelToken);
                 await response.EnsureSuccessStatusCodeAndReadBody();
 
-                var newGroupResponse = await response.DeserializeResponse<Group>();
-
-                return newGroupResponse;
+                return await response.DeserializeResponse<Group>();
             }
             catch (Exception e)
             {

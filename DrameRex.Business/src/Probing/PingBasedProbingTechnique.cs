@@ -65,8 +65,7 @@ namespace DrameRex.Business.Probing
             var options = new PingOptions(64, true);
             try
             {
-                var reply = await pingSender.SendPingAsync(hostNameorIPAddress, 500);
-                return reply;
+                return await pingSender.SendPingAsync(hostNameorIPAddress, 500);
             }
             catch (Exception e)
             {

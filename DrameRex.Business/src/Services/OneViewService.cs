@@ -350,8 +350,7 @@ namespace DrameRex.Business.Services
                 valuePtr = Marshal.SecureStringToGlobalAllocUnicode(secureString);
                 generalPassword = Marshal.PtrToStringUni(valuePtr);
 
-                var encodedPassword = Convert.ToBase64String(Encoding.ASCII.GetBytes(generalPassword));
-                return encodedPassword;
+                return Convert.ToBase64String(Encoding.ASCII.GetBytes(generalPassword));
             }
             finally
             {
