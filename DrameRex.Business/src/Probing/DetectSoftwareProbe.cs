@@ -45,7 +45,7 @@ namespace DrameRex.Business.Probing
                 isProtected = RunDetectors(machineToProbe.FQDN, cancelToken);
                 if (isProtected != null)
                 {
-                    machineToProbe.IsEndpointAgentDeployed = (bool)isProtected;
+                    machineToProbe.IsEndpointAgentDeployed = isProtected;
                     return;
                 }
             }
@@ -54,7 +54,7 @@ namespace DrameRex.Business.Probing
                 isProtected = RunDetectors(machineToProbe.HostName, cancelToken);
                 if (isProtected != null)
                 {
-                    machineToProbe.IsEndpointAgentDeployed = (bool)isProtected;
+                    machineToProbe.IsEndpointAgentDeployed = isProtected;
                     return;
                 }
             }
@@ -63,7 +63,7 @@ namespace DrameRex.Business.Probing
                 isProtected = DetectByIPAddresses(machineToProbe.IPAddresses, cancelToken);
                 if (isProtected != null)
                 {
-                    machineToProbe.IsEndpointAgentDeployed = (bool)isProtected;
+                    machineToProbe.IsEndpointAgentDeployed = isProtected;
                     return;
                 }
             }
