@@ -64,7 +64,7 @@ namespace DrameRex.Business {
         /// </summary>
         public static string BootStrapperFull {
             get {
-                // Returned by Common.InstallerName for X86BootStrapper. GetString yields null if
+                // Returned by Common.InstallerName for win_full. GetString yields null if
                 // the key is absent from the resources.
                 return ResourceManager.GetString("BootStrapperFull", resourceCulture);
             }
@@ -75,7 +75,7 @@ namespace DrameRex.Business {
         /// </summary>
         public static string BootStrapperFullXP {
             get {
-                // Returned by InstallerName for X86XPBootStrapper.
+                // Returned by InstallerName for win_xp_full.
                 return ResourceManager.GetString("BootStrapperFullXP", resourceCulture);
             }
         }
@@ -85,7 +85,7 @@ namespace DrameRex.Business {
         /// </summary>
         public static string BootstrapperMac {
             get {
-                // Returned by InstallerName for MacOS. The key's casing differs from
+                // Returned by InstallerName for mac_os. The key's casing differs from
                 // BootStrapperFull and must match the resource entry exactly.
                 return ResourceManager.GetString("BootstrapperMac", resourceCulture);
             }
@@ -170,7 +170,7 @@ namespace DrameRex.Business {
         /// </summary>
         public static string MSIInstaller {
             get {
-                // Returned by InstallerName for X86MSI.
+                // Returned by InstallerName for win_msi.
                 return ResourceManager.GetString("MSIInstaller", resourceCulture);
             }
         }
@@ -180,7 +180,7 @@ namespace DrameRex.Business {
         /// </summary>
         public static string MSIInstallerXP {
             get {
-                // Returned by InstallerName for X86XPMSI.
+                // Returned by InstallerName for win_xp_msi.
                 return ResourceManager.GetString("MSIInstallerXP", resourceCulture);
             }
         }
