@@ -102,8 +102,7 @@ namespace DrameRex.Business.Entities
             {
                 Logger.Error("Uninstall: MBRemote technique did not succeed for any of the ip addresses " +
                              $"of target machine: {target} to uninstall. Using host name: {target.HostName}");
-                var remoteExec = await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, tryUseTheHostName: true);
-                remoteStatus = remoteExec;
+                remoteStatus = await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, tryUseTheHostName: true);
             }
 
             return remoteStatus;
@@ -193,12 +192,11 @@ namespace DrameRex.Business.Entities
             {
                 if (string.IsNullOrEmpty(targetMachine.HostName))
                 {
-                    var msg = $"No IP addresses or host name, so skipping install";
+                    var msg = "No IP addresses or host name, so skipping install";
                     errorOutput.WriteLine(msg); Logger.Warn("Target machine contains no ip addresses.");
                     return false;
                 }
-                var mbRemote = await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
-                return mbRemote;
+                return await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
             }
             // Logs only the first address, although every address may be tried below.
             Logger.Info($"Attempting deploy to target with IP: {targetMachine.IPAddresses?.FirstOrDefault()}");
@@ -235,8 +233,7 @@ namespace DrameRex.Business.Entities
             {
                 Logger.Error("MBRemote technique did not succeed for any of the ip addresses of target " +
                              $"machine to perform remote install: {targetMachine}. Using host name: {targetMachine.HostName}");
-                var remoteExec = await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
-                remoteStatus = remoteExec;
+                remoteStatus = await this.InstallUsingMBRemote(targetMachine, cancelToken, output, errorOutput, tryUseTheHostName: true);
             }
 
             return remoteStatus;
@@ -252,8 +249,8 @@ namespace DrameRex.Business.Entities
                 throw new ArgumentNullException(nameof(ipOrHost));
             }
             var installBatchFile = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.InstallBatchFile);
-            var bootstrapperFullXP = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFull);
-            var bootstrapperFullXPx86 = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFullXP);
+            var bootstrapperFull = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFull);
+            var bootstrapperFullXP = Path.Combine(Common.RemotePushInstallDirectory, GlobalStrings.BootStrapperFullXP);
 
             // Missing files are reported, but the run is still attempted.
             if (!File.Exists(installBatchFile))
@@ -262,14 +259,14 @@ namespace DrameRex.Business.Entities
                 errorOutput.WriteLine(msg);
                 Logger.Error(msg);
             }
-            if (!File.Exists(bootstrapperFullXP))
+            if (!File.Exists(bootstrapperFull))
             {
                 var msg = $"Ensure \"{GlobalStrings.BootStrapperFull}\" is in the RemotePush folder of the application";
                 errorOutput.WriteLine(msg);
                 Logger.Error(msg);
 
             }
-            if (!File.Exists(bootstrapperFullXPx86))
+            if (!File.Exists(bootstrapperFullXP))
             {
                 var msg = $"Ensure \"{GlobalStrings.BootStrapperFullXP}\" is in the RemotePush folder of the application";
                 errorOutput.WriteLine(msg);
@@ -295,7 +292,7 @@ namespace DrameRex.Business.Entities
                 AppStdOutput = output,
                 AppStdError = errorOutput,
                 CancelToken = cancelToken,
-                CopyFiles = new[] { installBatchFile, bootstrapperFullXP, bootstrapperFullXPx86 },
+                CopyFiles = new[] { installBatchFile, bootstrapperFull, bootstrapperFullXP },
                 LocalDataFolder = Common.RemotePushInstallDirectory,
                 MachineName = ipOrHost,
                 LogEnabled = true
@@ -344,8 +341,7 @@ namespace DrameRex.Business.Entities
             {
                 throw new ArgumentNullException(nameof(target));
             }
-            var returnValue = await this.InstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
-            return returnValue;
+            return await this.InstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
         }
 
         /// <summary>
@@ -358,8 +354,7 @@ namespace DrameRex.Business.Entities
             {
                 throw new ArgumentNullException(nameof(target));
             }
-            var returnValue = await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
-            return returnValue;
+            return await this.UninstallUsingMBRemote(target, cancelToken, output, errorOutput, false);
         }
     }
 }
