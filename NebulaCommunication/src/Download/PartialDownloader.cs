@@ -348,7 +348,7 @@ namespace NebulaCommunication.Download
             }
             catch (Exception e)
             {
-                log.Warn($"Could not cleanup temp files", e);
+                log.Warn("Could not cleanup temp files", e);
             }
         }
     }

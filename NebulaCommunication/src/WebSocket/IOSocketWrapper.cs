@@ -137,32 +137,32 @@ namespace NebulaCommunication.WebSocket
             // action register
             socket.On(Socket.EVENT_MESSAGE, () =>
             {
-                log.Debug($"Socket message.");
+                log.Debug("Socket message.");
             });
 
             socket.On(Socket.EVENT_RECONNECT, () =>
             {
-                log.Debug($"Socket Reconnect.");
+                log.Debug("Socket Reconnect.");
             });
 
             socket.On(Socket.EVENT_RECONNECTING, () =>
             {
-                log.Debug($"Socket Reconnecting.");
+                log.Debug("Socket Reconnecting.");
             });
             socket.On(Socket.EVENT_RECONNECT_ATTEMPT, () =>
             {
-                log.Debug($"Socket Reconnect Attempt.");
+                log.Debug("Socket Reconnect Attempt.");
             });
 
             socket.On(Socket.EVENT_RECONNECT_ERROR, () =>
             {
-                log.Debug($"Socket Reconnect Error.");
+                log.Debug("Socket Reconnect Error.");
                 IsConnected = false;
             });
 
             socket.On(Socket.EVENT_RECONNECT_FAILED, () =>
             {
-                log.Debug($"Socket Reconnect Failed.");
+                log.Debug("Socket Reconnect Failed.");
             });
 
             // start the connection
