@@ -242,13 +242,13 @@ namespace NebulaCommunication.Download
                         // A single Read per request. BytesRead advances only by what that call
                         // returned, which may be less than a chunk, and the next range starts from
                         // there.
-                        var bR = streamToReadFrom.Read(buffer, 0, buffer.Length);
+                        var bytesRead = streamToReadFrom.Read(buffer, 0, buffer.Length);
                         //append the byte read
-                        data.BytesRead += bR;
+                        data.BytesRead += bytesRead;
 
                         // Appends at the end because the file already holds the earlier chunks.
                         fileToWriteTo.Seek(0, SeekOrigin.End);
-                        fileToWriteTo.Write(buffer, 0, bR);
+                        fileToWriteTo.Write(buffer, 0, bytesRead);
                         streamToReadFrom.Close();
                     }
                 }
