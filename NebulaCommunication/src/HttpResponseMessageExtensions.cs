@@ -15,8 +15,8 @@ namespace NebulaCommunication
         public static async Task<T> DeserializeResponse<T>(this HttpResponseMessage response)
         {
             await EnsureSuccessStatusCodeAndReadBody(response);
-            var s = await response.Content.ReadAsStringAsync();
-            return JsonConvert.DeserializeObject<T>(s);
+            var json = await response.Content.ReadAsStringAsync();
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
         public static async Task CopyToStream(

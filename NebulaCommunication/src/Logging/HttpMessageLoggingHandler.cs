@@ -64,9 +64,9 @@ namespace NebulaCommunication.Logging
             {
                 // Blocks until the content stream is available, because this method is synchronous
                 // until it hands off to the inner handler.
-                var t = request.Content.ReadAsStreamAsync();
-                t.Wait();
-                var stream = t.Result;
+                var streamTask = request.Content.ReadAsStreamAsync();
+                streamTask.Wait();
+                var stream = streamTask.Result;
                 // The reader is not disposed, because disposing it would close the stream the
                 // request still needs.
                 var reader = new StreamReader(stream);
