@@ -18,7 +18,7 @@ namespace NebulaCommunication
 
         HttpMessageHandler GetBaseHandler();
 
-        HttpMessageHandler GetBaseHandler(bool ignoreRedirect);
+        HttpMessageHandler GetBaseHandler(bool autoRedirect);
 
         /// <summary>
         /// AuthTokenRefreshHandler sends its refresh request through a client built here.
