@@ -69,18 +69,18 @@ namespace NebulaCommunication
             // A null pagingParams leaves the URI unchanged.
             if (pagingParams != null)
             {
-                var questionMark = "?";
+                var separator = "?";
 
                 // For example, "items" with StartIndex 20 and PageSize 50 becomes
                 // "items?start_index=20&page_size=50". "items?x=1" becomes
                 // "items?x=1&start_index=20&page_size=50".
                 if (requestUri.Contains("?"))
                 {
-                    questionMark = "&";
+                    separator = "&";
                 }
 
                 // start_index is always written, even when it is zero.
-                requestUri = requestUri + string.Format("{0}start_index={1}", questionMark, pagingParams.StartIndex);
+                requestUri = requestUri + string.Format("{0}start_index={1}", separator, pagingParams.StartIndex);
 
                 // A page size of zero or less is left out of the query.
                 if (pagingParams.PageSize > 0)
