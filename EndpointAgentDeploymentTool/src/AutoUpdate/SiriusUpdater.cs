@@ -2,7 +2,6 @@ using DrameRex.Domain;
 using EndpointAgentDeploymentTool.Properties;
 using EndpointAgentDeploymentTool.UIHelpers;
 using EndpointAgentDeploymentTool.ViewModels;
-using DrameRex.Domain;
 using System;
 using Sirius;
 using System.IO;
