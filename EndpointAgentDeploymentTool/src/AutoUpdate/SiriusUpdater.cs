@@ -204,7 +204,7 @@ namespace EndpointAgentDeploymentTool.AutoUpdate
 
                 Logger.Info($"Drive - {driveInfo.Name}; Available Free Space: {driveInfo.AvailableFreeSpace} bytes");
 
-                if(availableMegaBytes < (256))
+                if(availableMegaBytes < DrameRex.Business.Common.MinimumDriveSpaceMegaBytes)
                 {
                     errorCaption = "Drive Space Warning";
                     throw new Exception($"Available drive space of {availableMegaBytes} MB is not enough space on {driveInfo.Name} to download the update.");
