@@ -452,9 +452,8 @@ namespace EndpointAgentDeploymentTool
                 probingManager.SetSoftwareDetection(true, networkCredentials.Credentials);
             }
 
-            IPAddresses dialog = null;
             var viewModel = new IPAddressesViewModel(this.messageBox);
-            dialog = new IPAddresses(viewModel);
+            IPAddresses dialog = new IPAddresses(viewModel);
             if (dialogHost.ShowDialog(dialog).GetValueOrDefault())
             {
                 EndpointsModel.ExcludeAD();
@@ -823,7 +822,7 @@ namespace EndpointAgentDeploymentTool
                 else if (TryGetArgValue("-proxypassword", "=", arg, out value))
                 {
                     //for dev logging
-                    Logger.Info($"CLI ProxyPassword set");
+                    Logger.Info("CLI ProxyPassword set");
                     commandLineAction.ProxyPassword = new SecureString();
                     foreach (char c in value.ToCharArray())
                     {
