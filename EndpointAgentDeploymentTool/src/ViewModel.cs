@@ -616,7 +616,7 @@ namespace EndpointAgentDeploymentTool
                     IsBusy = false;
                 }
                 EndpointsModel.MachinesModel.Clear();
-            }).ContinueWith(a => this.ChangeScreen(CurrentScreenEnum.Discovery));
+            }).ContinueWith(task => this.ChangeScreen(CurrentScreenEnum.Discovery));
         }
         public void Cancel()
         {
@@ -644,23 +644,22 @@ namespace EndpointAgentDeploymentTool
                     IsBusy = false;
                 }
 
-                EndpointAgentDeploymentTool.ViewModels.EndpointMachineViewModel[] drainer = null;
-                drainer = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
+                EndpointMachineViewModel[] remaining = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
 
                 // Marks machines cancelled in repeated passes until a pass finds none left. Probes
                 // that are still winding down can add machines between passes.
                 do
                 {
-                    Logger.Info($"Cancelling {drainer.Count()} machine operations");
-                    foreach (var computer in drainer)
+                    Logger.Info($"Cancelling {remaining.Count()} machine operations");
+                    foreach (var computer in remaining)
                     {
                         computer.IsCancelled = true;
                     }
 
-                    drainer = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
-                } while (drainer.Any());
+                    remaining = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
+                } while (remaining.Any());
 
-            }).ContinueWith(a => this.messageBox.Alert("Current scan has cancelled", string.Empty));
+            }).ContinueWith(task => this.messageBox.Alert("Current scan has cancelled", string.Empty));
         }
 
         /// <summary>
