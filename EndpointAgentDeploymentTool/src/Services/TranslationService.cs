@@ -79,17 +79,17 @@ namespace EndpointAgentDeploymentTool.Services
                                 }
                                 // Spaces around both sides are trimmed: "OK = Bien" gives key "OK"
                                 // and value "Bien".
-                                string key2 = substrings[0].Trim();
+                                string lineKey = substrings[0].Trim();
                                 string value = substrings[1].Trim();
 
                                 // Keys missing from the defaults are ignored, so a file cannot add
                                 // new keys.
-                                if (Dictionary.ContainsKey(key2))
+                                if (Dictionary.ContainsKey(lineKey))
                                 {
                                     // An empty value keeps the English default.
                                     if (value.Length > 0)
                                     {
-                                        Dictionary[key2] = value;
+                                        Dictionary[lineKey] = value;
                                     }
                                 }
                             }
