@@ -390,13 +390,13 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
                 }
 
             }
-            catch (SqlException sq)
+            catch (SqlException sqlException)
             {
                 StringBuilder errorMessages = new StringBuilder();
                 // A SqlException can carry several errors, so all messages are kept, one per line.
-                for (int i = 0; i < sq.Errors.Count; i++)
+                for (int i = 0; i < sqlException.Errors.Count; i++)
                 {
-                    errorMessages.AppendLine(sq.Errors[i].Message);
+                    errorMessages.AppendLine(sqlException.Errors[i].Message);
                 }
                 Logger.Error($"Errors occurred {errorMessages.ToString()}");
                 connectionResult.Message = errorMessages.ToString();
@@ -447,8 +447,8 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
                 if (!result.IsSuccess)
                     return;
 
-                var db = await _sqlConnectivity.GetDatabases();
-                Databases = new ObservableCollection<string>(db);
+                var databaseNames = await _sqlConnectivity.GetDatabases();
+                Databases = new ObservableCollection<string>(databaseNames);
                 _doPopulateDatabase = false;
 
                 // With no saved catalog, a default name in the list wins. Otherwise the first
@@ -456,19 +456,19 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
                 // and then blocks CanProceed.
                 if (string.IsNullOrEmpty(Settings.Default.ZENLETIXCatalog)
                     &&
-                    (db.Contains(DefaultCatalogEmbedded) || db.Contains(DefaultCatalogExternal)))
+                    (databaseNames.Contains(DefaultCatalogEmbedded) || databaseNames.Contains(DefaultCatalogExternal)))
                 {
                     // Contains above needs an exact match, so First always finds an entry. It
                     // takes the first case-insensitive match, so for ["master","SCDB","scdb"] it
                     // picks "SCDB".
-                    InitialCatalog = db.Where(
+                    InitialCatalog = databaseNames.Where(
                         w =>
                             string.Compare(w, DefaultCatalogEmbedded, true) == 0 ||
                             string.Compare(w, DefaultCatalogExternal, true) == 0).First();
                 }
-                else if (db.Any())
+                else if (databaseNames.Any())
                 {
-                    InitialCatalog = db.First();
+                    InitialCatalog = databaseNames.First();
                 }
                 else
                 {
@@ -666,14 +666,14 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
             username = null;
             if(input?.Contains('\\') == true)
             {
-                var possicles = input.Split('\\');
-                if (possicles.Length != 2)
+                var parts = input.Split('\\');
+                if (parts.Length != 2)
                 {
                     _messageBox.Alert("Invalid domain and username: " + input, "Connect to SQL");
                     return;
                 }
-                domain = possicles[0] == "." ? Environment.MachineName : possicles[0];
-                username = possicles[1];
+                domain = parts[0] == "." ? Environment.MachineName : parts[0];
+                username = parts[1];
             }
             else
             {
