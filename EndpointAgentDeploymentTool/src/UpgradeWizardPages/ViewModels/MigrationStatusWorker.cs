@@ -199,33 +199,33 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
         {
             if (Status == CompletedStatus)
             {
-                var dic = new Dictionary<string, string>();
-                var nameDic = new Dictionary<string, string>();
+                var nebulaIds = new Dictionary<string, string>();
+                var nebulaNames = new Dictionary<string, string>();
                 foreach (var group in Groups)
                 {
-                    if (dic.ContainsKey(group.ZenletixId))
+                    if (nebulaIds.ContainsKey(group.ZenletixId))
                     {
                         continue;
                     }
 
-                    dic.Add(group.ZenletixId, group.NebulaId);
-                    nameDic.Add(group.ZenletixId, group.Name);
+                    nebulaIds.Add(group.ZenletixId, group.NebulaId);
+                    nebulaNames.Add(group.ZenletixId, group.Name);
                 }
 
                 foreach (var endpoint in clients)
                 {
-                    if (dic.ContainsKey(endpoint.GroupID.ToString()))
+                    if (nebulaIds.ContainsKey(endpoint.GroupID.ToString()))
                     {
                         // we need to use the nebula name for the ungrouped endpoints group
                         if (endpoint.GroupID == TBL_ClientGroup.UngroupedClients)
                         {
                             // The ungrouped group takes the cloud name and keeps its NebulaID;
                             // every other group takes the NebulaID and keeps its name.
-                            endpoint.Group.GroupName = nameDic[endpoint.GroupID.ToString()];
+                            endpoint.Group.GroupName = nebulaNames[endpoint.GroupID.ToString()];
                         }
                         else
                         {
-                            endpoint.Group.NebulaID = dic[endpoint.GroupID.ToString()];
+                            endpoint.Group.NebulaID = nebulaIds[endpoint.GroupID.ToString()];
                         }
                     }
                 }
