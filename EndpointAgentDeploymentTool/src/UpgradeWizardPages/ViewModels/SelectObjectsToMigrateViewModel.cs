@@ -226,9 +226,8 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
 
         private void MigrationStatusWorker_Completed(object sender, EventArgs e)
         {
-            // Same text as MigrationStatusWorker.ErrorStatus; every other final status is shown as
-            // success.
-            if (_migrationStatusWorker.Status == "Error")
+            // Only ErrorStatus is shown as a failure; every other final status as success.
+            if (_migrationStatusWorker.Status == MigrationStatusWorker.ErrorStatus)
             {
                 _modalDialog.HeadingText = "Operation failed!";
                 _modalDialog.DetailsText = _migrationStatusWorker.Detail;
