@@ -390,8 +390,7 @@ namespace EndpointAgentDeploymentTool.UpgradeWizardPages.ViewModels
             }
 
             // Return distinct list of policy guids used by this collection of groups
-            var policies = storageGroups.SelectMany(g => g.Clients).Select(c => c.PolicyID).Distinct();
-            return policies;
+            return storageGroups.SelectMany(g => g.Clients).Select(c => c.PolicyID).Distinct();
         }
     }
 }
