@@ -452,9 +452,8 @@ namespace EndpointAgentDeploymentTool
                 probingManager.SetSoftwareDetection(true, networkCredentials.Credentials);
             }
 
-            IPAddresses dialog = null;
             var viewModel = new IPAddressesViewModel(this.messageBox);
-            dialog = new IPAddresses(viewModel);
+            IPAddresses dialog = new IPAddresses(viewModel);
             if (dialogHost.ShowDialog(dialog).GetValueOrDefault())
             {
                 EndpointsModel.ExcludeAD();
@@ -617,7 +616,7 @@ namespace EndpointAgentDeploymentTool
                     IsBusy = false;
                 }
                 EndpointsModel.MachinesModel.Clear();
-            }).ContinueWith(a => this.ChangeScreen(CurrentScreenEnum.Discovery));
+            }).ContinueWith(task => this.ChangeScreen(CurrentScreenEnum.Discovery));
         }
         public void Cancel()
         {
@@ -645,23 +644,22 @@ namespace EndpointAgentDeploymentTool
                     IsBusy = false;
                 }
 
-                EndpointAgentDeploymentTool.ViewModels.EndpointMachineViewModel[] drainer = null;
-                drainer = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
+                EndpointMachineViewModel[] remaining = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
 
                 // Marks machines cancelled in repeated passes until a pass finds none left. Probes
                 // that are still winding down can add machines between passes.
                 do
                 {
-                    Logger.Info($"Cancelling {drainer.Count()} machine operations");
-                    foreach (var computer in drainer)
+                    Logger.Info($"Cancelling {remaining.Count()} machine operations");
+                    foreach (var computer in remaining)
                     {
                         computer.IsCancelled = true;
                     }
 
-                    drainer = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
-                } while (drainer.Any());
+                    remaining = EndpointsModel.MachinesModel.Machines.Where(w => !w.IsCancelled).ToArray();
+                } while (remaining.Any());
 
-            }).ContinueWith(a => this.messageBox.Alert("Current scan has cancelled", string.Empty));
+            }).ContinueWith(task => this.messageBox.Alert("Current scan has cancelled", string.Empty));
         }
 
         /// <summary>
@@ -823,7 +821,7 @@ namespace EndpointAgentDeploymentTool
                 else if (TryGetArgValue("-proxypassword", "=", arg, out value))
                 {
                     //for dev logging
-                    Logger.Info($"CLI ProxyPassword set");
+                    Logger.Info("CLI ProxyPassword set");
                     commandLineAction.ProxyPassword = new SecureString();
                     foreach (char c in value.ToCharArray())
                     {
