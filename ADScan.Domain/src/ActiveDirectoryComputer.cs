@@ -75,7 +75,8 @@ namespace ADScan.Domain
         {
             get
             {                
-                if (ResolvedIPAddresses.Any()) return ResolvedIPAddresses[ResolvedIPAddresses.Count - 1];
+                var addresses = ResolvedIPAddresses;
+                if (addresses.Any()) return addresses[addresses.Count - 1];
                 return null;
             }
         }
